@@ -1,0 +1,7 @@
+using System.Windows;
+namespace TormeRo
+{
+public partial class App : Application
+{
+}
+}
