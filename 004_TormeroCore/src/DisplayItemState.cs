@@ -7,6 +7,7 @@ namespace Tormero.Core
     {
         None,
         Deleted,
-        OutOfRange
+        OutOfRange,
+        Normal
     }
 }

@@ -98,6 +98,15 @@ namespace Tormero.Core
         CloudUndeleted,
         CloudCopied,
         CloudMoved,
+        CATEGORY,
+        PICTURE_CATEGORY,
+        ORIENTATION_CATEGORY,
+        LINE_TERMS_CATEGORY,
+        STATION_CATEGORY,
+        PROJECT_CATEGORY,
+        OBSERVATION_CATEGORY,
+        NOTE_CATEGORY,
+        SENSOR_CATEGORY,
         /// <summary>
         /// Kept last, so it lies one past the highest real kind and can act as an upper bound.
         /// </summary>

@@ -70,7 +70,7 @@ namespace Tormero.Core
             else return new double?();
         }
 
-        public static double? Abs(double? x)
+        public static double? Abs(this double? x)
         {
             if (x != null)
             {
@@ -142,7 +142,7 @@ namespace Tormero.Core
         /// Max and Min ignore a null argument and return the other one. They give null only when
         /// both are null.
         /// </summary>
-        public static double? Max(double? x, double? y)
+        public static double? Max(this double? x, double? y)
         {
             if (x != null && y != null)
             {
@@ -161,7 +161,7 @@ namespace Tormero.Core
             }
             return new double?();
         }
-        public static double? Min(double? x, double? y)
+        public static double? Min(this double? x, double? y)
         {
             if (x != null && y != null)
             {

@@ -35,23 +35,23 @@ public sealed class Benchmark
             Step("CPU, one core", 0.02);
             var single = CpuUnitsPerSecond(1, secs, ct);
             // Scores scale so the reference rate of 9400 units a second is 1000 points.
-            Scores.Add(new BenchScore("cpu.single", "CPU single-thread", Math.Round(single / ReferenceUnitsPerSecond * 1000), "points", $"{single:0} work units a second on one thread", Relative: true));
+            Scores.Add(new BenchScore("cpu.single", "CPU single-thread", Math.Round(single / ReferenceUnitsPerSecond * 1000), "points", $"{single:0} work units a second on one thread", HigherIsBetter: true));
 
             Step("CPU, every core", 0.2);
             var threads = Environment.ProcessorCount;
             var multi = CpuUnitsPerSecond(threads, secs, ct);
             // The ratio to single-thread shows how well the work scales across cores.
-            Scores.Add(new BenchScore("cpu.multi", "CPU multi-thread", Math.Round(multi / ReferenceUnitsPerSecond * 1000), "points", $"{threads} threads, {multi / single:0.0}x one thread", Relative: true));
+            Scores.Add(new BenchScore("cpu.multi", "CPU multi-thread", Math.Round(multi / ReferenceUnitsPerSecond * 1000), "points", $"{threads} threads, {multi / single:0.0}x one thread", HigherIsBetter: true));
 
             Step("Memory bandwidth", 0.4);
             var (read, write, copy) = MemoryBandwidth(Quick ? 64 : 256, ct);
-            Scores.Add(new BenchScore("mem.read", "Memory read", Math.Round(read, 1), "GB/s", "sequential, every thread", Relative: true));
-            Scores.Add(new BenchScore("mem.write", "Memory write", Math.Round(write, 1), "GB/s", "sequential, every thread", Relative: true));
-            Scores.Add(new BenchScore("mem.copy", "Memory copy", Math.Round(copy, 1), "GB/s", "one thread", Relative: true));
+            Scores.Add(new BenchScore("mem.read", "Memory read", Math.Round(read, 1), "GB/s", "sequential, every thread", HigherIsBetter: true));
+            Scores.Add(new BenchScore("mem.write", "Memory write", Math.Round(write, 1), "GB/s", "sequential, every thread", HigherIsBetter: true));
+            Scores.Add(new BenchScore("mem.copy", "Memory copy", Math.Round(copy, 1), "GB/s", "one thread", HigherIsBetter: true));
 
             Step("Memory latency", 0.55);
             var latency = MemoryLatency(Quick ? 32 : 128, ct);
-            Scores.Add(new BenchScore("mem.latency", "Memory latency", Math.Round(latency, 1), "ns", "random reads across a block larger than the caches", Relative: false));
+            Scores.Add(new BenchScore("mem.latency", "Memory latency", Math.Round(latency, 1), "ns", "random reads across a block larger than the caches", HigherIsBetter: false));
 
             Step("Disk", 0.65);
             Disk(Quick ? 128 : 512, ct);
@@ -245,9 +245,9 @@ public sealed class Benchmark
             var iops = reads / sw.Elapsed.TotalSeconds;
 
             var folder = $"{mb} MB on {drive.Name.TrimEnd('\\')}";
-            Scores.Add(new BenchScore("disk.seq.read", "Disk sequential read", Math.Round(read), "MB/s", folder, Relative: true));
-            Scores.Add(new BenchScore("disk.seq.write", "Disk sequential write", Math.Round(write), "MB/s", folder + ", written through", Relative: true));
-            Scores.Add(new BenchScore("disk.rand.read", "Disk 4K random read", Math.Round(iops), "IOPS", $"one at a time (QD1), {iops * 4 / 1024:0.0} MB/s", Relative: true));
+            Scores.Add(new BenchScore("disk.seq.read", "Disk sequential read", Math.Round(read), "MB/s", folder, HigherIsBetter: true));
+            Scores.Add(new BenchScore("disk.seq.write", "Disk sequential write", Math.Round(write), "MB/s", folder + ", written through", HigherIsBetter: true));
+            Scores.Add(new BenchScore("disk.rand.read", "Disk 4K random read", Math.Round(iops), "IOPS", $"one at a time (QD1), {iops * 4 / 1024:0.0} MB/s", HigherIsBetter: true));
         }
         finally
         {

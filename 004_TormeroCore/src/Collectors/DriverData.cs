@@ -73,7 +73,7 @@ internal static class DriverData
 
         try
         {
-            using var d = new DriverSensorSource(sensors: false);
+            using var d = new DriverSensorSource(allowService: false);
             var fromDriver = d.Dimms;
             if (fromDriver is { Count: > 0 })
                 return (fromDriver.ToList(), false);
@@ -92,7 +92,7 @@ internal static class DriverData
         if (snap?.Diagnostics is { Count: > 0 } svc) return svc;
         try
         {
-            using var d = new DriverSensorSource(sensors: false);
+            using var d = new DriverSensorSource(allowService: false);
             // An available driver returns its report even when that report is null.
             if (d.IsAvailable) return d.ProbeReport;
         }
@@ -110,7 +110,7 @@ internal static class DriverData
         if (snap?.FanCurves is { Count: > 0 } svc) return svc;
         try
         {
-            using var d = new DriverSensorSource(sensors: false);
+            using var d = new DriverSensorSource(allowService: false);
             var fromDriver = d.FanCurves;
             // Copied to a new list so the caller does not hold the driver's collection after it is
             // disposed.
@@ -130,7 +130,7 @@ internal static class DriverData
         if (snap?.MemoryTimings is { Count: > 0 } svc) return svc;
         try
         {
-            using var d = new DriverSensorSource(sensors: false);
+            using var d = new DriverSensorSource(allowService: false);
             var fromDriver = d.Timings;
             if (fromDriver is { Count: > 0 }) return fromDriver.ToList();
         }
@@ -150,7 +150,7 @@ internal static class DriverData
 
         try
         {
-            using var d = new DriverSensorSource(sensors: false);
+            using var d = new DriverSensorSource(allowService: false);
             var fromDriver = d.BoardMonitor;
             // The monitor is sampled while the driver is still open, before the using block
             // disposes it.

@@ -6,7 +6,6 @@ using System.Text;
 using System.Text.Json;
 using Tormero.Core.Alerts;
 using Tormero.Core.App;
-using Tormero.Core.Models;
 
 namespace Tormero.Core.Fleet;
 

@@ -1,4 +1,3 @@
-using Tormero.Core.Modules;
 using Tormero.Core.Sensors;
 
 namespace Tormero.Core.Kernel;

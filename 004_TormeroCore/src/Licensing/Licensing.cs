@@ -299,7 +299,7 @@ public static class Licensing
                 Store.Save(store);
             }
             // LaunchEnforced is currently true, so this state is never returned.
-            return new LicenceState(Tier.Business, LicenceSource.NotEnforced, null, null, null, 0, null);
+            return new LicenceState(Tier.Business, LicenceSource.Unenforced, null, null, null, 0, null);
         }
 
         // 1) A signed licence key wins; an expired licence falls through to the gentler states.

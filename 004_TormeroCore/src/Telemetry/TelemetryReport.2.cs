@@ -342,6 +342,8 @@ public sealed class BoardInfo
 {
     public string? Manufacturer { get; set; }
     public string? Product { get; set; }
+    /// <summary>Chipset model from PCI device identity when it can be resolved.</summary>
+    public string? Chipset { get; set; }
     public string? Chassis { get; set; }     // machine form factor: desktop / laptop / server / virtual / other
     public string? SuperIo { get; set; }     // e.g. NCT6799 / IT8689 / F71889A when present
     public string? SuperIoReads { get; set; } // proof it responded, e.g. "Temp1=29C, +3.3V=3.264V, FanIn2=2609RPM"

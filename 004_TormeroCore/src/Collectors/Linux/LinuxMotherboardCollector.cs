@@ -65,7 +65,7 @@ public sealed class LinuxMotherboardCollector : ICollector
         if (hw.Count > 0)
         {
             // The device list is deduplicated because each device reports many readings.
-            root.Add("Hardware monitors", string.Join(", ", hw.Select(h => h.Device).Distinct()));
+            root.Add("Hardware monitors", string.Join(", ", hw.Select(h => h.ProviderDevice).Distinct()));
             var groups = new (string Title, SensorKind Kind, string Unit)[]
             {
                 ("Voltage", SensorKind.Voltage, "V"),
@@ -79,7 +79,7 @@ public sealed class LinuxMotherboardCollector : ICollector
                 if (rows.Count == 0) continue;
                 var sec = root.Sub(g.Title);
                 foreach (var row in rows)
-                    sec.Add($"{row.Reading.Label} ({row.Device})", $"{row.Reading.Value:0.###} {g.Unit}");
+                    sec.Add($"{row.Reading.Label} ({row.ProviderDevice})", $"{row.Reading.Value:0.###} {g.Unit}");
             }
         }
         else

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
-using Tormero.Core.Models;
 
 namespace Tormero.Core.Collectors.Linux;
 

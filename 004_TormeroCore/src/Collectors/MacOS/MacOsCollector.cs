@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using System.Text.Json;
-using Tormero.Core.Models;
 
 namespace Tormero.Core.Collectors.MacOS;
 
