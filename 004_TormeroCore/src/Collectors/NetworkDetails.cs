@@ -97,6 +97,29 @@ internal static class NetworkDetails
 
     // ── browser proxy / connectivity ─────────────────────────────────────────
 
+    /// <summary>
+    /// The current user's Internet Options proxy, what browsers and most apps follow:
+    /// auto-detect, the PAC script address, the manual proxy and its bypass list.
+    /// </summary>
+    public static void CollectProxy(Section root)
+    {
+        try
+        {
+            var cfg = new WINHTTP_CURRENT_USER_IE_PROXY_CONFIG();
+            if (!WinHttpGetIEProxyConfigForCurrentUser(ref cfg)) return;
+            // Each string is copied and its GlobalAlloc'd buffer freed.
+            string? pac = ReadAndFreeGlobalString(cfg.lpszAutoConfigUrl);
+            string? proxy = ReadAndFreeGlobalString(cfg.lpszProxy);
+            string? bypass = ReadAndFreeGlobalString(cfg.lpszProxyBypass);
+            var section = root.Sections.FirstOrDefault(s => s.Title == "Proxy") ?? root.Sub("Proxy");
+            section.Add("Automatically detect settings", cfg.fAutoDetect ? "On" : "Off");
+            section.Add("Setup script (PAC)", pac);
+            section.Add("Proxy (current user)", proxy ?? "None (direct)");
+            section.Add("Bypass list", bypass);
+        }
+        catch { }
+    }
+
     public static void CollectInternetState(Section root)
     {
         // WinInet per-user state (LAN/dial-up/proxy/RAS/offline), what browsers read.

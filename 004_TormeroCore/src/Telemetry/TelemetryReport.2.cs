@@ -276,7 +276,7 @@ public sealed class TelemetryReport
         {
             var drives = Tormero.Core.Storage.SmartReader.ReadAll(true);
             if (drives.Count == 0) return "gap:no-physical-drives";
-            bool anyNvme = drives.Any(d => d.Protocol == "NVMe");
+            bool anyNvme = drives.Any(d => d.Protocol == "nvme");
             bool anySmart = drives.Any(d => d.Attributes.Count > 0);
             // NVMe outranks ATA attributes, so a mixed machine reports "available:nvme-log-page".
             if (anyNvme) return "available:nvme-log-page";

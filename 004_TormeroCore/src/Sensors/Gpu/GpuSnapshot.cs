@@ -48,4 +48,10 @@ public sealed class GpuSnapshot
     /// <summary>One row per performance level: (label, clock MHz, temperature °C). Best-effort; empty when the
     /// layer can't report them.</summary>
     public List<(string Label, double ClockMhz, double TempC)> PerformanceLevels { get; set; } = new();
+
+    /// <summary>True when any live value was read (a temperature, load, clock, power, fan,
+    /// voltage or memory figure); the static identity fields don't count.</summary>
+    public bool HasAnyReading =>
+        new[] { TemperatureC, HotspotC, MemoryTempC, LoadPercent, MemoryControllerPercent, CoreClockMhz,
+                MemoryClockMhz, PowerWatts, FanPercent, FanRpm, VoltageMv, MemoryUsedMb }.Any(v => v is not null);
 }
