@@ -10,62 +10,13 @@ using System.Windows.Media.Imaging;
 using System.Collections.Generic;
 using Xceed.Wpf.Toolkit;
 using Microsoft.Win32;
+using static TormeRo.UsbReport;
+using static TormeRo.MatrixFile;
 
 namespace TormeRo
 {
     public partial class MainWindow : Window
     {
-        private const uint USB_PACKET_SIZE = 64;
-
-        private const byte USB_REPORT_ID    = 0x01;
-        private const byte USB_CMD_POS      = 1;
-        private const byte USB_SUBCMD_POS   = 2;
-        private const byte USB_COLUMN_POS   = 3;
-        private const byte USB_DATA_POS     = 4;
-
-        private const byte USB_CMD_WRITE    = 0x00;
-        private const byte USB_CMD_READ     = 0x01;
-        private const byte USB_SUBCMD_FIRMWARE  = 0x00;
-        private const byte USB_SUBCMD_MATRIX_SET = 0x01;
-        private const byte USB_SUBCMD_COLUMN_SET = 0x02;
-
-        private const byte MATRIX_LOW_COLOR_SIZE            = 3;
-        private const byte MATRIX_MIDDLE_COLOR_SIZE         = 3;
-        private const byte MATRIX_HIGH_COLOR_SIZE           = 3;
-        private const byte MATRIX_PEAK_COLOR_SIZE           = 3;
-        private const byte MATRIX_BACKGROUND_SIZE           = 3;
-        private const byte MATRIX_FRAME_COLOR_SIZE          = 3;
-        private const byte MATRIX_MIDDLE_ZONE_START_SIZE    = 1;
-        private const byte MATRIX_MIDDLE_ZONE_END_SIZE      = 1;
-        private const byte MATRIX_SHOW_OPTIONS_SIZE         = 1;
-
-        private const byte MATRIX_LOW_COLOR_OFFSET          = 0;
-        private const byte MATRIX_MIDDLE_COLOR_OFFSET       = 3;
-        private const byte MATRIX_HIGH_COLOR_OFFSET         = 6;
-        private const byte MATRIX_PEAK_COLOR_OFFSET         = 9;
-        private const byte MATRIX_BACKGROUND_OFFSET         = 12;
-        private const byte MATRIX_FRAME_COLOR_OFFSET        = 15;
-        private const byte MATRIX_MIDDLE_ZONE_START_OFFSET  = 18;
-        private const byte MATRIX_MIDDLE_ZONE_END_OFFSET    = 19;
-        private const byte MATRIX_SHOW_OPTIONS_OFFSET       = 20;
-
-        private const byte COLUMN_FREQ_START_SIZE           = 2;
-        private const byte COLUMN_FREQ_END_SIZE             = 2;
-        private const byte COLUMN_MULTIPLIER_SIZE           = 4;
-        private const byte COLUMN_SETTINGS_SIZE             = 8;
-
-        private const byte COLUMN_FREQ_START_OFFSET         = 0;
-        private const byte COLUMN_FREQ_END_OFFSET           = 2;
-        private const byte COLUMN_MULTIPLIER_OFFSET         = 4;
-        private const byte COLUMNS_PER_EEPROM_PAGE          = 4;
-
-/*************************************************************************************/
-        
-        private const byte BACKGROUND_OPTION    = 0x01;
-        private const byte FRAME_OPTION         = 0x02;
-        private const byte OPTIONS_MASK         = 0x03;
-        private const byte ColorStringLength    = 7;
-
         private const byte MATRIX_COLUMNS = 18;
         private const byte MATRIX_ROWS = 14;
         public const float FREQ_STEP = 39.0625f;
@@ -82,7 +33,6 @@ namespace TormeRo
         private const byte MiddleZoneStartDefault           = 5;
         private const byte MiddleZoneEndDefault             = 8;
 
-        private const byte MatrixColorsCount    = 6;
         private const byte MatrixOptionsCount   = 4;
         private const int SelectThickness       = 3;
         private const int DeSelectThickness     = 1;
@@ -97,36 +47,9 @@ namespace TormeRo
         private static readonly string UserInputErrorHeader      = "Ошибка ввода данных";
         private static readonly string UserInputErrorColor       = "Компоненты цвета R, G, B не должны превышать значения " + COLOR_COMPONENT_MAX_VALUE;
 
-        private static readonly string MatrixSettingsFileString     = "Matrix Settings";
-        private static readonly string LowZoneFileString            = "LowZoneColor";
-        private static readonly string MiddleZoneFileString         = "MiddleZoneColor";
-        private static readonly string HighZoneFileString           = "HighZoneColor";
-        private static readonly string PeakFileString               = "Peak";
-        private static readonly string BackgroundFileString         = "Background";
-        private static readonly string FrameFileString              = "Frame";
-        private static readonly string MiddleZoneStartFileString    = "MiddleZoneStart";
-        private static readonly string MiddleZoneEndFileString      = "MiddleZoneEnd";
-        private static readonly string IsBackgroundFileString        = "IsBackgroundEnabled";
-        private static readonly string IsFrameFileString            = "IsFrameEnabled";
-        
-        private static readonly string ColumnsSettingsFileString       = "Columns Settings";
-        private static readonly string ColumnsFreqStartFileString      = "FrequencyStart";
-        private static readonly string ColumnsFreqEndFileString        = "FrequencyEnd";
-        private static readonly string ColumnsMultiplierFileString     = "Multiplier";
-        
-        private static readonly string[] ColorsFileStrings = new string[] {LowZoneFileString, MiddleZoneFileString, HighZoneFileString, PeakFileString, BackgroundFileString, FrameFileString};
-
         private const byte COLOR_COMPONENT_MAX_VALUE    = 5;
         public List<string> Frequencies;
 
-        private const byte LOW_ZONE_COLOR_INDEX         = 0;
-        private const byte MIDDLE_ZONE_COLOR_INDEX      = 1;
-        private const byte HIGH_ZONE_COLOR_INDEX        = 2;
-        private const byte PEAK_COLOR_INDEX             = 3;
-        private const byte BACKGROUND_INDEX             = 4;
-        private const byte FRAME_COLOR_INDEX            = 5;
-
-        private const uint UINT_FLOAT_MULTIPLIER        = 10000;
 
 /*************************************************************************************/
 
@@ -359,48 +282,7 @@ namespace TormeRo
 
         private void DownloadButton_Click(object sender, RoutedEventArgs e)
         {
-            byte[] ByteArray = new byte[USB_PACKET_SIZE];
-            ByteArray[0] = USB_REPORT_ID;
-            ByteArray[1] = USB_CMD_WRITE;
-            ByteArray[2] = USB_SUBCMD_MATRIX_SET;
-
-            byte[] GRBArray = new byte[3];
-
-            GRBArray = RGBColorStringToGRBArray(Matrix_18x14.ColorProfile.LowZone);
-            for (byte i = 0; i < 3; i++) 
-                ByteArray[USB_DATA_POS + MATRIX_LOW_COLOR_OFFSET + i] = GRBArray[i];
-
-            GRBArray = RGBColorStringToGRBArray(Matrix_18x14.ColorProfile.MiddleZone);
-            for (byte i = 0; i < 3; i++) 
-                ByteArray[USB_DATA_POS + MATRIX_MIDDLE_COLOR_OFFSET + i] = GRBArray[i];
-            
-            GRBArray = RGBColorStringToGRBArray(Matrix_18x14.ColorProfile.HighZone);
-            for (byte i = 0; i < 3; i++) 
-                ByteArray[USB_DATA_POS + MATRIX_HIGH_COLOR_OFFSET + i] = GRBArray[i];
-
-            GRBArray = RGBColorStringToGRBArray(Matrix_18x14.ColorProfile.Peak);
-            for (byte i = 0; i < 3; i++) 
-                ByteArray[USB_DATA_POS + MATRIX_PEAK_COLOR_OFFSET + i] = GRBArray[i];
-
-            GRBArray = RGBColorStringToGRBArray(Matrix_18x14.ColorProfile.Background);
-            for (byte i = 0; i < 3; i++) 
-                ByteArray[USB_DATA_POS + MATRIX_BACKGROUND_OFFSET + i] = GRBArray[i];
-
-            GRBArray = RGBColorStringToGRBArray(Matrix_18x14.ColorProfile.Frame);
-            for (byte i = 0; i < 3; i++) 
-                ByteArray[USB_DATA_POS + MATRIX_FRAME_COLOR_OFFSET + i] = GRBArray[i];
-
-            // The middle-zone bounds are sent as single bytes, with no range check here.
-            ByteArray[USB_DATA_POS + MATRIX_MIDDLE_ZONE_START_OFFSET] = Matrix_18x14.Options.MiddleZoneStart;
-            ByteArray[USB_DATA_POS + MATRIX_MIDDLE_ZONE_END_OFFSET] = Matrix_18x14.Options.MiddleZoneEnd;
-
-            // The option bits are rebuilt from zero so that only the background (0x01) and frame
-            // (0x02) flags can ever be set.
-            ByteArray[USB_DATA_POS + MATRIX_SHOW_OPTIONS_OFFSET] = 0x00;
-            if (Matrix_18x14.Options.IsBackgroundEnabled)
-                ByteArray[USB_DATA_POS + MATRIX_SHOW_OPTIONS_OFFSET] |= BACKGROUND_OPTION;
-            if (Matrix_18x14.Options.IsFrameEnabled)
-                ByteArray[USB_DATA_POS + MATRIX_SHOW_OPTIONS_OFFSET] |= FRAME_OPTION;
+            byte[] ByteArray = UsbReport.MatrixSet(Matrix_18x14);
 
             bool USB_busy = USB_device.Write(ByteArray);
             ShowConnectionState(USB_busy);
@@ -428,42 +310,16 @@ namespace TormeRo
                 if (DeviceReadWrite.Property == USB_SUBCMD_COLUMN_SET)
                 {
                     // шлем по 4 столбца в посылке
-                    byte[] ByteArray = new byte[USB_PACKET_SIZE];
-                    ByteArray[0] = USB_REPORT_ID;
-                    ByteArray[1] = USB_CMD_WRITE;
-                    ByteArray[2] = USB_SUBCMD_COLUMN_SET;
-                    ByteArray[3] = DeviceReadWrite.StartColumn;
+                    byte[] ByteArray = UsbReport.ColumnSet(Matrix_18x14, DeviceReadWrite.StartColumn);
 
-                    for (byte i = 0; i < COLUMNS_PER_EEPROM_PAGE; i++)
+                    // если записали 18 столбец, останавливаем таймер
+                    if (DeviceReadWrite.StartColumn + COLUMNS_PER_EEPROM_PAGE >= Matrix_18x14.Columns.Count)
                     {
-                        // сначала запихаем индекс начала
-                        uint FreqIndex = (uint)Matrix_18x14.Columns[DeviceReadWrite.StartColumn + i].FreqIndexStart + 1;
-                        ByteArray[USB_DATA_POS + i * COLUMN_SETTINGS_SIZE] = (byte)FreqIndex;
-                        ByteArray[USB_DATA_POS + 1 + i * COLUMN_SETTINGS_SIZE] = (byte)(FreqIndex >> 8);
-                        
-                        // потом запихаем индекс конца
-                        FreqIndex = (uint)Matrix_18x14.Columns[DeviceReadWrite.StartColumn + i].FreqIndexEnd + 1;
-                        ByteArray[USB_DATA_POS + 2 + i * COLUMN_SETTINGS_SIZE] = (byte)FreqIndex;
-                        ByteArray[USB_DATA_POS + 3 + i * COLUMN_SETTINGS_SIZE] = (byte)(FreqIndex >> 8);
-                        
-                        // наконец, надо воткнуть множитель
-                        // конвертируем множитель, сохраненный как строку в uint, умножив его на 10000
-                        uint Mul = (uint)(float.Parse(Matrix_18x14.Columns[DeviceReadWrite.StartColumn + i].Multiplier) * UINT_FLOAT_MULTIPLIER);
-                        ByteArray[USB_DATA_POS + 4 + i * COLUMN_SETTINGS_SIZE] = (byte)Mul;
-                        ByteArray[USB_DATA_POS + 5 + i * COLUMN_SETTINGS_SIZE] = (byte)(Mul >> 8);
-                        ByteArray[USB_DATA_POS + 6 + i * COLUMN_SETTINGS_SIZE] = (byte)(Mul >> 16);
-                        ByteArray[USB_DATA_POS + 7 + i * COLUMN_SETTINGS_SIZE] = (byte)(Mul >> 24);
-                        
-                        // если записали 18 столбец, останавливаем таймер
-                        if (DeviceReadWrite.StartColumn + i == Matrix_18x14.Columns.Count - 1)
-                        {
-                            ThreadTimer.Stop();
-                            ProgressBar.Hide();
-                            break;
-                        }
+                        ThreadTimer.Stop();
+                        ProgressBar.Hide();
                     }
-                    // The increment happens after the loop, so the packet already built still
-                    // carries the StartColumn it was filled from.
+                    // The increment happens after the packet is built, so it still carries the
+                    // StartColumn it was filled from.
                     DeviceReadWrite.StartColumn += COLUMNS_PER_EEPROM_PAGE;
                     
                     bool USB_busy = USB_device.Write(ByteArray);
@@ -595,42 +451,6 @@ namespace TormeRo
         }
 
         /// <summary>
-        /// "Перелопачивает" исходную строку с RGB в строку с выражением GRB.
-        /// </summary>
-        private byte[] RGBColorStringToGRBArray(string RGBColorString)
-        {
-            // The string must be "#RRGGBB": the leading '#' is dropped and the rest parsed as hex.
-            // For "#FF5D00", R=0xFF sits in bits 16-23, G=0x5D in bits 8-15 and B=0x00 in bits
-            // 0-7.
-            uint reversedcolor = uint.Parse(RGBColorString.Substring(1),System.Globalization.NumberStyles.HexNumber);
-            byte[] GRBArray = new byte[3];
-            GRBArray[2] = (byte)(reversedcolor >> 8);           // в uint сначала идет G
-            GRBArray[0] = (byte)reversedcolor;                  // затем B
-            // The resulting byte order is [0]=B, [1]=R, [2]=G. For "#FF5D00" that gives {0x00,
-            // 0xFF, 0x5D}. GRBArrayToRGBColorString reads the same positions, so a round trip
-            // returns the same colour.
-            GRBArray[1] = (byte)(reversedcolor >> 16);          // и, наконец, R
-            
-            return GRBArray;
-        }
-
-        /// <summary>
-        /// "Перелопачивает" исходную строку с GRB в строку с выражением RGB.
-        /// </summary>
-        private string GRBArrayToRGBColorString(byte[] GRBArray)
-        {
-            // This is the inverse of RGBColorStringToGRBArray: [1] goes to bits 16-23, [2] to bits
-            // 8-15 and [0] to bits 0-7.
-            uint reversedcolor = (uint)(GRBArray[0] | (GRBArray[2] << 8) | (GRBArray[1] << 16));
-            string temp = "#" + Convert.ToString(reversedcolor, 16);
-            // Convert.ToString drops leading zeros, so the string is padded after '#' up to 7
-            // characters. For example, 0x0000FF gives "#ff", which becomes "#0000ff".
-            while (temp.Length < ColorStringLength)
-                temp = temp.Insert(1, "0");
-            return temp;
-        }
-
-        /// <summary>
         /// Ограничиваем возможный вариант цвета.
         /// </summary>
         private void LimitColor()
@@ -734,170 +554,8 @@ namespace TormeRo
             dlg.Filter = "Text files (*.txt)|*.txt";
             if (dlg.ShowDialog() == true)
             {
-                this.OpenFile(dlg.FileName);
+                MatrixFile.Open(dlg.FileName, Matrix_18x14, this.LimitColor);
             }
-        }
-
-        /// <summary>
-        /// Открытие файла настроек матричного индикатора.
-        /// </summary>
-        /// <param name="FileToOpen">Имя файла</param>
-        private void OpenFile(string FileToOpen)
-        {
-           using (StreamReader ReaderStream = File.OpenText(FileToOpen))
-            {
-                // File format, as written by SaveFileButton_Click: a header line, then six "Name =
-                // #RRGGBB" colour lines in any order. Four option lines follow in a fixed order,
-                // then a header, then per column a "Column[n]" line and three value lines.
-                if (!(ReaderStream.Peek() < 0))
-                {
-                    ReaderStream.ReadLine();
-
-                    StringBuilder TempString;
-                                        
-                    // читаем цвета
-                    for (byte i = 0; i < MatrixColorsCount; i++)
-                    {
-                        if ( ReaderStream.Peek() < 0)
-                        {
-                            break;
-                        }
-
-                        TempString = new StringBuilder(ReaderStream.ReadLine());
-                        // All spaces are removed, so "Name = value" and "Name=value" read the
-                        // same.
-                        TempString.Replace(" ", "");
-                
-                        string tempname = TempString.ToString().Substring(0, TempString.ToString().IndexOf("="));
-                        string tempcolor = TempString.ToString().Remove(0, TempString.ToString().IndexOf("=") + 1);
-
-                        // Colour lines are matched by name, so their order in the file does not
-                        // matter. An unknown name matches no case and is skipped, but it still
-                        // uses up one of the six colour lines.
-                        switch (Array.IndexOf(ColorsFileStrings, tempname))
-                        {
-                            case LOW_ZONE_COLOR_INDEX:
-                                Matrix_18x14.ColorProfile.LowZone = tempcolor;
-                                break;
-
-                            case MIDDLE_ZONE_COLOR_INDEX:
-                                Matrix_18x14.ColorProfile.MiddleZone = tempcolor;
-                                break;
-                            
-                            case HIGH_ZONE_COLOR_INDEX:
-                                Matrix_18x14.ColorProfile.HighZone = tempcolor;
-                                break;
-                            
-                            case PEAK_COLOR_INDEX:
-                                Matrix_18x14.ColorProfile.Peak = tempcolor;
-                                break;
-                            
-                            case BACKGROUND_INDEX:
-                                this.LimitColor();
-                                Matrix_18x14.ColorProfile.Background = tempcolor;
-                                break;
-                            
-                            case FRAME_COLOR_INDEX:
-                                this.LimitColor();
-                                Matrix_18x14.ColorProfile.Frame = tempcolor;
-                                break;
-                        }
-                    }
-                    
-                    // читаем положение средней зоны
-                    if (ReaderStream.Peek() < 0)
-                        return;
-                    TempString = new StringBuilder(ReaderStream.ReadLine());
-                    TempString.Replace(" ", "");
-                    Matrix_18x14.Options.MiddleZoneStart = byte.Parse(TempString.ToString().Remove(0, TempString.ToString().IndexOf("=") + 1));
-
-                    // читаем конец средней зоны
-                    if (ReaderStream.Peek() < 0)
-                        return;
-                    TempString = new StringBuilder(ReaderStream.ReadLine());
-                    TempString.Replace(" ", "");
-                    Matrix_18x14.Options.MiddleZoneEnd = byte.Parse(TempString.ToString().Remove(0, TempString.ToString().IndexOf("=") + 1));
-
-                    // читаем включение фоновой области
-                    if (ReaderStream.Peek() < 0)
-                        return;
-                    TempString = new StringBuilder(ReaderStream.ReadLine());
-                    TempString.Replace(" ", "");
-                    Matrix_18x14.Options.IsBackgroundEnabled = bool.Parse(TempString.ToString().Remove(0, TempString.ToString().IndexOf("=") + 1));
-
-                    // читаем включение рамки
-                    if (ReaderStream.Peek() < 0)
-                        return;
-                    TempString = new StringBuilder(ReaderStream.ReadLine());
-                    TempString.Replace(" ", "");
-                    Matrix_18x14.Options.IsFrameEnabled = bool.Parse(TempString.ToString().Remove(0, TempString.ToString().IndexOf("=") + 1));
-
-                    // пропускаем строку-заголовок
-                    if (!(ReaderStream.Peek() < 0))
-                        ReaderStream.ReadLine();
-
-                    // читаем настройки для матричных столбцов
-                    for (byte i = 0; i < Matrix_18x14.Columns.Count; i++)
-                    {
-                        if ( ReaderStream.Peek() < 0)
-                        {
-                            break;
-                        }
-                        
-                        TempString = new StringBuilder(ReaderStream.ReadLine());
-                        TempString.Replace(" ", "");
-                
-                        // The index is taken from between the brackets of "Column[n]". A
-                        // non-numeric index stops reading the columns.
-                        int I1 = TempString.ToString().IndexOf("[");
-                        int I2 = TempString.ToString().IndexOf("]");
-
-                        int ColumnIndex = 0;
-                        if (!int.TryParse(TempString.ToString().Substring(I1 + 1, I2 - I1 - 1), out ColumnIndex))
-                        {
-                            break;
-                        }
-                        // Column numbers in the file are 1-based, matching the i + 1 used when
-                        // saving.
-                        ColumnIndex--;
-                        
-                        if ( ReaderStream.Peek() < 0)
-                        {
-                            break;
-                        }
-                
-                        TempString = new StringBuilder(ReaderStream.ReadLine());
-                        TempString.Replace(" ", "");
-                        
-                        // The file stores the 0-based ComboBox index, unlike the device, which
-                        // gets the index plus one.
-                        Matrix_18x14.Columns[ColumnIndex].FreqIndexStart = ushort.Parse(TempString.ToString().Remove(0, TempString.ToString().IndexOf("=") + 1));
-                        
-                        if ( ReaderStream.Peek() < 0)
-                        {
-                            break;
-                        }
-
-                        TempString = new StringBuilder(ReaderStream.ReadLine());
-                        TempString.Replace(" ", "");
-                        
-                        Matrix_18x14.Columns[ColumnIndex].FreqIndexEnd = ushort.Parse(TempString.ToString().Remove(0, TempString.ToString().IndexOf("=") + 1));
-                        
-                        if ( ReaderStream.Peek() < 0)
-                        {
-                            break;
-                        }
-
-                        TempString = new StringBuilder(ReaderStream.ReadLine());
-                        TempString.Replace(" ", "");
-                        
-                        Matrix_18x14.Columns[ColumnIndex].Multiplier = TempString.ToString().Remove(0, TempString.ToString().IndexOf("=") + 1);
-                    }
-                }
-              
-            }
-            // Update is reached only if the whole file is read or a loop ends early.
-            Matrix_18x14.Update();
         }
 
         /// <summary>
@@ -910,35 +568,7 @@ namespace TormeRo
 
             if (dlg.ShowDialog() == true)
             {
-                using (StreamWriter WriterStream = File.CreateText(dlg.FileName))
-                {
-                    // запись цветового профиля
-                    WriterStream.WriteLine("--------- {0} ---------", MatrixSettingsFileString);
-                    WriterStream.WriteLine("{0} = {1}", LowZoneFileString, Matrix_18x14.ColorProfile.LowZone);
-                    WriterStream.WriteLine("{0} = {1}", MiddleZoneFileString, Matrix_18x14.ColorProfile.MiddleZone);
-                    WriterStream.WriteLine("{0} = {1}", HighZoneFileString, Matrix_18x14.ColorProfile.HighZone);
-                    WriterStream.WriteLine("{0} = {1}", PeakFileString, Matrix_18x14.ColorProfile.Peak);
-                    WriterStream.WriteLine("{0} = {1}", BackgroundFileString, Matrix_18x14.ColorProfile.Background);
-                    WriterStream.WriteLine("{0} = {1}", FrameFileString, Matrix_18x14.ColorProfile.Frame);
-                    WriterStream.WriteLine("{0} = {1}", MiddleZoneStartFileString, Matrix_18x14.Options.MiddleZoneStart);
-                    WriterStream.WriteLine("{0} = {1}", MiddleZoneEndFileString, Matrix_18x14.Options.MiddleZoneEnd);
-                    WriterStream.WriteLine("{0} = {1}", IsBackgroundFileString, Matrix_18x14.Options.IsBackgroundEnabled);
-                    WriterStream.WriteLine("{0} = {1}", IsFrameFileString, Matrix_18x14.Options.IsFrameEnabled);
-                    
-                    // запись настроек матричных столбцов
-                    WriterStream.WriteLine("--------- {0} ---------", ColumnsSettingsFileString);
-                    for (byte i = 0; i < Matrix_18x14.Columns.Count; i++)
-                    {
-                        // Column numbers are written 1-based. OpenFile subtracts 1 when reading
-                        // them back.
-                        WriterStream.WriteLine("--------- Column[{0}] ---------", i + 1);
-                        // Indices are saved exactly as the UI holds them, 0-based, so OpenFile
-                        // reads them back without any adjustment.
-                        WriterStream.WriteLine("{0} = {1}", ColumnsFreqStartFileString, Matrix_18x14.Columns[i].FreqIndexStart);
-                        WriterStream.WriteLine("{0} = {1}", ColumnsFreqEndFileString, Matrix_18x14.Columns[i].FreqIndexEnd);
-                        WriterStream.WriteLine("{0} = {1}", ColumnsMultiplierFileString, Matrix_18x14.Columns[i].Multiplier);
-                    }
-                }
+                MatrixFile.Save(dlg.FileName, Matrix_18x14);
             }
         }
 
