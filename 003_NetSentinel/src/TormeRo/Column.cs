@@ -39,7 +39,7 @@ public class Column : INotifyPropertyChanged
             {
                 startfreqIndex = value;
                 SetFreqRangeValue();
-                NotifyPropertyChanged("StartFreqIndex");
+                NotifyPropertyChanged("FreqIndexStart");
             }
         }
         get { return startfreqIndex; }
@@ -53,7 +53,7 @@ public class Column : INotifyPropertyChanged
             {
                 endfreqIndex = value;
                 SetFreqRangeValue();
-                NotifyPropertyChanged("EndFreqIndex");
+                NotifyPropertyChanged("FreqIndexEnd");
             }
         }
         get { return endfreqIndex; }

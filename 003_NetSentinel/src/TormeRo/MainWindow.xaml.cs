@@ -86,12 +86,12 @@ namespace TormeRo
         {
             InitializeComponent();
 
-            // Bindings in the XAML resolve against this window, which is why Matrix_18x14 is a
-            // public property.
-            DataContext = this;
-
             // создаем модель пиксельной матрицы
             Matrix_18x14 = new PixelMatrix(MATRIX_COLUMNS, MATRIX_ROWS);
+
+            // Bindings in the XAML resolve against this window, which is why Matrix_18x14 is a
+            // public property. It raises no change, so it is set before the bindings read it.
+            DataContext = this;
             // задаем настройки по умолчанию
             SetMatrixToDefault();
             // привязываем модель к ViewModel

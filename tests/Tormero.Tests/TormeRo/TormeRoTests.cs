@@ -33,6 +33,8 @@ public class TormeRoTests
         var file = Path.GetTempFileName();
         MatrixFile.Save(file, saved);
         var opened = new PixelMatrix(18, 14);
+        var heard = new List<string>();
+        opened.Columns[1].PropertyChanged += (_, e) => heard.Add(e.PropertyName);
         MatrixFile.Open(file, opened, () => { });
         File.Delete(file);
 
@@ -43,6 +45,9 @@ public class TormeRoTests
                                           opened.Options.IsBackgroundEnabled, opened.Options.IsFrameEnabled));
         Assert.Equal(saved.Columns.Select(c => (c.FreqIndexStart, c.FreqIndexEnd, c.Multiplier, c.FreqRange)),
                      opened.Columns.Select(c => (c.FreqIndexStart, c.FreqIndexEnd, c.Multiplier, c.FreqRange)));
+        // The band editors of the window are bound to these names.
+        Assert.Contains(nameof(Column.FreqIndexStart), heard);
+        Assert.Contains(nameof(Column.FreqIndexEnd), heard);
     }
 
     [Fact]
