@@ -213,6 +213,9 @@ public sealed class DriverSensorSource : ISensorSource, IDisposable
     /// process's elevation.</summary>
     public bool DriverPresent => _driver.IsAvailable || _service?.Last?.DriverPresent == true;
 
+    /// <summary>The directly opened driver's version ("0.3.1"); null without a direct handle.</summary>
+    public string? DriverVersion => _driver.IsAvailable ? VersionText(_driver.Version) : null;
+
     public string Name => ViaService ? "kernel driver (via service)" : "kernel driver (MSR/IO/PCI)";
 
     /// <summary>
