@@ -1922,12 +1922,12 @@ tick(); setInterval(tick, 1000);
         var catalog = System.Text.Json.JsonSerializer.Serialize(Localization.L10n.Catalog);
         // Both replacements are exact-text matches against the constant. If either search text
         // stops matching, Replace silently changes nothing: the page then stays lang="en", or gets
-        // no window.__I18N and shows English everywhere. The second search includes "\r\n", so it
-        // only matches while this source file is saved with CRLF line endings. The catalog goes in
-        // its own script element before the main one. That way it is defined before
-        // translateDom(document.body) and the TITLES table call t() at load.
-        return Html.Replace("<html lang=\"en\">", $"<html lang=\"{lang}\" dir=\"{dir}\">")
-                   .Replace("<script>\r\nconst $ = id",
+        // no window.__I18N and shows English everywhere. The raw string takes this source file's
+        // line endings (LF or CRLF, depending on the checkout), so they are made LF before the
+        // second search. The catalog goes in its own script element before the main one. That way
+        // it is defined before translateDom(document.body) and the TITLES table call t() at load.
+        return Html.ReplaceLineEndings("\n").Replace("<html lang=\"en\">", $"<html lang=\"{lang}\" dir=\"{dir}\">")
+                   .Replace("<script>\nconst $ = id",
                             "<script>window.__I18N=" + catalog + ";</script>\n<script>\nconst $ = id");
     }
 }
