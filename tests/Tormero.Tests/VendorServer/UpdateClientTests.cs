@@ -17,7 +17,7 @@ public class UpdateClientTests : VendorServerTest
         Assert.True(newer!.UpdateAvailable);
         Assert.Equal("1.2.0", newer.Latest);
         Assert.Equal(UpdateClient.Sha256File(msi), newer.Sha256);
-        Assert.Equal(4, newer.Size);
+        Assert.Equal(4L, newer.Size);
 
         Assert.False((await client.CheckAsync("1.2.0"))!.UpdateAvailable);
     }
