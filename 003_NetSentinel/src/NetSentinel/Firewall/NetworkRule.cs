@@ -9,7 +9,7 @@ namespace NetSentinel.Firewall;
 // future re-resolutions.
 public sealed class NetworkRule
 {
-    public string Kind { get; set; } = "address"; // "address" | "domain" | "port" | "app"
+    public string Kind { get; set; } = "address"; // "address" | "domain" | "port" | "app" | "application"
     public string Value { get; set; } = string.Empty; // what the owner typed/picked
     public List<string> Addresses { get; set; } = []; // resolved addresses (fw names)
 
@@ -39,6 +39,7 @@ public sealed class NetworkRule
     {
         "domain" => "Dominio",
         "port" => "Porta remota",
+        AddressBlocker.ApplicationKind => "Programma",
         "app" => Direction == "in" ? "App: entrata da IP" : "App: uscita verso IP",
         _ => "Indirizzo o range"
     };

@@ -20,7 +20,7 @@ public sealed class TcpTrafficMeter
         ReadableCount = 0;
         foreach (var connection in connections)
         {
-            if (connection.Protocol != ConnectionProtocol.Tcp
+            if (connection.Protocol != Protocol.Tcp
                 || connection.Remote is null
                 || connection.State != "ESTABLISHED"
                 || connection.Local.AddressFamily != AddressFamily.InterNetwork

@@ -1,0 +1,30 @@
+using global::NetSentinel;
+using Xunit;
+
+namespace Tormero.Tests.NetSentinel;
+
+public class TrafficLogTests
+{
+    [Fact]
+    public void TrafficBucketsAreKeptAndReadBackFromTheActivityLog()
+    {
+        ActivityLog.Start(30);
+        var session = new TrafficHistory();
+        var start = DateTime.Now;
+        // Ten readings make one bucket; the eleventh starts the next.
+        for (int i = 0; i < 11; i++) session.Add(start.AddSeconds(i), 100 + i * 2, 50);
+        ActivityLog.Stop();
+
+        var bucket = Assert.Single(session.Buckets);
+        Assert.Equal((109.0, 50.0), (bucket.Down, bucket.Up));
+        var row = Assert.Single(ActivityLog.Read(start.AddMinutes(-1), DateTime.Now), r => r.level == "traffic");
+        Assert.Equal("down=109 up=50", row.category);
+
+        // A later session sees the earlier one only through the log.
+        Thread.Sleep(1100);
+        var later = new TrafficHistory();
+        var (down, up) = later.Resample(start.AddMinutes(-1), later.SessionStart, 2);
+        Assert.Equal([0.0, 109.0], down);
+        Assert.Equal([0.0, 50.0], up);
+    }
+}
