@@ -270,12 +270,11 @@ namespace UnityEngine
         /// <summary>Exceptions thrown by scripts, which Unity logs and carries on past.</summary>
         public static List<Exception> Errors { get; } = new List<Exception>();
 
-        /// <summary>Unloads the scene (OnDestroy runs) and restarts the clock.</summary>
+        /// <summary>Unloads the scene (OnDestroy runs). The clock runs on, as a game's does.</summary>
         public static void Reset()
         {
             foreach (var g in objects.OfType<GameObject>().Where(g => g.transform.parent is null).ToList()) DestroyNow(g);
             routines.Clear(); objects.Clear(); doomed.Clear(); Errors.Clear();
-            Time.unscaledTime = Time.time = Time.unscaledDeltaTime = Time.deltaTime = 0; Time.frameCount = 0;
         }
 
         /// <summary>Runs frames of deltaTime seconds until the given time has passed.</summary>

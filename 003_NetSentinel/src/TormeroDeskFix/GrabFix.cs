@@ -62,7 +62,7 @@ namespace TormeroDeskFix
 
         internal static void Uninstall()
         {
-            if (harmony != null) harmony.UnpatchSelf();
+            if (harmony != null) harmony.UnpatchAll(harmony.Id);
         }
 
         /// <summary>

@@ -138,12 +138,15 @@ namespace TormeroDeskFix
     public sealed partial class TormeroUpgrade : MonoBehaviour
     {
         [Serializable] public struct GhostFrame { public float time; public Vector3 head, left, right; public Quaternion rotation; }
-        private enum TrickState { Docked, Held, Flying, Returning, Summoning }
+        private enum TrickState { Docked, None = Docked, Held, Flying, Returning, Summoning }
 
         private UnityEngine.Coroutine PhotoCountdown()
         {
-            return StartCoroutine(Run());
-            System.Collections.IEnumerator Run()
+            return StartCoroutine(CountdownPhoto());
+        }
+
+        private System.Collections.IEnumerator CountdownPhoto()
+        {
             {
                 if(photoCountdown || Read<bool>(core,"photoBusy")) yield break;
                 photoCountdown=true; try
@@ -181,7 +184,7 @@ namespace TormeroDeskFix
             }
         }
 
-        private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
+        private static IEnumerable<CodeInstruction> WindowTitle(IEnumerable<CodeInstruction> instructions)
         {
             foreach(var i in instructions)
             {

@@ -389,19 +389,19 @@ public sealed partial class TormeroUpgrade : MonoBehaviour
             Text("Grip to hold. Release to dock.", content.transform, new(0,-.19f,0),.021f);
             break;
         case "Photo":
-            MakeMenuButton("TAKE PHOTO",Vector3.zero,new(.30f,.090f),()=>Call(core,"Screenshot", true));
+            MakeMenuButton("TAKE PHOTO",Vector3.zero,new(.30f,.090f),()=>((MonoBehaviour)core).StartCoroutine((System.Collections.IEnumerator)Call(core,"Photo")));
             break;
         case "Tools":
-            MenuCard("PHOTO", "CAPTURE", -.17f, .130f, ()=>Call(core,"Screenshot", true));
+            MenuCard("PHOTO", "CAPTURE", -.17f, .130f, ()=>((MonoBehaviour)core).StartCoroutine((System.Collections.IEnumerator)Call(core,"Photo")));
             MenuCard("WAYPOINT", "PLACE", .17f, .130f, ()=>Call(core,"PlaceWaypoint"));
             MenuCard("PARKOUR", "TIMER", -.17f, -.030f, ()=>Navigate("Timer"));
             MenuCard("ATMOSPHERE", "WIND", .17f, -.030f, ()=>Navigate("Wind"));
             break;
         case "Timer":
-            MenuCard("START", "SET HERE", -.17f, .180f, ()=>Call(core,"SetTimerPoint",0));
-            MenuCard("FINISH", "SET HERE", .17f, .180f, ()=>Call(core,"SetTimerPoint",1));
+            MenuCard("START", "SET HERE", -.17f, .180f, ()=>Call(core,"SetMarker",true));
+            MenuCard("FINISH", "SET HERE", .17f, .180f, ()=>Call(core,"SetMarker",false));
             MenuCard("RUN", "ARM / RETRY", -.17f, .030f, ()=>Call(core,"ArmTimer"));
-            MenuCard("TIMER", "RESET", .17f, .030f, ()=>Call(core,"ResetTimer"));
+            MenuCard("TIMER", "RESET", .17f, .030f, ()=>{Set(core,"timerRunning",false);Set(core,"armed",false);Set(core,"status","Timer reset");});
             Set(core, "timerText", Text((string)Call(core, "TimerStatus"), content.transform, new(0,-.130f,0),.029f));
             break;
         case "Companions": BuildCompanionsMenu(); break;

@@ -100,8 +100,8 @@ namespace TormeroDeskFix
             }
             if (filtered.Count == 0) Text("Empty list — add songs in V > Audio", Read<GameObject>(core, "content").transform, new Vector3(0, 0.10f, 0), 0.02f);
             MakeMenuButton("<", new Vector3(-0.28f, -0.08f, 0), new Vector2(0.06f, 0.05f), () => { if (musicLibraryPage > 0) musicLibraryPage--; });
-            MakeMenuButton("PLAY / PAUSE", new Vector3(-0.08f, -0.08f, 0), new Vector2(0.26f, 0.05f), () => Call(core, "Toggle"));
-            MakeMenuButton("NEXT", new Vector3(0.16f, -0.08f, 0), new Vector2(0.16f, 0.05f), () => Call(core, "ActivatePublic", 1));
+            MakeMenuButton("PLAY / PAUSE", new Vector3(-0.08f, -0.08f, 0), new Vector2(0.26f, 0.05f), () => Call(core, "ToggleMusic"));
+            MakeMenuButton("NEXT", new Vector3(0.16f, -0.08f, 0), new Vector2(0.16f, 0.05f), () => Call(core, "NextTrack", 1));
             MakeMenuButton(">", new Vector3(0.29f, -0.08f, 0), new Vector2(0.06f, 0.05f), () => { int pages = Mathf.Max(0, (filtered.Count - 1) / 3); if (musicLibraryPage < pages) musicLibraryPage++; });
             MakeMenuButton("REFRESH MUSIC", new Vector3(0, -0.18f, 0), new Vector2(0.29f, 0.052f), () => RefreshMusicLibrary());
         }
