@@ -102,4 +102,34 @@ public sealed class DeskFixTests : IDisposable
         Assert.Single(Directory.GetFiles(photos, "*.png"));
         Assert.Empty(Engine.Errors);
     }
+
+    /// <summary>Touches a hologram control with the right hand, then takes the hand away.</summary>
+    void Touch(Transform control)
+    {
+        Vector3 rest = host.Right.position;
+        host.Right.position = control.position;
+        Engine.Run(3 * Frame);
+        host.Right.position = rest;
+        Engine.Run(.8f);
+    }
+
+    [Fact]
+    public void The_timer_page_sets_markers_and_a_best_run_keeps_its_ghost_and_trophy()
+    {
+        Throw();
+        Touch(Resources.FindObjectsOfTypeAll(typeof(TextMesh)).Cast<TextMesh>().Single(t => t.text == "Parkour timer").transform.parent);
+        Vector3 start = GameHost.Ledge + new Vector3(0, 0, -3), finish = start + new Vector3(4, 0, 0);
+        host.StandAt(start, 0); Touch(Named("Control START\nSET HERE").Single());
+        host.StandAt(finish, 0); Touch(Named("Control FINISH\nSET HERE").Single());
+        Touch(Named("Control RUN\nARM / RETRY").Single());
+        host.StandAt(start, 0); Engine.Step(Frame);
+        Engine.Run(1f);
+        host.StandAt(finish, 0); Engine.Run(.2f);
+        Assert.StartsWith("New best: ", Field<string>(core, "status"));
+        Assert.Single(Directory.GetFiles(Path.Combine(root, "Tormero", "Ghosts"), "*.json"));
+        Assert.Single(Named("Trophy 1"));
+        Touch(Named("Control TIMER\nRESET").Single());
+        Assert.Equal("Timer reset", Field<string>(core, "status"));
+        Assert.Empty(Engine.Errors);
+    }
 }
