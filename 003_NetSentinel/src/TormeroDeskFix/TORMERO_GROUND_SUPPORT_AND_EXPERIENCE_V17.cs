@@ -147,7 +147,6 @@ namespace TormeroDeskFix
 
         private System.Collections.IEnumerator CountdownPhoto()
         {
-            {
                 if(photoCountdown || Read<bool>(core,"photoBusy")) yield break;
                 photoCountdown=true; try
                 {
@@ -181,7 +180,6 @@ namespace TormeroDeskFix
                     // The menu is shown again only if it is still open and focus mode is off.
                     if(menu!=null)menu.SetActive(!focusMode&&Read<bool>(core,"menuOpen"));
                 }
-            }
         }
 
         private static IEnumerable<CodeInstruction> WindowTitle(IEnumerable<CodeInstruction> instructions)
