@@ -571,7 +571,7 @@ public sealed class MainForm : Form
                 FormBorderStyle = FormBorderStyle.None,
                 Size = new Size(900, 1200),
                 StartPosition = FormStartPosition.Manual,
-                Location = new Point(-32000, -32000),
+                Location = new System.Drawing.Point(-32000, -32000),
                 Opacity = 0,
             };
             view = new WebView2 { Dock = DockStyle.Fill };
@@ -716,7 +716,7 @@ public sealed class MainForm : Form
     private void UpdateDisplays()
     {
         var s = _settings;
-        var lic = Licensing.Has(Feature.CustomThresholds);
+        var lic = Licensing.Has(Feature.CustomAlerts);
         var traySensor = lic && s.TraySensor.Length > 0;
         var wantOverlay = lic && s.OverlayEnabled && s.OverlaySensors.Count > 0;
 
@@ -782,7 +782,7 @@ public sealed class MainForm : Form
         var src = _settings.Policy;
         // The busy flag stops a slow fetch from overlapping the next timer tick or a manual call.
         // It is always cleared in the finally block.
-        if (!src.On || _policyBusy || !Licensing.Has(Feature.FleetPolicy)) return;
+        if (!src.On || _policyBusy || !Licensing.Has(Feature.Fleet)) return;
         _policyBusy = true;
         try
         {
@@ -815,7 +815,7 @@ public sealed class MainForm : Form
     /// </summary>
     private void ApplyRemote(RemoteOptions o)
     {
-        var licensed = o.Enabled && Licensing.Has(Feature.FleetPolicy);
+        var licensed = o.Enabled && Licensing.Has(Feature.Fleet);
 
         // A common state - nothing listening because the feature is off, at a tier without
         // it, or never started. Comparing now makes the periodic licence tick free.

@@ -1,3 +1,7 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Input;
 using Microsoft.Win32;
 using Tormero.Core.App;
 using Tormero.Core.Support;
@@ -23,8 +27,8 @@ public partial class ContactWindow : Window
         UiTheme.Prepare(this);
         Category.SelectedIndex = category switch
         {
-            SupportCategory.BugReport => 1,
-            SupportCategory.DataOrFileIssue => 2,
+            SupportCategory.Problem => 1,
+            SupportCategory.WrongReading => 2,
             SupportCategory.Feedback => 3,
             _ => 0,
         };
@@ -129,8 +133,8 @@ public partial class ContactWindow : Window
             var subject = Subject.Text.Trim() is { Length: > 0 } s ? s : FirstLine(body);
             var category = Category.SelectedIndex switch
             {
-                1 => SupportCategory.BugReport,
-                2 => SupportCategory.DataOrFileIssue,
+                1 => SupportCategory.Problem,
+                2 => SupportCategory.WrongReading,
                 3 => SupportCategory.Feedback,
                 _ => SupportCategory.Question,
             };

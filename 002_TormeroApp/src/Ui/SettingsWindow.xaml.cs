@@ -173,7 +173,7 @@ public partial class SettingsWindow : Window
     private void LoadRemote()
     {
         var opts = _settings.Remote;
-        var business = Licensing.Has(Feature.RemoteAccess);
+        var business = Licensing.Has(Feature.Fleet);
         RemoteIntro.Text = business
             ? "Let monitoring that lives on another machine - Prometheus and Grafana, a script, a help-desk tool - read this PC's sensors, drive health and inventory while TORMERO runs."
             : "Reading this PC's sensors from another machine - Prometheus and Grafana, scripts, help-desk tools - is part of TORMERO Business.";
@@ -286,7 +286,7 @@ public partial class SettingsWindow : Window
     /// <summary>The tray icon's sensor and the on-screen overlay, Pro.</summary>
     private void LoadDisplays()
     {
-        var pro = Licensing.Has(Feature.ExtraDisplays);
+        var pro = Licensing.Has(Feature.TrayOverlay);
         DisplaysPro.Visibility = pro ? Visibility.Collapsed : Visibility.Visible;
         DisplaysCards.IsEnabled = pro;
 
@@ -917,20 +917,20 @@ public partial class SettingsWindow : Window
         var state = Licensing.Current;
         // Only an activated key counts as stored. It is what makes Remove possible and changes the
         // buy button's wording.
-        var stored = state.Source == LicenceSource.Activated;
+        var stored = state.Source == LicenceSource.Licence;
         LicenceHeadline.Text = state.Source switch
         {
-            LicenceSource.Activated => "TORMERO " + Features.TierName(state.Tier) + " on this PC",
+            LicenceSource.Licence => "TORMERO " + Features.TierName(state.Tier) + " on this PC",
             LicenceSource.Trial => "TORMERO trial on this PC",
-            LicenceSource.Preview => "TORMERO Pro - thank you for being an early user",
-            LicenceSource.Dev => "Every feature is included for now",
+            LicenceSource.EarlyAdopter => "TORMERO Pro - thank you for being an early user",
+            LicenceSource.Unenforced => "Every feature is included for now",
             _ => "TORMERO Free on this PC"
         };
         LicenceDetail.Text = state.Summary;
         // The pill names the edition; a trial says so, and the build with every feature shows none.
         var (editionText, editionColour) = state.Source switch
         {
-            LicenceSource.Dev => ("", ""),
+            LicenceSource.Unenforced => ("", ""),
             LicenceSource.Trial => (L10n.T("Trial").ToUpperInvariant(), "#E6EDF1"),
             _ => state.Tier switch
             {
@@ -1044,7 +1044,7 @@ public partial class SettingsWindow : Window
     private async void Remove_Click(object sender, RoutedEventArgs e)
     {
         // Checked before asking, so a PC without a stored key never gets the confirmation.
-        if (Licensing.Current.Source != LicenceSource.Activated)
+        if (Licensing.Current.Source != LicenceSource.Licence)
         {
             LicenceSays("There is no licence key on this PC.", true);
             return;

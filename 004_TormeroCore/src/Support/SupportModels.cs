@@ -17,6 +17,8 @@ public enum SupportCategory
     WrongReading,
     /// <summary>Buying, renewing, seats, invoices.</summary>
     Sales,
+    /// <summary>An idea or an opinion about the program, with nothing to fix.</summary>
+    Feedback,
 }
 
 /// <summary>Whose turn it is in a thread.</summary>
