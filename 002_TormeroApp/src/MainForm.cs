@@ -60,7 +60,7 @@ public sealed class MainForm : Form
     private enum Balloon { Info, Alert, Update, Support }
     private Balloon _lastBalloon = Balloon.Info;
     private bool _settingsOpen;
-    private readonly Dictionary<string, DateTime> _alertCooldown = new(StringComparer.Ordinal);
+    private readonly AlertCooldown _alertCooldown = new();
     private readonly System.Windows.Forms.Timer _displayTimer;
     private Icon? _gaugeIcon;
     private OverlayForm? _overlay;
@@ -346,10 +346,8 @@ public sealed class MainForm : Form
         var now = DateTime.UtcNow;
         // Cooldown is tracked per sensor id with ordinal comparison. Alerts for the same sensor
         // inside the window are logged above but neither delivered nor shown.
-        if (_alertCooldown.TryGetValue(a.SensorId, out var last) &&
-            now - last < TimeSpan.FromMinutes(_settings.AlertCooldownMinutes))
+        if (!_alertCooldown.Admit(a.SensorId, now, TimeSpan.FromMinutes(_settings.AlertCooldownMinutes)))
             return;   // same sensor: at most one alert per cooldown window
-        _alertCooldown[a.SensorId] = now;
 
         // Deliver to the external channels, off the UI thread - each push opens its own
         // short-lived connection and can take a few seconds.
