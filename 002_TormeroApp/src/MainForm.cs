@@ -60,7 +60,7 @@ public sealed class MainForm : Form
     private enum Balloon { Info, Alert, Update, Support }
     private Balloon _lastBalloon = Balloon.Info;
     private bool _settingsOpen;
-    private readonly Dictionary<string, DateTime> _alertCooldown = new(StringComparer.Ordinal);
+    private readonly AlertCooldown _alertCooldown = new();
     private readonly System.Windows.Forms.Timer _displayTimer;
     private Icon? _gaugeIcon;
     private OverlayForm? _overlay;
@@ -346,10 +346,8 @@ public sealed class MainForm : Form
         var now = DateTime.UtcNow;
         // Cooldown is tracked per sensor id with ordinal comparison. Alerts for the same sensor
         // inside the window are logged above but neither delivered nor shown.
-        if (_alertCooldown.TryGetValue(a.SensorId, out var last) &&
-            now - last < TimeSpan.FromMinutes(_settings.AlertCooldownMinutes))
+        if (!_alertCooldown.Admit(a.SensorId, now, TimeSpan.FromMinutes(_settings.AlertCooldownMinutes)))
             return;   // same sensor: at most one alert per cooldown window
-        _alertCooldown[a.SensorId] = now;
 
         // Deliver to the external channels, off the UI thread - each push opens its own
         // short-lived connection and can take a few seconds.
@@ -571,7 +569,7 @@ public sealed class MainForm : Form
                 FormBorderStyle = FormBorderStyle.None,
                 Size = new Size(900, 1200),
                 StartPosition = FormStartPosition.Manual,
-                Location = new Point(-32000, -32000),
+                Location = new System.Drawing.Point(-32000, -32000),
                 Opacity = 0,
             };
             view = new WebView2 { Dock = DockStyle.Fill };
@@ -716,7 +714,7 @@ public sealed class MainForm : Form
     private void UpdateDisplays()
     {
         var s = _settings;
-        var lic = Licensing.Has(Feature.CustomThresholds);
+        var lic = Licensing.Has(Feature.CustomAlerts);
         var traySensor = lic && s.TraySensor.Length > 0;
         var wantOverlay = lic && s.OverlayEnabled && s.OverlaySensors.Count > 0;
 
@@ -782,7 +780,7 @@ public sealed class MainForm : Form
         var src = _settings.Policy;
         // The busy flag stops a slow fetch from overlapping the next timer tick or a manual call.
         // It is always cleared in the finally block.
-        if (!src.On || _policyBusy || !Licensing.Has(Feature.FleetPolicy)) return;
+        if (!src.On || _policyBusy || !Licensing.Has(Feature.Fleet)) return;
         _policyBusy = true;
         try
         {
@@ -815,7 +813,7 @@ public sealed class MainForm : Form
     /// </summary>
     private void ApplyRemote(RemoteOptions o)
     {
-        var licensed = o.Enabled && Licensing.Has(Feature.FleetPolicy);
+        var licensed = o.Enabled && Licensing.Has(Feature.Fleet);
 
         // A common state - nothing listening because the feature is off, at a tier without
         // it, or never started. Comparing now makes the periodic licence tick free.
