@@ -58,19 +58,6 @@ public partial class MainWindow
     private MonitorSnapshot _last;
     /// <summary>True while the tab is refreshing its controls from settings; guards their change handlers.</summary>
     private bool _loadingSettings;
-    internal System.Windows.Controls.CheckBox SelectAllApps;
-    internal System.Windows.Controls.DataGrid FirewallGrid;
-    internal System.Windows.Controls.Border SelectionBar;
-    internal System.Windows.Controls.Button ActionsButton;
-    internal NetSentinel.ChatView AssistChat;
-    internal System.Windows.Controls.CheckBox AiEnabledSetting;
-    internal System.Windows.Controls.RadioButton AiDeepSeekSetting;
-    internal System.Windows.Controls.RadioButton AiGlmSetting;
-    internal System.Windows.Controls.TextBox AiModelBox;
-    internal System.Windows.Controls.PasswordBox AiKeyBox;
-    internal System.Windows.Controls.TextBlock AiKeyStatus;
-    internal System.Windows.Controls.Button AiTestButton;
-    internal System.Windows.Controls.TextBlock AiTestStatus;
     private bool _pendingBlock;
 
     // Last automatic AI analysis. One burst of alerts is one incident: subsequent alerts
@@ -99,8 +86,6 @@ public partial class MainWindow
     private static readonly TimeSpan AutoGap = TimeSpan.FromMinutes(3);
     /// <summary>How long one program must be left alone before its alerts are analysed again.</summary>
     private static readonly TimeSpan AutoSameProgramGap = TimeSpan.FromHours(24);
-
-    private DateTime Now { get; } = DateTime.UtcNow;
 
     private void SelectAllApps_Click(object sender, RoutedEventArgs e)
     {
@@ -568,19 +553,19 @@ public partial class MainWindow
 
         return new NetSentinel.Ai.AlertFacts(
             Time: alert.Time.ToString("yyyy-MM-dd HH:mm:ss"),
-            ProcessName: alert.ProcessName,
+            Process: alert.ProcessName,
             ProcessPath: path,
-            Action: $"{alert.ProcessName} {alert.Verb} {alert.Remote} {alert.Suffix}".Trim(),
+            Event: $"{alert.ProcessName} {alert.Verb} {alert.Remote} {alert.Suffix}".Trim(),
             Protocol: alert.Protocol.ToString(),
             RemoteAddress: address?.ToString(),
             RemotePort: alert.Remote?.Port,
             RemoteCountry: country,
             Signed: sig.Signed,
             Publisher: sig.Publisher,
-            Suspicious: sig.Suspicious,
-            AlreadyBlocked: _rules.Any(r => r.Blocked && r.Path.Equals(path, StringComparison.OrdinalIgnoreCase)),
-            CurrentSockets: sockets,
-            RecentCount: _log.Count(a => string.Equals(a.ProcessPath, path, StringComparison.OrdinalIgnoreCase)
+            SuspiciousLocation: sig.Suspicious,
+            Blocked: _rules.Any(r => r.Blocked && r.Path.Equals(path, StringComparison.OrdinalIgnoreCase)),
+            OpenConnections: sockets,
+            SimilarAlertsLastHour: _log.Count(a => string.Equals(a.ProcessPath, path, StringComparison.OrdinalIgnoreCase)
                 && Math.Abs((alert.Time - a.Time).TotalHours) < 1));
     }
 

@@ -1,6 +1,8 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.IO;
 using System.IO.Compression;
+using System.Net.Http;
 using System.Net;
 using System.Text.Json;
 using System.Windows;
@@ -15,7 +17,6 @@ using NetSentinel.Firewall;
 using NetSentinel.Map;
 using NetSentinel.Models;
 using NetSentinel.Monitoring;
-using NetSentinel.Updates;
 
 namespace NetSentinel
 {

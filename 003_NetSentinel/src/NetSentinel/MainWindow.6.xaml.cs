@@ -10,7 +10,6 @@ using NetSentinel.Firewall;
 using NetSentinel.Models;
 using System.Windows.Input;
 using NetSentinel.Monitoring;
-using NetSentinel.Updates;
 using MessageBox = System.Windows.MessageBox;
 using Clipboard = System.Windows.Clipboard;
 using System.Collections.Concurrent;

@@ -295,7 +295,7 @@ public partial class MainWindow : Window
     {
         if (_last is not null)
         {
-            RenderFirewall(_last, refreshItems: true);
+            RenderFirewall(_last, force: true);
         }
     }
 
@@ -303,7 +303,7 @@ public partial class MainWindow : Window
     {
         if (_last is not null)
         {
-            RenderFirewall(_last, refreshItems: true);
+            RenderFirewall(_last, force: true);
         }
     }
 

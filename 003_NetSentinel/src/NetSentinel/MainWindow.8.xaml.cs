@@ -26,10 +26,6 @@ namespace NetSentinel;
 
 public partial class MainWindow : Window
 {
-    private static readonly TimeSpan AutoGap = TimeSpan.FromSeconds(15);
-
-    private static readonly TimeSpan AutoSameProgramGap = TimeSpan.FromMinutes(10);
-
     private static readonly TimeSpan GlobeLabelLife = TimeSpan.FromSeconds(40);
 
     // Where the globe comes from, and where the WebView2 profile lives. Without an
@@ -79,12 +75,4 @@ public partial class MainWindow : Window
     private sealed record MapFlow(string? Iso, bool Inbound, int Count);
 
     private sealed record MapPulse(Ellipse Dot, MapFlow Flow, double Progress);
-
-    private enum TimelineDrag
-    {
-        None,
-        Move,
-        Left,
-        Right
-    }
 }

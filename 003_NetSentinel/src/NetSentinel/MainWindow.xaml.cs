@@ -139,7 +139,7 @@ public partial class MainWindow : Window
             ShowInfo(ex.Message);
         }
         // Runs even after a failure, so the firewall view shows the actual state.
-        if (_last is not null) RenderFirewall(_last, refreshApps: true);
+        if (_last is not null) RenderFirewall(_last, force: true);
     }
 
     private void CopyConnection_Click(object sender, RoutedEventArgs e)
@@ -283,7 +283,7 @@ public partial class MainWindow : Window
     {
         NetSentinel.Models.SocketSelection.Chosen.Clear();
         UpdateSocketBar();
-        if (_last is not null) RenderFirewall(_last, refreshApps: true);
+        if (_last is not null) RenderFirewall(_last, force: true);
     }
 
     private void BlockSelectedSockets(string direction)
@@ -324,7 +324,7 @@ public partial class MainWindow : Window
         BlocksGrid.Items.Refresh();
         UpdateBlocksEmpty();
         UpdateSocketBar();
-        if (_last is not null) RenderFirewall(_last, refreshApps: true);
+        if (_last is not null) RenderFirewall(_last, force: true);
         string way = direction == "out" ? Localization.T("DirOut") : Localization.T("DirIn");
         // Distinct avoids repeating a program name when several of its connections were skipped.
         string extra = skipped.Count == 0 ? string.Empty : " " + string.Format(Localization.T("NotBlockedNote"), string.Join(", ", skipped.Distinct()));
