@@ -209,7 +209,6 @@ public partial class MainWindow
         _tray?.Dispose();
         _resources.Dispose();
         ActivityLog.Stop();
-        Application.Current.Shutdown();
     }
 
     /// <summary>Fills every settings control from the saved settings without running their handlers.</summary>
@@ -250,7 +249,9 @@ public partial class MainWindow
         _polling = true;
         try
         {
-            var s = await Task.Run(TakeSnapshot);
+            // The string dictionary is read here, on the window's thread.
+            var idleName = Localization.T("ProcSystemIdle");
+            var s = await Task.Run(() => TakeSnapshot(idleName));
             bool first = _last is null;
             _last = s;
             _traffic.Add(s.Time, s.DownloadBytesPerSec, s.UploadBytesPerSec);
@@ -280,14 +281,14 @@ public partial class MainWindow
     }
 
     /// <summary>The sockets with their owning programs, and the bytes each TCP connection moved since the last poll.</summary>
-    private MonitorSnapshot TakeSnapshot()
+    private MonitorSnapshot TakeSnapshot(string idleName)
     {
         var now = DateTime.Now;
         var owners = new Dictionary<int, (string Name, string Path)>();
         var connections = new List<ConnectionInfo>();
         foreach (var socket in SocketTable.Read())
         {
-            if (!owners.TryGetValue(socket.Pid, out var owner)) owners[socket.Pid] = owner = OwnerOf(socket.Pid);
+            if (!owners.TryGetValue(socket.Pid, out var owner)) owners[socket.Pid] = owner = OwnerOf(socket.Pid, idleName);
             connections.Add(new ConnectionInfo(socket.Pid, owner.Name, owner.Path, socket.Protocol, socket.State, socket.Local, socket.Remote));
         }
         var traffic = _meter.Sample(connections);
@@ -299,9 +300,9 @@ public partial class MainWindow
         return new MonitorSnapshot(now, connections, down / seconds, up / seconds, _totalReceived, _totalSent, traffic);
     }
 
-    private static (string Name, string Path) OwnerOf(int pid)
+    private static (string Name, string Path) OwnerOf(int pid, string idleName)
     {
-        if (pid == 0) return (Localization.T("ProcSystemIdle"), string.Empty);
+        if (pid == 0) return (idleName, string.Empty);
         if (pid == 4) return ("System", string.Empty);
         try
         {
