@@ -461,10 +461,8 @@ public partial class MainWindow : Window
     {
         // The lookup is requested whether or not names are shown.
         DnsNames.Request(endpoint.Address);
-        var name = _last is not null && _settings.ShowHostNames
-            ? DnsNames.Name(endpoint.Address.ToString())
-            : null;
-        return name is null ? endpoint.ToString() : $"{name}:{endpoint.Port}";
+        var name = _last is not null ? DnsNames.Name(endpoint.Address.ToString()) : null;
+        return WindowRules.Endpoint(endpoint, _settings.ShowHostNames, name);
     }
 
     internal string DisplayIp(string ip)

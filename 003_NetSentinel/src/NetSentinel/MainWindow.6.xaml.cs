@@ -86,11 +86,7 @@ public partial class MainWindow
         _ => (Brush)Application.Current.FindResource("MutedBrush")
     };
 
-    private static bool Matches(ConnectionInfo c, string query) =>
-        c.ProcessName.Contains(query, StringComparison.OrdinalIgnoreCase)
-        || c.State.Contains(query, StringComparison.OrdinalIgnoreCase)
-        || c.Local.ToString().Contains(query, StringComparison.OrdinalIgnoreCase)
-        || c.Remote?.ToString().Contains(query, StringComparison.OrdinalIgnoreCase) == true;
+    private static bool Matches(ConnectionInfo c, string query) => WindowRules.Matches(c, query);
 
     private void RenderFirewall(MonitorSnapshot s, bool force = false)
     {
@@ -324,10 +320,9 @@ public partial class MainWindow
     {
         // Ceiling division with a floor of one page, so an empty log still shows "1 / 1". For
         // example, 101 entries at 50 per page give 3 pages.
-        var pages = Math.Max(1, (_log.Count + LogPageSize - 1) / LogPageSize);
+        (_logPage, var pages) = WindowRules.LogPage(_log.Count, _logPage, LogPageSize);
         // Prev and Next change _logPage without checking it, and entries can be trimmed, so the
         // page is clamped here before it is used.
-        _logPage = Math.Clamp(_logPage, 0, pages - 1);
         _logView.Clear();
         foreach (var e in _log.Skip(_logPage * LogPageSize).Take(LogPageSize)) _logView.Add(e);
         LogPageText.Text = $"{_logPage + 1} / {pages}";

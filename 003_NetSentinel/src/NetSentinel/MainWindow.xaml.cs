@@ -34,12 +34,7 @@ public partial class MainWindow : Window
         // The filters compare the visible ComboBoxItem text, so these literals must match the item
         // captions exactly. Any unmatched caption, or no selection, lets every connection through.
         string? tag = (ProtocolFilter.SelectedItem as ComboBoxItem)?.Content as string;
-        return tag switch
-        {
-            "TCP" => c.Protocol == Protocol.Tcp,
-            "UDP" => c.Protocol == Protocol.Udp,
-            _ => true,
-        };
+        return WindowRules.ProtocolMatches(c, tag);
     }
 
     private bool StateMatches(ConnectionInfo c)
@@ -47,13 +42,7 @@ public partial class MainWindow : Window
         // A TCP state option matches only TCP connections whose State string is equal to the
         // caption, and the UDP option matches every UDP connection, since UDP has no state.
         string? tag = (StateFilter.SelectedItem as ComboBoxItem)?.Content as string;
-        return tag switch
-        {
-            "ESTABLISHED" or "LISTEN" or "SYN_SENT" or "SYN_RCVD" or "TIME_WAIT" or "FIN_WAIT2" or "CLOSE_WAIT"
-                => c.Protocol == Protocol.Tcp && c.State == tag,
-            "Senza stato (UDP)" => c.Protocol == Protocol.Udp,
-            _ => true,
-        };
+        return WindowRules.StateMatches(c, tag);
     }
 
     // ---- Menu contestuale ----
