@@ -87,32 +87,108 @@ public static class AppInfo
         return Signatures.GetOrAdd(path, p =>
         {
             if (!OperatingSystem.IsWindows() || !File.Exists(p)) return new Signature(false, string.Empty, false);
-            var file = new WinTrustFileInfo { Size = (uint)Marshal.SizeOf<WinTrustFileInfo>(), FilePath = p };
-            IntPtr filePtr = Marshal.AllocHGlobal(Marshal.SizeOf<WinTrustFileInfo>());
-            uint result;
-            try
-            {
-                Marshal.StructureToPtr(file, filePtr, false);
-                var data = new WinTrustData
-                {
-                    Size = (uint)Marshal.SizeOf<WinTrustData>(),
-                    UiChoice = 2,          // no UI
-                    RevocationChecks = 0,  // none
-                    UnionChoice = 1,       // a file
-                    FileInfo = filePtr,
-                    ProvFlags = 0x1000,    // cache only: no network
-                };
-                var action = VerifyV2;
-                result = WinVerifyTrust(IntPtr.Zero, ref action, ref data);
-            }
-            finally
-            {
-                Marshal.DestroyStructure<WinTrustFileInfo>(filePtr);
-                Marshal.FreeHGlobal(filePtr);
-            }
+            uint result = Verify(1, new WinTrustFileInfo { Size = (uint)Marshal.SizeOf<WinTrustFileInfo>(), FilePath = p });
             bool unsigned = result is NoSignature or SubjectFormUnknown or ProviderUnknown;
+            // Most of Windows' own programs carry no signature of their own: a system catalog
+            // signs their hash.
+            if (unsigned && CatalogOf(p) is { } catalog)
+                return new Signature(catalog.Result == 0, PublisherOf(catalog.Path), catalog.Result != 0);
             return new Signature(result == 0, unsigned ? string.Empty : PublisherOf(p), !unsigned && result != 0);
         });
+    }
+
+    /// <summary>Runs the Authenticode policy, offline and without UI, on a file (choice 1) or a catalog member (choice 2).</summary>
+    static uint Verify<T>(uint choice, T info) where T : struct
+    {
+        IntPtr infoPtr = Marshal.AllocHGlobal(Marshal.SizeOf<T>());
+        try
+        {
+            Marshal.StructureToPtr(info, infoPtr, false);
+            var data = new WinTrustData
+            {
+                Size = (uint)Marshal.SizeOf<WinTrustData>(),
+                UiChoice = 2,          // no UI
+                RevocationChecks = 0,  // none
+                UnionChoice = choice,
+                FileInfo = infoPtr,
+                ProvFlags = 0x1000,    // cache only: no network
+            };
+            var action = VerifyV2;
+            return WinVerifyTrust(IntPtr.Zero, ref action, ref data);
+        }
+        finally
+        {
+            Marshal.DestroyStructure<T>(infoPtr);
+            Marshal.FreeHGlobal(infoPtr);
+        }
+    }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    struct CatalogInfo
+    {
+        public uint Size;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)] public string CatalogFile;
+    }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    struct WinTrustCatalogInfo
+    {
+        public uint Size, CatalogVersion;
+        public string CatalogFilePath, MemberTag, MemberFilePath;
+        public IntPtr MemberFile, CalculatedFileHash;
+        public uint CalculatedFileHashSize;
+        public IntPtr CatalogContext, CatAdmin;
+    }
+
+    [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+    static extern bool CryptCATAdminAcquireContext2(out IntPtr admin, IntPtr subsystem, string hashAlgorithm, IntPtr policy, uint flags);
+
+    [DllImport("wintrust.dll")]
+    static extern bool CryptCATAdminCalcHashFromFileHandle2(IntPtr admin, IntPtr file, ref uint size, byte[]? hash, uint flags);
+
+    [DllImport("wintrust.dll")]
+    static extern IntPtr CryptCATAdminEnumCatalogFromHash(IntPtr admin, byte[] hash, uint size, uint flags, IntPtr previous);
+
+    [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+    static extern bool CryptCATCatalogInfoFromContext(IntPtr catalog, ref CatalogInfo info, uint flags);
+
+    [DllImport("wintrust.dll")]
+    static extern bool CryptCATAdminReleaseCatalogContext(IntPtr admin, IntPtr catalog, uint flags);
+
+    [DllImport("wintrust.dll")]
+    static extern bool CryptCATAdminReleaseContext(IntPtr admin, uint flags);
+
+    /// <summary>The system catalog that lists the file's hash and the check of the file against it; null when none does.</summary>
+    static (string Path, uint Result)? CatalogOf(string path)
+    {
+        if (!CryptCATAdminAcquireContext2(out var admin, IntPtr.Zero, "SHA256", IntPtr.Zero, 0)) return null;
+        try
+        {
+            using var file = File.OpenHandle(path);
+            uint size = 0;
+            CryptCATAdminCalcHashFromFileHandle2(admin, file.DangerousGetHandle(), ref size, null, 0);
+            var hash = new byte[size];
+            if (size == 0 || !CryptCATAdminCalcHashFromFileHandle2(admin, file.DangerousGetHandle(), ref size, hash, 0)) return null;
+            var catalog = CryptCATAdminEnumCatalogFromHash(admin, hash, size, 0, IntPtr.Zero);
+            if (catalog == IntPtr.Zero) return null;
+            try
+            {
+                var info = new CatalogInfo { Size = (uint)Marshal.SizeOf<CatalogInfo>() };
+                if (!CryptCATCatalogInfoFromContext(catalog, ref info, 0)) return null;
+                var result = Verify(2, new WinTrustCatalogInfo
+                {
+                    Size = (uint)Marshal.SizeOf<WinTrustCatalogInfo>(),
+                    CatalogFilePath = info.CatalogFile,
+                    MemberTag = Convert.ToHexString(hash),
+                    MemberFilePath = path,
+                    CatAdmin = admin,
+                });
+                return (info.CatalogFile, result);
+            }
+            finally { CryptCATAdminReleaseCatalogContext(admin, catalog, 0); }
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return null; }
+        finally { CryptCATAdminReleaseContext(admin, 0); }
     }
 
     /// <summary>The file version from its version resource; empty when it has none.</summary>
