@@ -34,12 +34,7 @@ public partial class MainWindow : Window
         // The filters compare the visible ComboBoxItem text, so these literals must match the item
         // captions exactly. Any unmatched caption, or no selection, lets every connection through.
         string? tag = (ProtocolFilter.SelectedItem as ComboBoxItem)?.Content as string;
-        return tag switch
-        {
-            "TCP" => c.Protocol == Protocol.Tcp,
-            "UDP" => c.Protocol == Protocol.Udp,
-            _ => true,
-        };
+        return WindowRules.ProtocolMatches(c, tag);
     }
 
     private bool StateMatches(ConnectionInfo c)
@@ -47,13 +42,7 @@ public partial class MainWindow : Window
         // A TCP state option matches only TCP connections whose State string is equal to the
         // caption, and the UDP option matches every UDP connection, since UDP has no state.
         string? tag = (StateFilter.SelectedItem as ComboBoxItem)?.Content as string;
-        return tag switch
-        {
-            "ESTABLISHED" or "LISTEN" or "SYN_SENT" or "SYN_RCVD" or "TIME_WAIT" or "FIN_WAIT2" or "CLOSE_WAIT"
-                => c.Protocol == Protocol.Tcp && c.State == tag,
-            "Senza stato (UDP)" => c.Protocol == Protocol.Udp,
-            _ => true,
-        };
+        return WindowRules.StateMatches(c, tag);
     }
 
     // ---- Menu contestuale ----
@@ -139,7 +128,7 @@ public partial class MainWindow : Window
             ShowInfo(ex.Message);
         }
         // Runs even after a failure, so the firewall view shows the actual state.
-        if (_last is not null) RenderFirewall(_last, refreshApps: true);
+        if (_last is not null) RenderFirewall(_last, force: true);
     }
 
     private void CopyConnection_Click(object sender, RoutedEventArgs e)
@@ -283,7 +272,7 @@ public partial class MainWindow : Window
     {
         NetSentinel.Models.SocketSelection.Chosen.Clear();
         UpdateSocketBar();
-        if (_last is not null) RenderFirewall(_last, refreshApps: true);
+        if (_last is not null) RenderFirewall(_last, force: true);
     }
 
     private void BlockSelectedSockets(string direction)
@@ -324,7 +313,7 @@ public partial class MainWindow : Window
         BlocksGrid.Items.Refresh();
         UpdateBlocksEmpty();
         UpdateSocketBar();
-        if (_last is not null) RenderFirewall(_last, refreshApps: true);
+        if (_last is not null) RenderFirewall(_last, force: true);
         string way = direction == "out" ? Localization.T("DirOut") : Localization.T("DirIn");
         // Distinct avoids repeating a program name when several of its connections were skipped.
         string extra = skipped.Count == 0 ? string.Empty : " " + string.Format(Localization.T("NotBlockedNote"), string.Join(", ", skipped.Distinct()));
