@@ -1315,7 +1315,8 @@ async function showPage(name){
   render();
 }
 document.querySelectorAll('.side a[data-p]').forEach(a=>{ a.onclick = () => showPage(a.dataset.p); });
-if(location.hash.length>1 && TITLES[location.hash.slice(1)]) showPage(location.hash.slice(1));
+// Deferred: the page state below (H, ...) is declared after this line.
+if(location.hash.length>1 && TITLES[location.hash.slice(1)]) setTimeout(() => showPage(location.hash.slice(1)));
 
 // ---------- history charts ----------
 // One sensor at a time. The range buttons pick a span ending now ("live": it keeps moving);

@@ -214,9 +214,12 @@ public sealed partial class DashboardServer : IDisposable
     // ---- sensors --------------------------------------------------------------------------
 
     /// <summary>Sensors behind a licence feature: the board chip's readings need Pro.</summary>
-    static Feature? LockedBy(string id) =>
-        id.StartsWith("board.", StringComparison.Ordinal) && !Licensing.Licensing.Has(Feature.LiveBoardSensors)
-            ? Feature.LiveBoardSensors : null;
+    static Feature? LockedBy(string id)
+    {
+        Feature? f = id.StartsWith("board.", StringComparison.Ordinal) ? Feature.LiveBoardSensors
+            : id.StartsWith("mem.dimm", StringComparison.Ordinal) ? Feature.DimmTemperatures : null;
+        return f is { } need && !Licensing.Licensing.Has(need) ? need : null;
+    }
 
     object SensorsPayload()
     {
