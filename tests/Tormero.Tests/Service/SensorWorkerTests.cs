@@ -15,12 +15,7 @@ public class SensorWorkerTests
         try
         {
             UpdateWorker.Status = "up to date (test)";
-            SensorSnapshot? snap = null;
-            for (int i = 0; i < 50 && snap is null; i++)
-            {
-                snap = new SensorServiceClient().TryGetSnapshot();
-                if (snap is null) await Task.Delay(100);
-            }
+            var snap = await Read();
             Assert.NotNull(snap);
             Assert.Equal(1, snap.Protocol);
             Assert.Equal("up to date (test)", snap.UpdateStatus);
@@ -31,8 +26,19 @@ public class SensorWorkerTests
             Assert.False(snap.DriverPresent);
             Assert.Contains("not installed", snap.DriverStatus);
             // A second connection gets a fresh snapshot.
-            Assert.NotNull(new SensorServiceClient().TryGetSnapshot());
+            Assert.NotNull(await Read());
         }
         finally { await worker.StopAsync(CancellationToken.None); }
+
+        // The worker opens the pipe again after each client, so a client may have to try twice.
+        static async Task<SensorSnapshot?> Read()
+        {
+            for (int i = 0; i < 50; i++)
+            {
+                if (new SensorServiceClient().TryGetSnapshot() is { } s) return s;
+                await Task.Delay(100);
+            }
+            return null;
+        }
     }
 }
