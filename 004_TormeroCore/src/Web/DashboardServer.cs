@@ -270,7 +270,7 @@ public sealed partial class DashboardServer : IDisposable
             },
             support = new { unread = SupportUnread },
             driver = Collectors.DriverData.Available,
-            driverStatus = (string?)null,
+            driverStatus = Kernel.SensorServiceClient.SharedSnapshot()?.DriverStatus,
             chassis = Telemetry.TelemetryReport.Chassis(),
         };
     }
