@@ -24,6 +24,7 @@ public class EventAnalystTests
             context.Response.StatusCode = refused ? 401 : 200;
             return refused
                 ? """{"error":{"message":"invalid key"}}"""
+                : body.Contains("empty-choices") ? """{"choices":[]}"""
                 : """{"choices":[{"message":{"role":"assistant","content":" Risk: low\n- known host "}}]}""";
         }, out var url);
         Environment.SetEnvironmentVariable(AiProviders.BaseAddressVariable, url);
@@ -40,6 +41,10 @@ public class EventAnalystTests
         await EventAnalyst.AnalyzeAsync(Facts("bad-process"), true, "deepseek", "k1", "deepseek-chat");
         Assert.Equal(new AiResult(false, "HTTP 401: invalid key"), failed);
         Assert.Equal(3, requests.Count);
+
+        // An empty choices list is an empty answer, not an exception.
+        Assert.Equal(new AiResult(false, "no answer in the reply"),
+            await AiClient.CompleteAsync("deepseek", "k1", "deepseek-chat", "Reply with OK.", "empty-choices"));
     }
 
     /// <summary>A chat-completions endpoint on this machine; url is its base address.</summary>
