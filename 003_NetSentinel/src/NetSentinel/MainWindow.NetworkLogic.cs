@@ -35,6 +35,7 @@ public partial class MainWindow
 
     private async void AddBlock_Click(object sender, RoutedEventArgs e)
     {
+        if (!FirewallAllowed()) return;
         string input = BlockInput.Text.Trim();
         if (input.Length == 0) return;
         var item = BlockPort.SelectedItem as ComboBoxItem;
