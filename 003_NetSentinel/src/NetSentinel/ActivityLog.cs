@@ -14,7 +14,7 @@ public static class ActivityLog
     private static readonly string Archive = Path.Combine(Root, "archive");
     private static readonly Regex FileName = new(@"^tormero-(\d{4}-\d{2}-\d{2})\.log$", RegexOptions.Compiled);
     private static readonly Regex LineStart = new(@"^(\d{4}-\d{2}-\d{2}) \d{2}:\d{2}:\d{2} ", RegexOptions.Compiled);
-    private static readonly BlockingCollection<string> Queue = new();
+    private static BlockingCollection<string> Queue = new();
     private static readonly object Gate = new();
     private static Thread? _writer;
     private static volatile bool _enabled;
@@ -34,8 +34,10 @@ public static class ActivityLog
             // Maintenance runs before the writer thread exists, so nothing appends to a day file
             // while it is being split, archived or deleted.
             Maintain(retentionDays);
+            // Stop completes the queue for good, so a start after a stop writes through a new one.
+            var queue = Queue.IsAddingCompleted ? Queue = new() : Queue;
             _enabled = true;
-            _writer = new Thread(WriteLoop) { IsBackground = true, Name = "Tormero activity log" };
+            _writer = new Thread(() => WriteLoop(queue)) { IsBackground = true, Name = "Tormero activity log" };
             _writer.Start();
             }
         // Called outside the lock; Write itself only checks the flag and queues, so it must come
@@ -63,8 +65,7 @@ public static class ActivityLog
 
     public static void Write(string category, string level, string message)
         {
-        // After Stop the queue stays completed, so a later Start would see IsAddingCompleted and
-        // drop every event.
+        // Between Stop and the next Start the queue is completed and takes nothing.
         if (!_enabled || Queue.IsAddingCompleted) return;
         var line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {level} {category} {Clean(message)}";
         try
@@ -106,10 +107,11 @@ public static class ActivityLog
             }
         }
 
-    private static void WriteLoop()
+    // Each writer drains the queue it was started with, even after a later Start replaces it.
+    private static void WriteLoop(BlockingCollection<string> queue)
         {
         var block = new StringBuilder();
-        foreach (var first in Queue.GetConsumingEnumerable())
+        foreach (var first in queue.GetConsumingEnumerable())
             {
             // One event per disk write is the worst pattern on USB storage; take
             // whatever else is already waiting and write it in one go.
@@ -117,7 +119,7 @@ public static class ActivityLog
             block.AppendLine(first);
             // Each batch holds at most 200 lines: the first blocking take plus up to 199 already
             // waiting.
-            for (var i = 1; i < 200 && Queue.TryTake(out var next); i++) block.AppendLine(next);
+            for (var i = 1; i < 200 && queue.TryTake(out var next); i++) block.AppendLine(next);
             try
                 {
                 Directory.CreateDirectory(Root);

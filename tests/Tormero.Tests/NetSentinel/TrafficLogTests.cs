@@ -26,5 +26,11 @@ public class TrafficLogTests
         var (down, up) = later.Resample(start.AddMinutes(-1), later.SessionStart, 2);
         Assert.Equal([0.0, 109.0], down);
         Assert.Equal([0.0, 50.0], up);
+
+        // Turned off and on again in one run, the log writes again.
+        ActivityLog.Start(30);
+        ActivityLog.Write("test", "INFO", "after restart");
+        ActivityLog.Stop();
+        Assert.Contains(ActivityLog.Read(start, DateTime.Now), r => r.category == "after restart");
     }
 }
