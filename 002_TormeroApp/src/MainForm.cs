@@ -57,6 +57,7 @@ public sealed class MainForm : Form
     private bool _exiting;
     private string? _lastNotifiedVersion;
     private bool _telemetryConsidered;
+    private bool _shownWorkStarted;
     private enum Balloon { Info, Alert, Update, Support }
     private Balloon _lastBalloon = Balloon.Info;
     private bool _settingsOpen;
@@ -206,15 +207,24 @@ public sealed class MainForm : Form
 
         Shown += (_, _) =>
         {
+            // A start in the tray raises this without showing; the first show later leaves it be.
+            if (_shownWorkStarted) return;
+            _shownWorkStarted = true;
             ShowTrayHintOnce(_settings.TrayStartupHintShown, () => _settings.TrayStartupHintShown = true, 3000,
                 "Monitoring in the tray. Threshold alerts appear here.");
             _ = CheckForUpdatesAsync(userInitiated: false);
             if (!AppPaths.Portable) StartUpdateTimer();
-            // Pending crash reports are sent once at first show and are not awaited.
+            // Pending crash reports are sent once at start and are not awaited.
             _ = CrashReporter.SendPendingAsync(CancellationToken.None);
             BeginSupport();
         };
     }
+
+    /// <summary>
+    /// Runs the work of the first show (tray hint, update check and timer, pending crash reports,
+    /// support polling) for a start in the tray, where the window is not shown and Shown never comes.
+    /// </summary>
+    internal void StartInTray() => OnShown(EventArgs.Empty);
 
     /// <summary>Keep the last telemetry policy the web update server advertised, so the
     /// thirty-day scheduler and its opt-out switch can be changed without a new release.</summary>

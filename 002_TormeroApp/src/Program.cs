@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using Tormero.App.Ui;
 using Tormero.Core;
 using Tormero.Core.App;
+using Tormero.Core.Licensing;
 using Tormero.Core.Web;
 
 namespace Tormero.App;
@@ -32,7 +33,7 @@ internal static class Program
         };
         ApplicationConfiguration.Initialize();
 
-        var settings = AppSettings.Load();
+        var settings = LoadSettings();
         // The window applies a theme only when it differs from the current one, and "auto" is the
         // current one before any is applied; so the saved theme is resolved here, before it opens.
         Theme.Apply(settings.Theme);
@@ -52,6 +53,8 @@ internal static class Program
             // The handle is made now, so alerts, balloons and a second start's request to show
             // reach the window while it stays in the tray.
             _ = form.Handle;
+            // Shown never comes while the window stays in the tray, so its work is started on the loop.
+            form.BeginInvoke(new Action(form.StartInTray));
             var context = new ApplicationContext();
             form.FormClosed += (_, _) => context.ExitThread();
             Application.Run(context);
@@ -59,6 +62,16 @@ internal static class Program
         else
             Application.Run(form);
         cts.Cancel();
+    }
+
+    /// <summary>
+    /// The saved settings, read once the licence is settled: Licensing takes settings.json as the
+    /// sign of an earlier install, and Load writes that file on a fresh profile.
+    /// </summary>
+    internal static AppSettings LoadSettings()
+    {
+        Licensing.Refresh();
+        return AppSettings.Load();
     }
 
     /// <summary>A port no one listens on at this moment, chosen by the system.</summary>

@@ -23,7 +23,7 @@ public abstract class VendorServerTest : IDisposable
     protected string Data => Path.Combine(Root, "data");
     protected string Releases => Path.Combine(Root, "releases");
 
-    static readonly string[] Vars = ["TORMERO_LICENCE_SERVER", "TORMERO_UPDATE_URL", "TORMERO_SUPPORT_DIR", "TORMERO_TELEMETRY_DIR", "TORMERO_LICENCE_DIR"];
+    static readonly string[] Vars = ["TORMERO_LICENCE_SERVER", "TORMERO_UPDATE_URL", "TORMERO_SUPPORT_DIR", "TORMERO_TELEMETRY_DIR", "TORMERO_LICENCE_DIR", "TORMERO_SETTINGS_DIR"];
 
     protected VendorServerTest()
     {
@@ -81,6 +81,18 @@ public class VendorClientTests : VendorServerTest
     {
         Assert.Equal(VendorServer.Refusal, await Licensing.ActivateAsync(PurchaseKey.New()));
         Assert.Null(Licensing.Store.Load().Certificate);
+    }
+
+    [Fact]
+    public void A_fresh_profile_starts_on_the_14_day_trial_as_the_app_starts()
+    {
+        Environment.SetEnvironmentVariable("TORMERO_SETTINGS_DIR", Path.Combine(Root, "client"));
+        Tormero.App.Program.LoadSettings();
+
+        // Recomputed from what the start left on disk: settings.json must not read as an earlier install.
+        var state = Licensing.Refresh();
+        Assert.Equal(LicenceSource.Trial, state.Source);
+        Assert.Equal(14, state.DaysLeft);
     }
 
     [Fact]
