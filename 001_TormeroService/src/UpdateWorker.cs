@@ -42,15 +42,17 @@ public sealed class UpdateWorker : BackgroundService
     /// </summary>
     private async Task ListenInstallNowAsync(CancellationToken ct)
     {
-        var security = SensorWorker.BuildPipeSecurity();
         while (!ct.IsCancellationRequested)
         {
             NamedPipeServerStream server;
             try
             {
-                server = NamedPipeServerStreamAcl.Create(
-                    "TormeroUpdateNow", PipeDirection.Out, 1, PipeTransmissionMode.Byte,
-                    PipeOptions.Asynchronous, 0, 4096, security);
+                // The ACL on Windows, a plain pipe elsewhere, as SensorWorker opens the sensor pipe.
+                server = OperatingSystem.IsWindows()
+                    ? NamedPipeServerStreamAcl.Create(
+                        "TormeroUpdateNow", PipeDirection.Out, 1, PipeTransmissionMode.Byte,
+                        PipeOptions.Asynchronous, 0, 4096, SensorWorker.BuildPipeSecurity())
+                    : new NamedPipeServerStream("TormeroUpdateNow", PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             }
             catch (Exception e)
             {

@@ -1,4 +1,6 @@
+using Microsoft.Extensions.Logging.Abstractions;
 using Tormero.Core.Update;
+using Tormero.Service;
 
 namespace Tormero.Tests.Vendor;
 
@@ -20,6 +22,19 @@ public class UpdateClientTests : VendorServerTest
         Assert.Equal(4L, newer.Size);
 
         Assert.False((await client.CheckAsync("1.2.0"))!.UpdateAvailable);
+    }
+
+    [Fact]
+    public async Task The_running_service_answers_install_now_and_refuses_the_plain_http_download()
+    {
+        File.WriteAllBytes(Path.Combine(Releases, "TORMERO-Setup-9.0.0-x64.msi"), [1]);
+        var worker = new UpdateWorker(NullLogger<UpdateWorker>.Instance);
+        await worker.StartAsync(CancellationToken.None);
+        try
+        {
+            Assert.Equal("failed refusing a non-HTTPS download: http", await UpdateNowPipe.RequestAsync(TimeSpan.FromSeconds(30)));
+        }
+        finally { await worker.StopAsync(CancellationToken.None); }
     }
 
     [Fact]
