@@ -25,7 +25,7 @@ public sealed partial class DashboardServer
     public string Export(ExportFormat f) => Exporters.Write(Scan(), f);
 
     public static string ExportFileName(ExportFormat f) =>
-        $"TORMERO-{Environment.MachineName}-{DateTime.Now:yyyyMMdd-HHmm}{Exporters.Extension(f)}";
+        $"TORMERO-{Environment.MachineName}-{DateTime.Now:yyyyMMdd-HHmm}.{Exporters.Extension(f)}";
 
     /// <summary>json, xml, txt or html; anything else is JSON.</summary>
     public static ExportFormat ParseFormat(string s) => s.Trim().ToLowerInvariant() switch
@@ -36,8 +36,9 @@ public sealed partial class DashboardServer
         _ => ExportFormat.Json,
     };
 
-    /// <summary>The policy this console publishes, or null when it publishes none.</summary>
-    public string? PolicyJson() => FleetPolicy.Load(Fleet) is { } p ? JsonSerializer.Serialize(p, Json) : null;
+    /// <summary>The policy this console publishes, in FleetPolicy's own shape (as policy.json holds
+    /// it and a follower reads it), or null when it publishes none.</summary>
+    public string? PolicyJson() => FleetPolicy.Load(Fleet) is { } p ? JsonSerializer.Serialize(p) : null;
 
     static string Mime(ExportFormat f) => f switch
     {
@@ -66,6 +67,7 @@ public sealed partial class DashboardServer
                     try
                     {
                         var c = HealthCertificate.Load(q["id"] ?? "");
+                        if (c == null) return Fail(404, "no such certificate");
                         return File(HealthCertificate.Html(c), "text/html", $"TORMERO-certificate-{c.Id}.html");
                     }
                     catch (Exception e) when (e is IOException or ArgumentException or JsonException) { return Fail(404, "no such certificate"); }
@@ -187,13 +189,15 @@ public sealed partial class DashboardServer
             case "preview": return Ok(Certificate(Str(body, "note")));
             case "issue":
                 var (issued, error) = HealthCertificate.IssueAsync(Certificate(Str(body, "note")), _ct).GetAwaiter().GetResult();
-                return error.Length > 0 ? Fail(400, error) : Ok(new { issued.Id, issued.Url });
+                return error != null ? Fail(400, error) : Ok(new { issued.Id, issued.Url });
             case "withdraw":
                 var werr = HealthCertificate.WithdrawAsync(Str(body, "id") ?? "", _ct).GetAwaiter().GetResult();
-                return werr.Length > 0 ? Fail(400, werr) : Ok(new { ok = true });
+                return werr != null ? Fail(400, werr) : Ok(new { ok = true });
             case "branding":
                 if (!Licensing.Licensing.Has(Feature.BrandedReports)) return Fail(403, Licensing.Licensing.LockedMessage(Feature.BrandedReports));
-                new Branding { ShopName = Str(body, "shopName") ?? "", Contact = Str(body, "contact") ?? "", Logo = Branding.CleanLogo(Str(body, "logo")) ?? "" }.Save();
+                // "" clears the logo; null is a logo CleanLogo rejects, and the saved one stays.
+                if (Branding.CleanLogo(Str(body, "logo")) is not { } logo) return Fail(400, "the logo must be a PNG, JPEG or SVG image of at most 512 KB");
+                new Branding { ShopName = Str(body, "shopName") ?? "", Contact = Str(body, "contact") ?? "", Logo = logo }.Save();
                 return Ok(new { ok = true });
             case "client":
                 if (!Licensing.Licensing.Has(Feature.BrandedReports)) return Fail(403, Licensing.Licensing.LockedMessage(Feature.BrandedReports));

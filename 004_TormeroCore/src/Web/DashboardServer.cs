@@ -141,7 +141,7 @@ public sealed partial class DashboardServer : IDisposable
                 case "/api/alerts": return new(200, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(AlertsJson()));
                 case "/api/history": return new(200, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(HistoryJson(q)));
                 case "/api/history/at": return Ok(HistoryAt(q));
-                case "/api/cpu": return Ok(CpuTopology.Read());
+                case "/api/cpu": return Ok(CpuPayload());
                 case "/api/gpu": return Ok(new { adapters = _sampler.Gpu?.ReadSnapshots() ?? new() });
                 case "/api/storage": return new(200, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(StorageJson()));
                 case "/api/fans": return Ok(Fans());
@@ -211,6 +211,25 @@ public sealed partial class DashboardServer : IDisposable
         return inv;
     }
 
+    /// <summary>The CPU's name: CpuTopology's (WMI only), or where it has none, the one the
+    /// inventory read.</summary>
+    string CpuName(CpuState c) => c.Name != "Processor" ? c.Name
+        : Scan().Sections.FirstOrDefault(s => s.Title == "CPU")?.Sections.FirstOrDefault()?.Title ?? c.Name;
+
+    /// <summary>The processor's identity and each core's load and clock, in the page's names.</summary>
+    object CpuPayload()
+    {
+        var c = CpuTopology.Read();
+        return new
+        {
+            name = CpuName(c), c.Vendor, c.Signature, c.Socket, c.Cores, c.Threads, c.MaxClockMhz, c.L3CacheMb,
+            coreStates = c.CoreStates.Select(s => new { s.Index, load = s.LoadPercent, mhz = s.ClockMhz }),
+        };
+    }
+
+    /// <summary>The alert limit set for a sensor, or null.</summary>
+    double? Limit(string id) { lock (_gate) return _sampler.Thresholds.TryGetValue(id, out var l) ? l : null; }
+
     // ---- sensors --------------------------------------------------------------------------
 
     /// <summary>Sensors behind a licence feature: the board chip's readings need Pro.</summary>
@@ -251,7 +270,7 @@ public sealed partial class DashboardServer : IDisposable
             {
                 machine = Environment.MachineName,
                 os = System.Runtime.InteropServices.RuntimeInformation.OSDescription,
-                cpu = CpuTopology.Read().Name,
+                cpu = CpuName(CpuTopology.Read()),
                 ramGb = Math.Round(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / 1073741824.0),
                 uptime = Uptime(TimeSpan.FromMilliseconds(Environment.TickCount64)),
             },
@@ -280,12 +299,13 @@ public sealed partial class DashboardServer : IDisposable
     List<Storage.DriveHealth>? _drives;
     DateTime _drivesAt;
 
-    /// <summary>S.M.A.R.T. is read at most every 30 seconds (the page says so).</summary>
+    /// <summary>S.M.A.R.T. is read at most every 30 seconds (the page says so); each read records the
+    /// drives' wear for their outlook.</summary>
     List<Storage.DriveHealth> Drives()
     {
         if (_drives == null || DateTime.UtcNow - _drivesAt > TimeSpan.FromSeconds(30))
         {
-            try { _drives = Storage.SmartReader.ReadAll(true); } catch { _drives ??= new(); }
+            try { _drives = Storage.SmartReader.ReadAll(true); Storage.WearLog.Record(_drives); } catch { _drives ??= new(); }
             _drivesAt = DateTime.UtcNow;
         }
         return _drives;
@@ -294,13 +314,16 @@ public sealed partial class DashboardServer : IDisposable
     object Fans()
     {
         var live = Licensing.Licensing.Has(Feature.LiveBoardSensors);
-        Dictionary<string, double> now;
-        lock (_gate) now = _sampler.Sensors.ToDictionary(kv => kv.Key, kv => kv.Value.Current);
+        Dictionary<string, (double Current, string Label)> now;
+        lock (_gate) now = _sampler.Sensors.ToDictionary(kv => kv.Key, kv => (kv.Value.Current, kv.Value.Label));
         var fans = (Collectors.DriverData.FanCurves() ?? new()).Select(f => new
         {
-            f.Index, f.Fan, f.Mode, kind = f.Mode.ToLowerInvariant(), f.Source, f.DutyNow, f.FixedDuty, f.Points, f.CriticalC, f.TargetC,
-            sourceTemp = f.SourceTemp != null && now.TryGetValue($"board.temp.{f.SourceTemp}", out var tc) && live ? tc : (double?)null,
-            rpm = live && now.TryGetValue($"board.fan.{f.Index}", out var rpm) ? rpm : (double?)null,
+            f.Index, name = f.Fan, f.Mode, f.Source, f.DutyNow, f.FixedDuty, f.CriticalC, f.TargetC,
+            kind = f.Mode switch { "Smart Fan IV (curve)" => "curve", "Manual (fixed duty)" => "fixed", "Thermal Cruise" => "cruise", var m => m.ToLowerInvariant() },
+            points = f.Points.Select(p => new { t = p.TempC, d = p.DutyPercent }),
+            sourceLabel = f.SourceTemp != null && now.TryGetValue($"board.temp.{f.SourceTemp}", out var src) ? src.Label : null,
+            sourceTemp = f.SourceTemp != null && now.TryGetValue($"board.temp.{f.SourceTemp}", out var tc) && live ? tc.Current : (double?)null,
+            rpm = live && now.TryGetValue($"board.fan.{f.Index}", out var rpm) ? rpm.Current : (double?)null,
         });
         return new { fans, live };
     }
@@ -430,7 +453,7 @@ public sealed partial class DashboardServer : IDisposable
                 Start(() => bench.Run(_runCts!.Token), () =>
                 {
                     if (bench.Error == null && bench.Phase == "done")
-                        _bench.Save(new BenchResult(BenchStore.NewId("bench"), "bench", Environment.MachineName, CpuTopology.Read().Name,
+                        _bench.Save(new BenchResult(BenchStore.NewId("bench"), "bench", Environment.MachineName, CpuName(CpuTopology.Read()),
                             DateTime.Now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture), bench.Scores, null!));
                 }, () => _runBench = bench);
                 return Ok(new { ok = true });
@@ -444,7 +467,7 @@ public sealed partial class DashboardServer : IDisposable
                         _sampler.Thresholds.TryGetValue(r.Entry.Id, out var l) ? l : (double?)null)).ToList(),
                 };
                 Start(() => st.Run(_runCts!.Token), () => _bench.Save(new BenchResult(BenchStore.NewId("stress"), "stress",
-                    Environment.MachineName, CpuTopology.Read().Name, DateTime.Now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture), new(),
+                    Environment.MachineName, CpuName(CpuTopology.Read()), DateTime.Now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture), new(),
                     new StressSummary(st.Verdict, st.Minutes, st.Elapsed.TotalSeconds, st.Cpu, st.MemoryMb, st.Units, st.CpuErrors,
                         st.MemoryErrors, st.MemoryPasses, st.FirstError ?? "", st.Findings, st.Sensors.Values.ToList()))),
                     () => _runStress = st);
@@ -481,7 +504,7 @@ public sealed partial class DashboardServer : IDisposable
         sensors = Readings().Where(r => LockedBy(r.Entry.Id) == null).Select(r => new
         {
             id = r.Entry.Id, label = r.Entry.Label, unit = r.Entry.Unit, group = r.Entry.Group,
-            value = r.Entry.Current, max = r.Entry.Max, alert = r.Alert,
+            value = r.Entry.Current, max = r.Entry.Max, alert = r.Alert, current = r.Entry.Current, threshold = Limit(r.Entry.Id),
         }),
     }, Json);
 
@@ -516,7 +539,21 @@ public sealed partial class DashboardServer : IDisposable
 
     public string InventoryJson() => JsonSerializer.Serialize(Scan(), Json);
 
-    public string StorageJson() => JsonSerializer.Serialize(new { drives = Drives() }, Json);
+    /// <summary>Each drive's health in the page's names, with the outlook its recorded wear gives.</summary>
+    public string StorageJson() => JsonSerializer.Serialize(new
+    {
+        drives = Drives().Select(d =>
+        {
+            var w = Storage.WearLog.Outlook(d);
+            return new
+            {
+                index = d.PhysicalDrive, d.Model, d.Firmware, bus = d.BusType, d.Protocol, d.Via, d.Note, d.CapacityBytes, d.PredictFailure,
+                d.HealthPercent, d.TemperatureC, d.WarningTempC, d.PercentUsed, d.SpareAvailablePct, d.PowerOnHours, d.PowerCycles,
+                d.UnsafeShutdowns, d.MediaErrors, d.ReallocatedSectors, d.PendingSectors, d.CrcErrors, d.DataReadGb, d.DataWrittenGb,
+                d.CriticalWarning, d.Attributes, life = w.Life, lifeDetail = w.Detail, wearWarning = w.Warning,
+            };
+        }),
+    }, Json);
 
     public string AlertsJson()
     {

@@ -1,10 +1,8 @@
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
 using Tormero.Core;
 using Tormero.Core.Fleet;
+using Tormero.Core.Web;
 using static Tormero.Tests.Core.ReportTests;
 
 namespace Tormero.Tests.Core;
@@ -13,46 +11,36 @@ public class FleetTests
 {
     const string Token = "spr_0123456789abcdef";
 
-    /// <summary>A machine's remote API as FleetConsole polls it, over plain HTTP.</summary>
+    /// <summary>A second machine as the app starts it: its dashboard server and remote API on
+    /// loopback, with its token, and an alert limit below one of its live readings.</summary>
     sealed class Agent : IDisposable
     {
-        readonly HttpListener _l = new();
+        readonly CancellationTokenSource _cts = new();
+        readonly DashboardServer _server;
+        readonly RemoteApi _api;
         public readonly string Url;
-        public Inventory Inventory = Sample();
 
         public Agent()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            _l.Prefixes.Add(Url + "/");
-            _l.Start();
-            _ = Serve();
+            _server = new DashboardServer($"http://127.0.0.1:{DashboardServerTests.FreePort()}/", _cts.Token);
+            var port = DashboardServerTests.FreePort();
+            _api = new RemoteApi(_server, new RemoteOptions { Enabled = true, Port = port }, Token);
+            Assert.True(_api.Start(), _api.Error);
+            Url = "https://127.0.0.1:" + port;
+            Assert.True(SpinWait.SpinUntil(() => _server.Readings().Any(r => r.Entry.Id == "mem.used.pct"), 20_000));
+            _server.ApplyThresholds(new Dictionary<string, double> { ["mem.used.pct"] = 0.001 });
         }
 
-        async Task Serve()
+        public void Dispose()
         {
-            while (true)
-            {
-                HttpListenerContext c;
-                try { c = await _l.GetContextAsync(); } catch { return; }
-                var body = c.Request.Headers["Authorization"] != "Bearer " + Token ? null : c.Request.Url!.AbsolutePath switch
-                {
-                    "/v1/health" => """{"machine":"PC-7","version":"1.0.0","licence":"Business","driver":true}""",
-                    "/v1/sensors" => """{"sensors":[{"id":"cpu.temp","label":"CPU","unit":"C","group":"CPU","current":91.5,"threshold":90},{"id":"fan","label":"Fan","current":null}]}""",
-                    _ => JsonSerializer.Serialize(Inventory),
-                };
-                c.Response.StatusCode = body is null ? 401 : 200;
-                await c.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body ?? "{}"));
-                c.Response.Close();
-            }
+            _api.Dispose();
+            _cts.Cancel();
+            _server.Dispose();
         }
-
-        public void Dispose() => _l.Close();
     }
 
-    /// <summary>A fleet of one machine, polled before and after its RAM grew (and its uptime moved).</summary>
+    /// <summary>A fleet of one machine, polled twice; between the polls the inventory kept from the
+    /// first says the RAM was 16 GB and the uptime 1 h.</summary>
     static async Task<(FleetConsole Fleet, string Id, List<string> Events)> PolledTwice(Agent agent)
     {
         var fleet = new FleetConsole(TempDir());
@@ -60,7 +48,11 @@ public class FleetTests
         var events = new List<string>();
         fleet.Changed += (_, kind, ch) => events.Add(kind + ch.Count);
         await fleet.PollNowAsync(id);
-        agent.Inventory = Sample(ram: "32 GB", uptime: "7 h");
+        var kept = Path.Combine(fleet.Folder, id, "inventory.json");
+        var inv = JsonSerializer.Deserialize<Inventory>(File.ReadAllText(kept))!;
+        inv.Sections.First(s => s.Title == "RAM").Entries.First(e => e.Title == "Total physical").Value = "16 GB";
+        inv.Sections.First(s => s.Title == "Operating System").Entries.First(e => e.Title == "Uptime").Value = "1 h";
+        File.WriteAllText(kept, JsonSerializer.Serialize(inv));
         await fleet.PollNowAsync(id);
         return (fleet, id, events);
     }
@@ -71,12 +63,12 @@ public class FleetTests
         var agent = new Agent();
         var (fleet, id, events) = await PolledTwice(agent);
         var m = fleet.Machines().Single();
-        Assert.Equal(("PC-7", "1.0.0", true, null), (m.Machine, m.Version, m.Driver, m.LastError));
-        Assert.Equal((1, 1), (m.Readings.Count, m.OverLimit));
-        Assert.Equal("32 GB", m.Facts["RAM"]);
+        Assert.Equal((Environment.MachineName, SystemScanner.ToolVersion, null), (m.Machine, m.Version, m.LastError));
+        Assert.Equal(1, m.OverLimit);
+        Assert.Contains(m.Readings, r => r.Id == "mem.used.pct" && r.Value > 0 && r.Limit == 0.001);
         // The uptime moved too, but only the hardware change is recorded.
         var c = Assert.Single(fleet.Changes(id, DateTime.MinValue));
-        Assert.Equal(("changed", "RAM / Total physical", "16 GB", "32 GB"), (c.Kind, c.Path, c.Old, c.New));
+        Assert.Equal(("changed", "RAM / Total physical", "16 GB", m.Facts["RAM"]), (c.Kind, c.Path, c.Old, c.New));
         agent.Dispose();
         await fleet.PollNowAsync(id);
         Assert.NotNull(fleet.Machines().Single().LastError);
@@ -89,6 +81,7 @@ public class FleetTests
     {
         using var agent = new Agent();
         var (fleet, _, _) = await PolledTwice(agent);
+        var ram = fleet.Machines().Single().Facts["RAM"];
         var files = new AuditSchedule { Every = "daily", Folder = TempDir() }.Run(fleet, DateTime.UtcNow);
         using (var zip = ZipFile.OpenRead(files[0]))
         {
@@ -98,7 +91,7 @@ public class FleetTests
             Assert.Contains("name=\"Changes\"", xml);
         }
         Assert.StartsWith("Name,Address,Machine", File.ReadAllText(files[1]));
-        Assert.Contains(",desk,changed,RAM / Total physical,16 GB,32 GB\r\n", File.ReadAllText(files[2]));
+        Assert.Contains($",desk,changed,RAM / Total physical,16 GB,{ram}\r\n", File.ReadAllText(files[2]));
         // A field holding a comma or a quote is quoted, its quotes doubled.
         Assert.Equal("a\r\n\"x, \"\"y\"\"\"\r\n", FleetExport.Csv(["a"], [["x, \"y\""]]));
         fleet.Dispose();

@@ -5,6 +5,8 @@ using Tormero.Service;
 
 namespace Tormero.Tests.Service;
 
+// The dashboard tests serve a snapshot on the same pipe name, so the two take turns.
+[Collection("sensor pipe")]
 public class SensorWorkerTests
 {
     [Fact]

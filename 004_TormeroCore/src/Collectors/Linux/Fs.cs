@@ -64,7 +64,8 @@ public static class Fs
     /// <summary>A byte count as text ("15.6 GB").</summary>
     public static string Bytes(long bytes) => Wmi.Bytes((ulong)Math.Max(0, bytes))!;
 
-    /// <summary>Runs a program and returns what it printed; null when it can't start, fails or
+    /// <summary>Runs a program and returns what it printed (its standard error when its standard
+    /// output is blank, as <c>java -version</c> prints); null when it can't start, fails or
     /// outlasts <paramref name="timeoutMs"/>.</summary>
     public static string? Run(string exe, string args, int timeoutMs)
     {
@@ -79,13 +80,13 @@ public static class Fs
             });
             if (p is null) return null;
             var output = p.StandardOutput.ReadToEndAsync();
-            _ = p.StandardError.ReadToEndAsync();
+            var error = p.StandardError.ReadToEndAsync();
             if (!p.WaitForExit(timeoutMs))
             {
                 try { p.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
                 return null;
             }
-            return p.ExitCode == 0 ? output.Result : null;
+            return p.ExitCode != 0 ? null : string.IsNullOrWhiteSpace(output.Result) ? error.Result : output.Result;
         }
         catch (Exception e) when (e is System.ComponentModel.Win32Exception or InvalidOperationException or IOException) { return null; }
     }
