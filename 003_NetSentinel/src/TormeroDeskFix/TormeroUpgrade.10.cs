@@ -208,11 +208,13 @@ namespace TormeroDeskFix
         }
 
         /// <summary>Harmony prefix on the core's BuildMenu: once the upgrade is built, the angular
-        /// interface replaces the core's menu. MenuBuilt still runs after it.</summary>
+        /// interface replaces the core's menu, and a switch row's rebuild (suppressMenuRebuild)
+        /// keeps the current view. MenuBuilt still runs after it.</summary>
         private static bool MenuBuilding()
         {
             TormeroUpgrade s = Current;
             if (s == null || s.failed || s.core == null || s.menu == null || s.extras == null) return true;
+            if (s.suppressMenuRebuild) return false;
             s.ResetPolishView(); s.colourTargets.Clear(); s.capture = null;
             s.BuildCircularMenu();
             return false;

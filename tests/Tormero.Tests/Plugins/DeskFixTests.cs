@@ -113,11 +113,26 @@ public sealed class DeskFixTests : IDisposable
         Engine.Run(.8f);
     }
 
+    static Transform Row(string label) => Resources.FindObjectsOfTypeAll(typeof(TextMesh)).Cast<TextMesh>().Single(t => t.text == label).transform.parent;
+
+    [Fact]
+    public void A_home_switch_keeps_the_hologram_answering()
+    {
+        Throw();
+        var wind = Field<BepInEx.Configuration.ConfigEntry<bool>>(TormeroUpgrade.Current, "windEnabled");
+        bool before = wind.Value;
+        Touch(Row("Wind effects"));
+        Assert.NotEqual(before, wind.Value);
+        Touch(Row("Parkour timer"));
+        Assert.Single(Named("Control START\nSET HERE"));
+        Assert.Empty(Engine.Errors);
+    }
+
     [Fact]
     public void The_timer_page_sets_markers_and_a_best_run_keeps_its_ghost_and_trophy()
     {
         Throw();
-        Touch(Resources.FindObjectsOfTypeAll(typeof(TextMesh)).Cast<TextMesh>().Single(t => t.text == "Parkour timer").transform.parent);
+        Touch(Row("Parkour timer"));
         Vector3 start = GameHost.Ledge + new Vector3(0, 0, -3), finish = start + new Vector3(4, 0, 0);
         host.StandAt(start, 0); Touch(Named("Control START\nSET HERE").Single());
         host.StandAt(finish, 0); Touch(Named("Control FINISH\nSET HERE").Single());
