@@ -1,5 +1,5 @@
 // Example host (stubs/): loads the TORMERO plugins built beside it on the Unity stand-in, runs
-// frames for a set time, and prints what they wrote.
+// frames for a set time, presses a button of the V window, and prints what they wrote.
 using System;
 using System.IO;
 using System.Linq;
@@ -20,6 +20,11 @@ namespace ExampleHost
             var plugins = host.Load(assemblies);
             Console.WriteLine($"{plugins.Count} plugin(s) loaded; running {seconds} s of frames at 60 fps");
             Engine.Run(seconds);
+            // The player opens the V window and presses one of its buttons in the next frame.
+            UnityEngine.InputSystem.Keyboard.current.vKey.Press(); GUILayout.Press("Save current to slot");
+            Engine.Step(1f / 60f);
+            string config = Path.Combine(root, "BepInEx", "config", "com.tormero.deskfix.cfg");
+            Console.WriteLine("V window, \"Save current to slot\": " + (File.Exists(config) ? File.ReadLines(config).FirstOrDefault(l => l.StartsWith("Profile 1 = ")) : "no config"));
             Console.WriteLine();
             Console.WriteLine("Files under " + root + ":");
             foreach (string file in Directory.GetFiles(root, "*", SearchOption.AllDirectories).OrderBy(f => f))

@@ -1,6 +1,7 @@
 // Stand-in for Unity's immediate-mode GUI (stubs/). Nothing is drawn and there is no pointer:
-// each control returns the value it was given (a button returns false, unpressed) and layout
-// calls run the window functions. Written from what the TORMERO plugins call. Not Unity's code.
+// each control returns the value it was given (a button returns false unless the host pressed it
+// by its label for this frame) and layout calls run the window functions. Written from what the
+// TORMERO plugins call. Not Unity's code.
 namespace UnityEngine
 {
     public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12 }
@@ -33,10 +34,18 @@ namespace UnityEngine
 
     public static class GUILayout
     {
+        static string pressed;
+        static int pressedFrame = -1;
+        /// <summary>Host side: the button with this label is pressed in the next frame.</summary>
+        public static void Press(string text) { pressed = text; pressedFrame = Time.frameCount + 1; }
         /// <summary>Runs the window's function and keeps its rectangle.</summary>
         public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text) { func(id); return screenRect; }
         public static void Label(string text, params GUILayoutOption[] options) { }
-        public static bool Button(string text, params GUILayoutOption[] options) => false;
+        public static bool Button(string text, params GUILayoutOption[] options)
+        {
+            if (text != pressed || pressedFrame != Time.frameCount) return false;
+            pressed = null; return true;
+        }
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => value;
         public static int SelectionGrid(int selected, string[] texts, int xCount, params GUILayoutOption[] options) => selected;
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => Mathf.Clamp(value, Mathf.Min(leftValue, rightValue), Mathf.Max(leftValue, rightValue));
