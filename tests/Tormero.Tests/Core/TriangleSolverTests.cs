@@ -1,0 +1,16 @@
+using Tormero.Core;
+
+namespace Tormero.Tests.Core;
+
+public class TriangleSolverTests
+{
+    [Fact]
+    public void Three_sides_give_the_same_area_as_two_sides_and_the_angle_between_them()
+    {
+        Assert.True(TriangleSolver.TriangleSss(7, 8, 9, out _, out _, out double? between, out double? sss));
+        // angleC faces CA, so it lies between AB and BC.
+        Assert.True(TriangleSolver.TriangleSas(7, between, 8, out _, out _, out _, out double? sas));
+        Assert.Equal(sas!.Value, sss!.Value, 9);
+        Assert.Equal(Math.Sqrt(720), sss.Value, 9);
+    }
+}
