@@ -46,7 +46,7 @@ public sealed class SensorWorker : BackgroundService
         while (!ct.IsCancellationRequested)
         {
             NamedPipeServerStream server;
-            try { server = CreatePipe(); }
+            try { server = CreatePipe(SensorPipe.Name, 64 * 1024); }
             catch (Exception e)
             {
                 _log.LogWarning("could not create the sensor pipe: {Error}", e.Message);
@@ -70,10 +70,11 @@ public sealed class SensorWorker : BackgroundService
         }
     }
 
-    private static NamedPipeServerStream CreatePipe() => OperatingSystem.IsWindows()
-        ? NamedPipeServerStreamAcl.Create(SensorPipe.Name, PipeDirection.Out, 1, PipeTransmissionMode.Byte,
-            PipeOptions.Asynchronous, 0, 64 * 1024, BuildPipeSecurity())
-        : new NamedPipeServerStream(SensorPipe.Name, PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+    /// <summary>An outbound pipe of the service: with its ACL on Windows, a plain pipe elsewhere.</summary>
+    internal static NamedPipeServerStream CreatePipe(string name, int outBufferSize) => OperatingSystem.IsWindows()
+        ? NamedPipeServerStreamAcl.Create(name, PipeDirection.Out, 1, PipeTransmissionMode.Byte,
+            PipeOptions.Asynchronous, 0, outBufferSize, BuildPipeSecurity())
+        : new NamedPipeServerStream(name, PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
     /// <summary>One sample of everything the driver gives, with the service's own state.</summary>
     internal static SensorSnapshot Snapshot(DriverSensorSource source)

@@ -47,12 +47,8 @@ public sealed class UpdateWorker : BackgroundService
             NamedPipeServerStream server;
             try
             {
-                // The ACL on Windows, a plain pipe elsewhere, as SensorWorker opens the sensor pipe.
-                server = OperatingSystem.IsWindows()
-                    ? NamedPipeServerStreamAcl.Create(
-                        "TormeroUpdateNow", PipeDirection.Out, 1, PipeTransmissionMode.Byte,
-                        PipeOptions.Asynchronous, 0, 4096, SensorWorker.BuildPipeSecurity())
-                    : new NamedPipeServerStream("TormeroUpdateNow", PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                // The ACL on Windows, a plain pipe elsewhere, as the sensor pipe is opened.
+                server = SensorWorker.CreatePipe("TormeroUpdateNow", 4096);
             }
             catch (Exception e)
             {
