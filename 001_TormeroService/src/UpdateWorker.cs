@@ -323,9 +323,9 @@ public sealed class UpdateWorker : BackgroundService
             var to = lines[1].Trim();
             var log = lines.Length > 2 ? lines[2].Trim() : "";
             string outcome, detail = "";
-            // The running version is compared as an exact string with the target. Any difference,
-            // including build metadata, counts as not installed.
-            if (SystemScanner.ToolVersion == to)
+            // The running version, with any build metadata removed, is compared with the target.
+            // Any other difference counts as not installed.
+            if (SystemScanner.ToolVersion.Split('+')[0] == to)
             {
                 outcome = "installed";
             }

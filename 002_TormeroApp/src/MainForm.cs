@@ -1064,7 +1064,7 @@ public sealed class MainForm : Form
             // running one. An unparseable version, the same version or an older one clears the
             // pending candidate, so a downgrade never triggers a restart.
             if (!Version.TryParse(version, out var fromDisk) ||
-                !Version.TryParse(SystemScanner.ToolVersion, out var running) ||
+                !Version.TryParse(SystemScanner.ToolVersion.Split('+')[0], out var running) ||
                 fromDisk <= running) { _newerOnDisk = null; return; }
 
             // The same newer version on two consecutive checks: the write has settled (a
