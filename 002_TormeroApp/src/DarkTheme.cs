@@ -31,7 +31,7 @@ internal static class DarkTheme
     [DllImport("uxtheme.dll", EntryPoint = "#135", SetLastError = true)]
     private static extern int SetPreferredAppMode(int mode);
 
-    [DllImport("uxtheme.dll", EntryPoint = "#104")]
+    [DllImport("uxtheme.dll", EntryPoint = "#136")]
     private static extern void FlushMenuThemes();
 
     public static readonly Color Ground = Color.FromArgb(10, 15, 19);

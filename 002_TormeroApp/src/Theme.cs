@@ -122,14 +122,14 @@ internal static class Theme
     private static extern int SetWindowTheme(IntPtr hWnd, string pszSubAppName, string? pszSubIdList);
 
     // Undocumented uxtheme exports, resolved by ordinal:
-    // #135 SetPreferredAppMode, #104 FlushMenuThemes.
+    // #135 SetPreferredAppMode, #136 FlushMenuThemes.
     [System.Runtime.InteropServices.DllImport("uxtheme.dll", EntryPoint = "#135", SetLastError = true)]
     private static extern int SetPreferredAppMode(int mode);
 
     /// <summary>
     /// If uxtheme has no export at an ordinal, the call throws and SetAppMode's catch swallows it.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("uxtheme.dll", EntryPoint = "#104")]
+    [System.Runtime.InteropServices.DllImport("uxtheme.dll", EntryPoint = "#136")]
     private static extern void FlushMenuThemes();
 
     private const int APPMODE_FORCE_LIGHT = 1;
