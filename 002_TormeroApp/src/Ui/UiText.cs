@@ -43,6 +43,22 @@ internal static class UiText
     // Tracks elements already hooked so repeated walks do not pile up handlers.
     static readonly System.Runtime.CompilerServices.ConditionalWeakTable<FrameworkElement, object> s_hooked = new();
 
+    // Value-changed removals per window, run when the window closes.
+    static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Window, List<Action>> s_unhook = new();
+
+    static void Hook(DependencyPropertyDescriptor dp, DependencyObject o, EventHandler h)
+    {
+        dp.AddValueChanged(o, h);
+        if (Window.GetWindow(o) is Window w) s_unhook.GetOrCreateValue(w).Add(() => dp.RemoveValueChanged(o, h));
+    }
+
+    static void Unhook(Window w)
+    {
+        if (!s_unhook.TryGetValue(w, out List<Action>? list)) return;
+        foreach (Action a in list) a();
+        s_unhook.Remove(w);
+    }
+
     // Strings this layer itself produced; cleared when it grows too large.
     static readonly HashSet<string> s_produced = new(StringComparer.Ordinal);
 
@@ -60,7 +76,7 @@ internal static class UiText
         // added since the last one.
         timer.Tick += (_, _) => Walk(w);
         // Without this, the timer would keep walking the closed window every interval.
-        w.Closed += (_, _) => timer.Stop();
+        w.Closed += (_, _) => { timer.Stop(); Unhook(w); };
         timer.Start();
     }
 
@@ -106,25 +122,25 @@ internal static class UiText
             Translate(w, Window.TitleProperty);
             // Title is translated now and again on every later change, for example when code sets
             // a new title after loading.
-            TitleDp.AddValueChanged(w, (_, _) => Translate(w, Window.TitleProperty));
+            Hook(TitleDp, w, (_, _) => Translate(w, Window.TitleProperty));
         }
 
         if (e is TextBlock tb)
         {
             TranslateTextBlock(tb);
-            TextDp.AddValueChanged(tb, (_, _) => TranslateTextBlock(tb));
+            Hook(TextDp, tb, (_, _) => TranslateTextBlock(tb));
         }
         else if (e is HeaderedContentControl hcc)
         {
             TranslateString(hcc, HeaderedContentControl.HeaderProperty);
             TranslateString(hcc, ContentControl.ContentProperty);
-            HeaderDp.AddValueChanged(hcc, (_, _) => TranslateString(hcc, HeaderedContentControl.HeaderProperty));
-            ContentDp.AddValueChanged(hcc, (_, _) => TranslateString(hcc, ContentControl.ContentProperty));
+            Hook(HeaderDp, hcc, (_, _) => TranslateString(hcc, HeaderedContentControl.HeaderProperty));
+            Hook(ContentDp, hcc, (_, _) => TranslateString(hcc, ContentControl.ContentProperty));
         }
         else if (e is ContentControl cc and not Window)
         {
             TranslateString(cc, ContentControl.ContentProperty);
-            ContentDp.AddValueChanged(cc, (_, _) => TranslateString(cc, ContentControl.ContentProperty));
+            Hook(ContentDp, cc, (_, _) => TranslateString(cc, ContentControl.ContentProperty));
         }
 
         // For a TextBox, a string Tag is treated as display text and translated, unlike Tag on
@@ -132,13 +148,13 @@ internal static class UiText
         if (e is TextBox box && e.Tag is string)
         {
             Translate(box, FrameworkElement.TagProperty);
-            TagDp.AddValueChanged(box, (_, _) => Translate(box, FrameworkElement.TagProperty));
+            Hook(TagDp, box, (_, _) => Translate(box, FrameworkElement.TagProperty));
         }
 
         if (e.ToolTip is string)
         {
             TranslateString(e, FrameworkElement.ToolTipProperty);
-            ToolTipDp.AddValueChanged(e, (_, _) => TranslateString(e, FrameworkElement.ToolTipProperty));
+            Hook(ToolTipDp, e, (_, _) => TranslateString(e, FrameworkElement.ToolTipProperty));
         }
     }
 
