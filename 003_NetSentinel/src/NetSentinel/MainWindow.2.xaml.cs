@@ -198,9 +198,9 @@ public partial class MainWindow
     private void DirectionChip_Click(object sender, RoutedEventArgs e)
     {
         var chip = (Button)sender;
-        // The row is taken from the grid selection when the chip is clicked. With no selected row,
+        // The row is taken from the chip's own data context when the chip is clicked. With no row,
         // the menu actions do nothing.
-        _chipApp = FirewallGrid.SelectedItem as AppRow;
+        _chipApp = chip.DataContext as AppRow;
         chip.ContextMenu.PlacementTarget = chip;
         chip.ContextMenu.IsOpen = true;
     }
