@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Win32;
@@ -20,6 +21,28 @@ public static class ToastActions
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NetSentinel");
     private static string RequestFolder => Path.Combine(Root, "requests");
     private static string HandlerScript => Path.Combine(Root, "protocol", "handle-action.ps1");
+    private static string TokenFile => Path.Combine(Root, "token");
+    private static string? token;
+    private static string Token => token ??= LoadToken();
+
+    private static string LoadToken()
+    {
+        try
+        {
+            string existing = File.ReadAllText(TokenFile).Trim();
+            if (existing.Length == 64)
+            {
+                return existing;
+            }
+        }
+        catch (IOException)
+        {
+        }
+        string created = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
+        Directory.CreateDirectory(Root);
+        File.WriteAllText(TokenFile, created);
+        return created;
+    }
 
     // The command line hands the whole link address to the script as a single string.
     private const string HandlerSource = """
@@ -27,18 +50,19 @@ public static class ToastActions
         $u = [Uri]$uri
         $action = $u.Host
         $path = [Uri]::UnescapeDataString($u.AbsolutePath.TrimStart('/'))
+        $token = $u.Query.TrimStart('?')
         if (($action -ne 'allow' -and $action -ne 'block') -or [string]::IsNullOrEmpty($path)) { exit 1 }
         $dir = Join-Path $env:LOCALAPPDATA 'NetSentinel\requests'
         New-Item -ItemType Directory -Force -Path $dir | Out-Null
         $name = [guid]::NewGuid().ToString('N')
-        $body = [ordered]@{ action = $action; path = $path } | ConvertTo-Json
+        $body = [ordered]@{ action = $action; path = $path; token = $token } | ConvertTo-Json
         $tmp = Join-Path $dir "$name.tmp"
         Set-Content -Path $tmp -Value $body -Encoding UTF8
         Move-Item -Path $tmp -Destination (Join-Path $dir "$name.json")
         """;
 
-    public static string AllowUri(string appPath) => $"{Scheme}://allow/" + Uri.EscapeDataString(appPath);
-    public static string BlockUri(string appPath) => $"{Scheme}://block/" + Uri.EscapeDataString(appPath);
+    public static string AllowUri(string appPath) => $"{Scheme}://allow/" + Uri.EscapeDataString(appPath) + "?" + Token;
+    public static string BlockUri(string appPath) => $"{Scheme}://block/" + Uri.EscapeDataString(appPath) + "?" + Token;
 
     /// <summary>Writes the link handler script and registers the link scheme for the
     /// current user.</summary>
@@ -77,8 +101,15 @@ public static class ToastActions
             {
                 using JsonDocument document = JsonDocument.Parse(File.ReadAllText(file));
                 JsonElement root = document.RootElement;
-                result.Add((root.GetProperty("action").GetString() ?? string.Empty,
-                            root.GetProperty("path").GetString() ?? string.Empty));
+                if (root.GetProperty("token").GetString() == Token)
+                {
+                    result.Add((root.GetProperty("action").GetString() ?? string.Empty,
+                                root.GetProperty("path").GetString() ?? string.Empty));
+                }
+                else
+                {
+                    TrayNotifier.Log("notification request with an unknown token dropped");
+                }
             }
             catch (Exception ex) when (ex is IOException or JsonException
                 or KeyNotFoundException or InvalidOperationException or UnauthorizedAccessException)
