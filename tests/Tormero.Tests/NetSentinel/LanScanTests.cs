@@ -55,6 +55,26 @@ public class LanScanTests
         Assert.Contains(found, d => d.Ip == "127.0.0.1" && d.Evidence == "Self");
     }
 
+    [Fact]
+    public async Task NodeStatusAnswerGivesTheWorkstationName()
+    {
+        // A Windows machine at 127.0.0.3 answering the node status query on port 137.
+        using var machine = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.3"), 137));
+        _ = Task.Run(async () =>
+        {
+            var query = await machine.ReceiveAsync();
+            var packet = new List<byte> { 0x12, 0x34, 0x84, 0, 0, 0, 0, 1, 0, 0, 0, 0 };
+            packet.AddRange(query.Buffer[12..46]);
+            packet.AddRange([0, 0x21, 0, 1, 0, 0, 0, 0, 0, 25, 1]);
+            packet.AddRange(Encoding.ASCII.GetBytes("DESKTOP-01     "));
+            packet.AddRange([0, 0x04, 0]);
+            packet.AddRange(new byte[6]);
+            await machine.SendAsync(packet.ToArray(), packet.Count, query.RemoteEndPoint);
+        });
+
+        Assert.Equal("DESKTOP-01", await DeviceDiscovery.NetBiosNameAsync(IPAddress.Parse("127.0.0.3")));
+    }
+
     // PTR _airplay._tcp.local -> "Living Room TV._airplay._tcp.local", as a response.
     static byte[] MdnsAnswer()
     {

@@ -183,19 +183,19 @@ public static class DeviceDiscovery
     // computer's.
     private static string ParseNbstat(byte[] reply)
     {
-        // Answers shorter than the header and the name count cannot hold a name table; 64 is the
+        // Answers shorter than the header and the name count cannot hold a name table; 57 is the
         // first length that has the count byte.
-        if (reply.Length < 64) return string.Empty;
+        if (reply.Length < 57) return string.Empty;
 
-        // The name count sits at offset 62, and the entries start right after it at 63, eighteen
+        // The name count sits at offset 56, and the entries start right after it at 57, eighteen
         // bytes each.
-        var count = reply[62];
+        var count = reply[56];
 
         // The bound check stops at the end of the reply even when the count promises more entries
         // than were sent.
-        for (var i = 0; i < count && 63 + i * 18 + 18 <= reply.Length; i++)
+        for (var i = 0; i < count && 57 + i * 18 + 18 <= reply.Length; i++)
         {
-            var offset = 63 + i * 18;
+            var offset = 57 + i * 18;
             var suffix = reply[offset + 15];
             var flags = (ushort)((reply[offset + 16] << 8) | reply[offset + 17]);
 
