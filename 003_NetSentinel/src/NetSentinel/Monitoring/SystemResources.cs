@@ -40,6 +40,7 @@ public sealed class SystemResources : IDisposable
     public ResourceSample Read()
     {
         LoadCounters();
+        RefreshGpuEngines();
         var cpu = ReadCpu();
         // The size field must be set before the call or the call fails and the structure stays
         // zeroed, which yields zero percent.
@@ -103,6 +104,27 @@ public sealed class SystemResources : IDisposable
         _diskWrite = Create("PhysicalDisk", "Disk Write Bytes/sec", "_Total");
         _gpuEngines.AddRange(CreateAll("GPU Engine", "Utilization Percentage", name => name.Contains("engtype_3D", StringComparison.OrdinalIgnoreCase)));
         _gpuMemory.AddRange(CreateAll("GPU Adapter Memory", "Dedicated Usage", _ => true));
+    }
+
+    private void RefreshGpuEngines()
+    {
+        try
+        {
+            var names = new PerformanceCounterCategory("GPU Engine").GetInstanceNames()
+                .Where(name => name.Contains("engtype_3D", StringComparison.OrdinalIgnoreCase)).ToHashSet();
+            foreach (var pc in _gpuEngines.Where(pc => !names.Contains(pc.InstanceName)).ToList())
+            {
+                _gpuEngines.Remove(pc);
+                pc.Dispose();
+            }
+            foreach (var name in names.Except(_gpuEngines.Select(pc => pc.InstanceName)).ToList())
+            {
+                var pc = Create("GPU Engine", "Utilization Percentage", name);
+                if (pc is not null)
+                    _gpuEngines.Add(pc);
+            }
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or UnauthorizedAccessException or Win32Exception) { }
     }
 
     private static PerformanceCounter? Create(string category, string counter, string instance)
