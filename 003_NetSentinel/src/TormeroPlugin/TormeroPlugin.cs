@@ -663,7 +663,7 @@ Use in a mod-permitted session. Photos are desktop mirror screenshots. No songs 
         {
             var type = Path.GetExtension(path).ToLowerInvariant() == ".ogg" ? AudioType.OGGVORBIS : Path.GetExtension(path).ToLowerInvariant() == ".mp3" ? AudioType.MPEG : AudioType.WAV;
             using (UnityWebRequest request = UnityWebRequestMultimedia.GetAudioClip("file://" + path, type))
-            { yield return request.SendWebRequest(); if (token == loadToken && request.result == UnityWebRequest.Result.Success) { AudioClip loaded = DownloadHandlerAudioClip.GetContent(request); loaded.name = Path.GetFileNameWithoutExtension(path); music.clip = loaded; music.volume = cfg.musicVolume; music.Play(); status = loaded.name; } }
+            { yield return request.SendWebRequest(); if (token == loadToken && request.result == UnityWebRequest.Result.Success) { AudioClip loaded = DownloadHandlerAudioClip.GetContent(request); loaded.name = Path.GetFileNameWithoutExtension(path); AudioClip previous = music.clip; music.clip = loaded; if (previous != null && previous != loaded) Destroy(previous); music.volume = cfg.musicVolume; music.Play(); status = loaded.name; } }
             // loading is cleared even when a load fails or is outdated, so auto-advance can run
             // again.
             loading = false; if (menuOpen && panel == "Music") BuildMenu();
