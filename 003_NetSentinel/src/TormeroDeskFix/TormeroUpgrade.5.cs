@@ -163,7 +163,7 @@ namespace TormeroDeskFix
             {
                 int slot = i;
                 MakeMenuButton(FavouriteNames[favouriteSlots[i].Value].ToUpperInvariant(), new Vector3(0f, .028f - i * .056f, -.024f),
-                    new Vector2(.205f, .043f), () => RunFavourite(slot));
+                    new Vector2(.205f, .043f), () => RunFavourite(favouriteSlots[slot].Value));
             }
         }
 

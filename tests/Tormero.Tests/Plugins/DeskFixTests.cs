@@ -103,6 +103,15 @@ public sealed class DeskFixTests : IDisposable
         Assert.Empty(Engine.Errors);
     }
 
+    [Fact]
+    public void A_pin_runs_the_feature_it_names_not_the_one_at_its_position()
+    {
+        Throw();
+        Touch(Named("Control SETTINGS").Single());
+        Assert.Equal("Settings", Field<string>(core, "panel"));
+        Assert.Empty(Engine.Errors);
+    }
+
     /// <summary>Touches a hologram control with the right hand, then takes the hand away.</summary>
     void Touch(Transform control)
     {
