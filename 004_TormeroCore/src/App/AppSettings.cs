@@ -112,9 +112,9 @@ public sealed class AppSettings
                 }
             }
         }
-        catch (Exception ex) { AppLog.Warn("settings unreadable, using defaults: " + ex.Message); }
-        // An unreadable or null file is replaced on disk with defaults, which discards what it
-        // held.
+        catch (Exception ex) { AppLog.Warn("settings unreadable, using defaults: " + ex.Message); return new AppSettings(); }
+        // A missing or null file is replaced on disk with defaults; an unreadable one is left
+        // as it is.
         var fresh = new AppSettings();
         fresh.Save();
         return fresh;

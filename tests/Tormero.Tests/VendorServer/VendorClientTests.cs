@@ -96,6 +96,17 @@ public class VendorClientTests : VendorServerTest
     }
 
     [Fact]
+    public void An_unreadable_settings_file_gives_defaults_and_stays_on_disk()
+    {
+        Environment.SetEnvironmentVariable("TORMERO_SETTINGS_DIR", Path.Combine(Root, "client"));
+        Directory.CreateDirectory(Path.Combine(Root, "client"));
+        File.WriteAllText(AppSettings.FilePath, "{ \"SampleIntervalMs\": \"fast\" }");
+
+        Assert.Equal(new AppSettings().SampleIntervalMs, AppSettings.Load().SampleIntervalMs);
+        Assert.Equal("{ \"SampleIntervalMs\": \"fast\" }", File.ReadAllText(AppSettings.FilePath));
+    }
+
+    [Fact]
     public async Task A_recorded_crash_arrives_and_is_marked_sent()
     {
         CrashReporter.Record(new InvalidOperationException("boom"), "test");
