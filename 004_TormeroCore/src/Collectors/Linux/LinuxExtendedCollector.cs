@@ -62,7 +62,8 @@ public sealed class LinuxExtendedCollector : ICollector
                                   parts[^2]);
                     }
                 }
-                foreach (var line in Fs.Lines("/etc/crontab").Concat(Fs.Dirs("/etc/cron.d").SelectMany(d => Fs.Lines(d))))
+                var cronFiles = Directory.Exists("/etc/cron.d") ? Directory.EnumerateFiles("/etc/cron.d") : Enumerable.Empty<string>();
+                foreach (var line in Fs.Lines("/etc/crontab").Concat(cronFiles.SelectMany(d => Fs.Lines(d))))
                     if (line.Length > 0 && !line.StartsWith('#') && (char.IsDigit(line[0]) || line.StartsWith('*') || line.StartsWith('@')))
                         s.Add("cron", line);
                 if (s.IsEmpty) root.Sections.Remove(s);
