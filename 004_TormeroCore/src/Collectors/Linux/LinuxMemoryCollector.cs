@@ -71,7 +71,7 @@ public sealed class LinuxMemoryCollector : ICollector
                 // 0xFFFF means the width is unknown, so it is left out.
                 mod.Add("Data width", dataWidth > 0 && dataWidth != 0xFFFF ? $"{dataWidth}-bit" : null);
                 // Voltage is stored in millivolts: 1200 shows as 1.2 V.
-                mod.Add("Voltage", m.Length > 40 && m.Word(40) > 0 ? $"{m.Word(40) / 1000.0:0.##} V" : null);
+                mod.Add("Voltage", m.Length > 39 && m.Word(38) > 0 ? $"{m.Word(38) / 1000.0:0.##} V" : null);
             }
             // The empty section is removed when every device was an empty slot.
             if (modules.IsEmpty) root.Sections.Remove(modules);
