@@ -50,7 +50,7 @@ public sealed class LinuxOsCollector : ICollector
         }
 
         result.Add("Computer type", Virtualisation());
-        result.Add("Init system", File.Exists("/run/systemd/system") ? "systemd" : null);
+        result.Add("Init system", Directory.Exists("/run/systemd/system") ? "systemd" : null);
         result.Add("Logged-in user", Environment.UserName);
         result.Add("Desktop", Environment.GetEnvironmentVariable("XDG_CURRENT_DESKTOP") ??
                               Environment.GetEnvironmentVariable("DESKTOP_SESSION"));
