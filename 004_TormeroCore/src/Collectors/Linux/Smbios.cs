@@ -87,7 +87,7 @@ internal sealed class Smbios
 
     public static string? FormFactor(int code) => code switch
     {
-        8 => "DIMM", 9 => "TSOP", 12 => "SO-DIMM", 13 => "SRIMM", 14 => "FB-DIMM", 15 => "Die", _ => null,
+        9 => "DIMM", 10 => "TSOP", 13 => "SO-DIMM", 14 => "SRIMM", 15 => "FB-DIMM", 16 => "Die", _ => null,
     };
 
     public static string SlotType(int code) => code switch
