@@ -14,6 +14,8 @@ internal static class Mac
             var psi = new ProcessStartInfo(file, args) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
             using var p = Process.Start(psi);
             if (p is null) return null;
+            // Stderr is drained in the background so it cannot fill up and stall the child.
+            _ = p.StandardError.ReadToEndAsync();
             // Stdout is read to the end before waiting; otherwise a full pipe can stall the child
             // until the timeout runs out.
             var outp = p.StandardOutput.ReadToEnd();
