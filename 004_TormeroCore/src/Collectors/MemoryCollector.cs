@@ -101,7 +101,7 @@ public sealed class MemoryCollector : ICollector
             if (configuredMhz is > 0)
                 mem.Add("DRAM frequency", $"{configuredMhz / 2.0:0.#} MHz (DDR effective {configuredMhz} MT/s)");
             if (ratedMhz is > 0 && configuredMhz is > 0 && ratedMhz != configuredMhz)
-                mem.Add("Profile", ratedMhz > configuredMhz ? $"Running above the JEDEC rating ({ratedMhz} MT/s) - XMP / EXPO or manual" : $"Running below the rated {ratedMhz} MT/s");
+                mem.Add("Profile", configuredMhz > ratedMhz ? $"Running above the JEDEC rating ({ratedMhz} MT/s) - XMP / EXPO or manual" : $"Running below the rated {ratedMhz} MT/s");
             s.Sections.Insert(0, mem);
         }
 
