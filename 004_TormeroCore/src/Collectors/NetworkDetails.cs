@@ -371,7 +371,7 @@ internal static class NetworkDetails
                         n.Add("Profile", Marshal.PtrToStringUni(pData + 8));
                         n.Add("Access point", string.Join(":", bssid.Select(x => x.ToString("X2"))));
                         n.Add("Standard", phyType switch { 4 => "802.11a", 5 => "802.11b", 6 => "802.11g", 7 => "802.11n (Wi-Fi 4)",
-                            8 => "802.11ac (Wi-Fi 5)", 9 => "802.11ax (Wi-Fi 6)", 10 => "802.11be (Wi-Fi 7)", 3 => "802.11a (OFDM)", _ => $"phy {phyType}" });
+                            8 => "802.11ac (Wi-Fi 5)", 9 => "802.11ad", 10 => "802.11ax (Wi-Fi 6)", 11 => "802.11be (Wi-Fi 7)", 3 => "Infrared", _ => $"phy {phyType}" });
                         // Signal quality is mapped linearly onto 0 to 100 as -100 to -50 dBm, so
                         // signal / 2 - 100 gives the estimate: 80% shows as ~-60 dBm and 0% as
                         // ~-100 dBm. Integer division drops odd halves, so 81% also shows -60.
