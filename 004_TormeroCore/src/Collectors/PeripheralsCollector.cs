@@ -115,7 +115,7 @@ public sealed class PeripheralsCollector : ICollector
                 s.Add("Duplex", Wmi.Bool(c, "Duplex") == true ? "On" : "Off");
                 // The dpi figure here comes from the printer object, not the configuration, and
                 // uses the same 0 to 100000 bounds as above.
-                s.Add("Print quality", (Wmi.Bool(c, "Color") == true ? "Colour" : "Monochrome") + (Wmi.U32(p, "HorizontalResolution") is > 0 and < 100000 ? $", {Wmi.U32(p, "HorizontalResolution")} dpi" : ""));
+                s.Add("Print quality", (Wmi.U32(c, "Color") == 2u ? "Colour" : "Monochrome") + (Wmi.U32(p, "HorizontalResolution") is > 0 and < 100000 ? $", {Wmi.U32(p, "HorizontalResolution")} dpi" : ""));
                 // An Orientation of 2 means landscape, and any other value is shown as portrait by
                 // omission. Without a paper size the whole entry is skipped.
                 s.Add("Paper", Wmi.Str(c, "PaperSize") is string ps2 ? ps2 + (Wmi.U32(c, "Orientation") == 2u ? ", landscape" : "") : null);
