@@ -113,7 +113,7 @@ namespace Tormero.Core
                 // the part beyond the centre is used and the angle is mirrored below.
                 if (MidOrdinate > Radius) mo = MidOrdinate - Radius;
 
-                var dTemp = 1.0 - mo / Radius;
+                var dTemp = MidOrdinate > Radius ? mo / Radius : 1.0 - mo / Radius;
                 if (dTemp == null) return false;
                 if (!Validate.IsInArcSinDomain(dTemp))
                 {

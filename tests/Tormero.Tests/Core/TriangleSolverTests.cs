@@ -13,4 +13,14 @@ public class TriangleSolverTests
         Assert.Equal(sas!.Value, sss!.Value, 9);
         Assert.Equal(Math.Sqrt(720), sss.Value, 9);
     }
+
+    [Fact]
+    public void A_middle_ordinate_beyond_the_radius_gives_the_arc_past_a_half_circle()
+    {
+        // Three quarters of a circle: M = R (1 - cos 135°).
+        var curve = new CurveSolver { Radius = 100, MidOrdinate = 100 * (1 - Math.Cos(0.75 * Math.PI)) };
+        Assert.True(curve.Solve());
+        Assert.Equal(1.5 * Math.PI, curve.Delta!.Value, 9);
+        Assert.Equal(150 * Math.PI, curve.Length!.Value, 6);
+    }
 }
