@@ -113,12 +113,25 @@ namespace Tormero.Core
 		}
 
 		/// <summary>
-		/// Uses the reference hash while equality is by value, so equal items can hash differently
+		/// Combines the hashes of every field that equality compares, so equal items hash alike
 		/// in dictionaries and sets.
 		/// </summary>
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			unchecked
+			{
+				int hash = 17;
+				hash = hash * 31 + Type.GetHashCode();
+				hash = hash * 31 + (Label != null ? Label.GetHashCode() : 0);
+				hash = hash * 31 + (Text != null ? Text.GetHashCode() : 0);
+				hash = hash * 31 + RecordID.GetHashCode();
+				hash = hash * 31 + (Summary != null ? Summary.GetHashCode() : 0);
+				hash = hash * 31 + Indent.GetHashCode();
+				hash = hash * 31 + (PointName != null ? PointName.GetHashCode() : 0);
+				hash = hash * 31 + (LinkedFile != null ? LinkedFile.GetHashCode() : 0);
+				hash = hash * 31 + State.GetHashCode();
+				return hash;
+			}
 		}
 	}
 }
