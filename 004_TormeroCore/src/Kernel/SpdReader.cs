@@ -343,7 +343,7 @@ public static class SpdReader
         d.Manufacturer = Jedec.Name(s[512], s[513]);
         d.DramManufacturer = Jedec.Name(s[552], s[553]);
         d.PartNumber = Ascii(s, 521, 30);
-        d.Revision = s[517] is 0 or 0xFF ? null : $"{s[517]:X2}";
+        d.Revision = s[551] is 0 or 0xFF ? null : $"{s[551]:X2}";
         d.ManufactureDate = Date(s[515], s[516]);
 
         DecodeXmp3(s, d);
