@@ -94,6 +94,7 @@ public sealed class GpuSensorSource : ISensorSource, IDisposable
 
         // Extra counter adapters with no vendor twin (APUs, a second discrete card, a VM) are
         // appended as their own rows.
+        int vendorCount = snaps.Count;
         if (_counters.Count > snaps.Count)
         {
             var names = GpuCounters.AdapterNames();
@@ -118,15 +119,12 @@ public sealed class GpuSensorSource : ISensorSource, IDisposable
                 if (snap.HasAnyReading) snaps.Add(snap);
             }
         }
-        else
+        for (int i = 0; i < vendorCount && i < _counters.Count; i++)
         {
-            for (int i = 0; i < snaps.Count && i < _counters.Count; i++)
-            {
-                // Counter values fill only gaps; a vendor reading is never overwritten. Zero
-                // dedicated memory is treated as absent.
-                snaps[i].MemoryUsedMb ??= _counters[i].DedicatedMb is > 0 ? _counters[i].DedicatedMb : null;
-                snaps[i].LoadPercent ??= _counters[i].LoadPercent;
-            }
+            // Counter values fill only gaps; a vendor reading is never overwritten. Zero
+            // dedicated memory is treated as absent.
+            snaps[i].MemoryUsedMb ??= _counters[i].DedicatedMb is > 0 ? _counters[i].DedicatedMb : null;
+            snaps[i].LoadPercent ??= _counters[i].LoadPercent;
         }
         // Snapshots are replaced as a whole list, so readers of Snapshots see either the previous
         // read or the new one.
