@@ -254,9 +254,16 @@ internal sealed class Nvml : IDisposable
                     uint lowestMem = memClocks.Take((int)memCount).Min();
                     uint gfxCount = 64;
                     var gfxClocks = new uint[64];
+                    int gfxRc = _getSupportedGfx(dev, lowestMem, ref gfxCount, gfxClocks);
+                    if (gfxRc != NvmlSuccess && gfxCount > gfxClocks.Length)
+                    {
+                        // NVML reports the needed count when the buffer is too small.
+                        gfxClocks = new uint[gfxCount];
+                        gfxRc = _getSupportedGfx(dev, lowestMem, ref gfxCount, gfxClocks);
+                    }
                     // Both lists come back unsorted here, so Min is taken over just the filled
                     // part of the array.
-                    if (_getSupportedGfx(dev, lowestMem, ref gfxCount, gfxClocks) == NvmlSuccess && gfxCount > 0)
+                    if (gfxRc == NvmlSuccess && gfxCount > 0)
                         levels.Add(("Idle (P8)", gfxClocks.Take((int)gfxCount).Min(), lowestMem));
                 }
             }
