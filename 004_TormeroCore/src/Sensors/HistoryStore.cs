@@ -200,12 +200,13 @@ public sealed class HistoryStore : IDisposable
         {
             // While the instant is recent, answer from the memory trace with the reading as it was.
             bool inMemory = false;
+            bool recent = _minuteKey >= 0 && atMs >= _minuteKey * 60000 - (long)RawWindow.TotalMilliseconds;
             foreach (var (id, q) in _raw)
             {
                 // A trace that starts more than five seconds after the instant cannot answer it,
                 // so that sensor is skipped; one that starts earlier marks the instant as within
                 // memory.
-                if (q.Count == 0 || atMs < q.Peek().T - 5000) continue;
+                if (!recent || q.Count == 0 || atMs < q.Peek().T - 5000) continue;
                 inMemory = true;
                 (long T, double V) best = default;
                 long bestDist = long.MaxValue;

@@ -32,4 +32,25 @@ public class SamplingTests
         Assert.True(csv.RowsWritten >= 2);
         Assert.Contains("CPU load", File.ReadLines(csv.CurrentFile!).First());
     }
+
+    [Fact]
+    public void A_past_instant_shows_every_sensor_after_one_stopped_reporting()
+    {
+        Sensor Make(string id, double v)
+        {
+            var s = new Sensor { Id = id, Label = id, Unit = "°C", Kind = SensorKind.Temperature, Group = "CPU" };
+            s.Series.Add(v);
+            return s;
+        }
+        using var history = new HistoryStore(Directory.CreateTempSubdirectory().FullName) { Persist = true };
+        var t0 = DateTime.UtcNow.AddHours(-3);
+        var both = new Dictionary<string, Sensor> { ["a"] = Make("a", 40), ["b"] = Make("b", 50) };
+        history.OnSample(both, t0);
+        history.OnSample(both, t0.AddSeconds(1));
+        // Only "b" goes on; two hours later the minute of t0 is on disk.
+        history.OnSample(new Dictionary<string, Sensor> { ["b"] = Make("b", 55) }, t0.AddHours(2));
+
+        var at = history.At(new DateTimeOffset(t0).ToUnixTimeMilliseconds());
+        Assert.Equal(new[] { "a", "b" }, at.Select(x => x.Meta.Id).Order());
+    }
 }
