@@ -795,7 +795,7 @@ public sealed class MainForm : Form
         try
         {
             var (policy, error) = await src.FetchAsync();
-            src.LastUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            src.LastUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
             src.LastError = error;
             // Settings are rewritten only when the fetched policy has a different version from the
             // last one applied. Fetching the same version again only updates the timestamps and

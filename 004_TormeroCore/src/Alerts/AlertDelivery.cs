@@ -100,7 +100,7 @@ public static class AlertDelivery
             jobs.Add(("E-mail", MailAsync(c, "TORMERO fleet: " + text, shown)));
         if (c.WebhookOn)
             jobs.Add(("Webhook", PostJsonAsync(c.WebhookUrl, new { @event = "fleet." + kind,
-                machine, text, at = now.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ"),
+                machine, text, at = now.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture),
                 changes = changes.Select(ch => new { kind = ch.Kind, item = ch.Item, old = ch.Old, @new = ch.New }) })));
         if (c.DiscordOn)
             jobs.Add(("Discord", PostJsonAsync(Secret.Reveal(c.DiscordWebhook), new { content = shown.Length > 1900 ? shown[..1900] + "..." : shown, username = "TORMERO" })));
@@ -162,7 +162,7 @@ public static class AlertDelivery
             value = System.Math.Round(a.Value, 3),
             limit = a.Limit,
             unit = a.Unit,
-            at = now.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ"),
+            at = now.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture),
             text
         });
     }
@@ -226,7 +226,7 @@ public static class AlertDelivery
         // A space would end the hostname field in the header and shift every later field.
         var host = System.Environment.MachineName.Replace(' ', '-');
         var pd = string.Concat(data.Select(d => $" {d.Name}=\"{Esc(d.Value)}\""));
-        var header = $"<{pri}>1 {System.DateTimeOffset.Now:yyyy-MM-ddTHH:mm:ss.fffzzz} " +
+        var header = $"<{pri}>1 {System.DateTimeOffset.Now.ToString("yyyy-MM-ddTHH:mm:ss.fffzzz", System.Globalization.CultureInfo.InvariantCulture)} " +
                      $"{host} TORMERO {System.Environment.ProcessId} {msgId} " +
                      $"[tormero@32473{pd}] ";
         // The UTF-8 byte order mark before the message text marks it as UTF-8 in the RFC 5424

@@ -74,7 +74,7 @@ public sealed class AuditSchedule
         File.WriteAllText(files[2], FleetExport.Csv(FleetExport.ChangeColumns, changes), new UTF8Encoding(true));
         // LastUtc is recorded only after all three files are written; a failed write leaves the
         // audit due and the period unchanged.
-        LastUtc = utcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+        LastUtc = utcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
         Save(console);
         return files;
     }

@@ -52,7 +52,7 @@ public sealed partial class FleetConsole
         lock (_gate)
         {
             if (m.CertPin is null && seen is not null) m.CertPin = seen;
-            if (error is null) m.LastSeenUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            if (error is null) m.LastSeenUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
             m.LastError = error;
             m.NextPoll = DateTime.UtcNow + PollEvery;
             // A machine still in the list is saved; one removed while it was polled stays removed.

@@ -61,7 +61,7 @@ public sealed partial class FleetConsole : IDisposable
             var m = new FleetMachine
             {
                 Id = Convert.ToHexString(RandomNumberGenerator.GetBytes(5)).ToLowerInvariant(),
-                Url = url, Token = Secret.Protect(token.Trim()), Name = (name ?? "").Trim(), AddedUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+                Url = url, Token = Secret.Protect(token.Trim()), Name = (name ?? "").Trim(), AddedUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture),
             };
             _machines.Add(m);
             Save();
@@ -229,7 +229,7 @@ public sealed partial class FleetConsole : IDisposable
         Directory.CreateDirectory(dir);
         var j = Path.Combine(dir, "inventory.json");
         var changes = new List<FleetChange>();
-        var now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+        var now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
         if (File.Exists(j))
             try
             {

@@ -27,7 +27,7 @@ public sealed class TelemetryReport
     {
         // "T" and "Z" are not format specifiers here, so they are copied literally, giving an
         // ISO-8601 UTC stamp to the second.
-        var r = new TelemetryReport { InstallId = installId, Version = SystemScanner.ToolVersion, SubmittedUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ") };
+        var r = new TelemetryReport { InstallId = installId, Version = SystemScanner.ToolVersion, SubmittedUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture) };
 
         // Only the first instance is read, thanks to the break. The same pattern keeps the CPU and
         // board to one entry on multi-socket or multi-board results.

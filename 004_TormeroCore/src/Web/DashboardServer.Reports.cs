@@ -269,7 +269,7 @@ public sealed partial class DashboardServer
                     var p = new FleetPolicy
                     {
                         Version = (old?.Version ?? 0) + 1,
-                        UpdatedUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+                        UpdatedUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture),
                         Publisher = Environment.MachineName,
                     };
                     lock (_gate) if (Flag(body, "rules")) p.Thresholds = new(_sampler.Thresholds);
