@@ -284,7 +284,7 @@ public sealed class UpdateWorker : BackgroundService
             // signature and the signer name. The installer may have changed on disk since it was
             // recorded.
             if (!string.Equals(UpdateClient.Sha256File(msi), parts[2].Trim(), StringComparison.OrdinalIgnoreCase)
-                || !verified || (signer?.IndexOf(UpdateClient.DefaultPublisher, StringComparison.OrdinalIgnoreCase) ?? -1) < 0)
+                || !verified || signer is null || !UpdateClient.PublisherMatches(signer, UpdateClient.DefaultPublisher))
             {
                 _log.LogWarning("the waiting update {Version} no longer verifies; it will be downloaded again", parts[0]);
                 File.Delete(ReadyFile);

@@ -58,7 +58,7 @@ public sealed class UpdateClient : IDisposable
     public const string DefaultPublisher = "EXAMPLE PUBLISHER LTD";
 
     /// <param name="checkUrl">Full check endpoint. Defaults to TORMERO_UPDATE_URL, then the built-in endpoint.</param>
-    /// <param name="publisher">Authenticode publisher the installer must be signed by (substring, case-insensitive).</param>
+    /// <param name="publisher">Authenticode publisher the installer must be signed by (whole name or CN, case-insensitive).</param>
     /// <param name="http">Optional client (tests).</param>
     public UpdateClient(string? checkUrl = null, string? publisher = null, HttpClient? http = null)
     {
@@ -314,9 +314,9 @@ public sealed class UpdateClient : IDisposable
                 throw new InvalidOperationException(
                     $"the download is not validly signed ({subject}). File discarded.");
 
-            // A missing subject is rejected. Otherwise the pinned publisher only has to appear
-            // somewhere in it, ignoring case.
-            if (subject is null || subject.IndexOf(_publisher, StringComparison.OrdinalIgnoreCase) < 0)
+            // A missing subject is rejected. Otherwise the pinned publisher must equal the whole
+            // subject or its CN value, ignoring case.
+            if (subject is null || !PublisherMatches(subject, _publisher))
                 throw new InvalidOperationException(
                     $"unexpected publisher '{subject}' (expected '{_publisher}'). File discarded.");
 
@@ -387,6 +387,19 @@ public sealed class UpdateClient : IDisposable
     }
 
     private static void TryDelete(string p) { try { if (File.Exists(p)) File.Delete(p); } catch { } }
+
+    public static bool PublisherMatches(string subject, string publisher)
+    {
+        if (string.Equals(subject.Trim(), publisher, StringComparison.OrdinalIgnoreCase)) return true;
+        foreach (var part in subject.Split(','))
+        {
+            var kv = part.Split('=', 2);
+            if (kv.Length == 2 && kv[0].Trim().Equals("CN", StringComparison.OrdinalIgnoreCase)
+                && string.Equals(kv[1].Trim().Trim('"'), publisher, StringComparison.OrdinalIgnoreCase))
+                return true;
+        }
+        return false;
+    }
 
     private static string? Str(JsonElement e, string n) =>
         e.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
