@@ -388,9 +388,9 @@ namespace Tormero.Core
             double? d = radiusPt1.HorizontalDistance(radiusPt2);
             double sum = radius1 + radius2;
 
-            // When the centres are further apart than the two radii added together, the circles
-            // cannot meet.
-            if (!d.HasValue || (sum < d.Value))
+            // When the centres are further apart than the two radii added together, or one circle
+            // lies wholly inside the other, the circles cannot meet.
+            if (!d.HasValue || (sum < d.Value) || (Math.Abs(radius1 - radius2) > d.Value))
                 // no intersection
                 return new List<ILocation>();
 

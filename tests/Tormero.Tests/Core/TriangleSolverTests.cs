@@ -23,4 +23,11 @@ public class TriangleSolverTests
         Assert.Equal(1.5 * Math.PI, curve.Delta!.Value, 9);
         Assert.Equal(150 * Math.PI, curve.Length!.Value, 6);
     }
+
+    [Fact]
+    public void A_circle_inside_another_meets_it_nowhere()
+    {
+        Assert.Empty(VectorMath.ArcXArc(new Location(0, 0, 0), 10, new Location(1, 0, 0), 2));
+        Assert.Equal(2, VectorMath.ArcXArc(new Location(0, 0, 0), 5, new Location(6, 0, 0), 5).Count);
+    }
 }
