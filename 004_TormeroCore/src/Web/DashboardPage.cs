@@ -471,7 +471,7 @@ function translateDom(root){
   });
 }
 translateDom(document.body);
-const esc = s => (s==null?'':(''+s)).replace(/&/g,'&amp;').replace(/</g,'&lt;').replace(/>/g,'&gt;');
+const esc = s => (s==null?'':(''+s)).replace(/&/g,'&amp;').replace(/</g,'&lt;').replace(/>/g,'&gt;').replace(/"/g,'&quot;');
 function fmt(v){ if(v===undefined||v===null) return '-'; return Math.abs(v)>=100?Math.round(v):(Math.round(v*100)/100); }
 function num(n){ return n==null?'-':Number(n).toLocaleString(); }
 
