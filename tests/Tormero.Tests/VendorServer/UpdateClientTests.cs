@@ -4,7 +4,6 @@ using Tormero.Service;
 
 namespace Tormero.Tests.Vendor;
 
-// Out of the test build until UpdateClient is in Tormero.Core's build (issue 4); see Tormero.Tests.csproj.
 public class UpdateClientTests : VendorServerTest
 {
     [Fact]
