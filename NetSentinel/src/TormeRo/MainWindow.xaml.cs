@@ -124,9 +124,9 @@ namespace TormeRo
                 ByteArray[1] = USB_CMD_READ;
                 ByteArray[2] = USB_SUBCMD_FIRMWARE;
 
-                bool USB_busy = USB_device.Write(ByteArray);
-                USB_busy = USB_device.Read(ByteArray);
-                ShowConnectionState(USB_busy);
+                bool USB_ok = USB_device.Write(ByteArray);
+                USB_ok = USB_device.Read(ByteArray);
+                ShowConnectionState(USB_ok);
 
                 // The firmware version is packed into one byte: the high nibble is the major
                 // number and the low nibble the minor. For example, 0x12 is shown as "1.2".
@@ -284,8 +284,8 @@ namespace TormeRo
         {
             byte[] ByteArray = UsbReport.MatrixSet(Matrix_18x14);
 
-            bool USB_busy = USB_device.Write(ByteArray);
-            ShowConnectionState(USB_busy);
+            bool USB_ok = USB_device.Write(ByteArray);
+            ShowConnectionState(USB_ok);
 
             // The matrix settings go out above in one packet. The timer then sends the column
             // packets, starting from column 0.
@@ -322,8 +322,8 @@ namespace TormeRo
                     // StartColumn it was filled from.
                     DeviceReadWrite.StartColumn += COLUMNS_PER_EEPROM_PAGE;
                     
-                    bool USB_busy = USB_device.Write(ByteArray);
-                    ShowConnectionState(USB_busy);
+                    bool USB_ok = USB_device.Write(ByteArray);
+                    ShowConnectionState(USB_ok);
                 }
             }
             // чтение устройства
@@ -338,9 +338,9 @@ namespace TormeRo
                     ByteArray[0] = USB_REPORT_ID;
                     ByteArray[1] = USB_CMD_READ;
                     ByteArray[2] = USB_SUBCMD_MATRIX_SET;
-                    bool USB_busy = USB_device.Write(ByteArray);
-                    USB_busy = USB_device.Read(ByteArray);               // читаем ответ устройства с данными
-                    ShowConnectionState(USB_busy);
+                    bool USB_ok = USB_device.Write(ByteArray);
+                    USB_ok = USB_device.Read(ByteArray);                 // читаем ответ устройства с данными
+                    ShowConnectionState(USB_ok);
                     
                     // если устройство вернуло адекватные значения, значит, все ок
                     if (ByteArray[USB_DATA_POS + MATRIX_SHOW_OPTIONS_OFFSET] <= OPTIONS_MASK)
@@ -411,9 +411,9 @@ namespace TormeRo
                     ByteArray[2] = USB_SUBCMD_COLUMN_SET;
                     ByteArray[3] = DeviceReadWrite.StartColumn;
 
-                    bool USB_busy = USB_device.Write(ByteArray);
-                    USB_busy = USB_device.Read(ByteArray);
-                    ShowConnectionState(USB_busy);
+                    bool USB_ok = USB_device.Write(ByteArray);
+                    USB_ok = USB_device.Read(ByteArray);
+                    ShowConnectionState(USB_ok);
 
                     // This reverses the column write layout: 8 bytes per column, start and end
                     // indices as 1-based little-endian ushorts, then the multiplier scaled by

@@ -187,11 +187,11 @@ namespace TormeRo
                 
                         // The index is taken from between the brackets of "Column[n]". A
                         // non-numeric index stops reading the columns.
-                        int I1 = TempString.ToString().IndexOf("[");
-                        int I2 = TempString.ToString().IndexOf("]");
+                        int OpenBracket = TempString.ToString().IndexOf("[");
+                        int CloseBracket = TempString.ToString().IndexOf("]");
 
                         int ColumnIndex = 0;
-                        if (!int.TryParse(TempString.ToString().Substring(I1 + 1, I2 - I1 - 1), out ColumnIndex))
+                        if (!int.TryParse(TempString.ToString().Substring(OpenBracket + 1, CloseBracket - OpenBracket - 1), out ColumnIndex))
                         {
                             break;
                         }
