@@ -121,8 +121,8 @@ namespace TormeRo
                 // subcommand, byte 3 the starting column, and data begins at byte 4.
                 byte[] ByteArray = new byte[USB_PACKET_SIZE];
                 ByteArray[0] = USB_REPORT_ID;
-                ByteArray[1] = USB_CMD_READ;
-                ByteArray[2] = USB_SUBCMD_FIRMWARE;
+                ByteArray[USB_CMD_POS] = USB_CMD_READ;
+                ByteArray[USB_SUBCMD_POS] = USB_SUBCMD_FIRMWARE;
 
                 bool USB_ok = USB_device.Write(ByteArray);
                 USB_ok = USB_device.Read(ByteArray);
@@ -130,7 +130,7 @@ namespace TormeRo
 
                 // The firmware version is packed into one byte: the high nibble is the major
                 // number and the low nibble the minor. For example, 0x12 is shown as "1.2".
-                byte Firmware = ByteArray[4];
+                byte Firmware = ByteArray[USB_DATA_POS];
                 FirmwareTextBlock.Text = FirmwareVersionPhrase + (Firmware >> 4).ToString() + "." + (Firmware & 0x0F).ToString();
                 
                 // начиная процесс чтения данных, стартуем с заполнения данных в матрице
@@ -336,8 +336,8 @@ namespace TormeRo
                     ProgressBar.Show();
                     byte[] ByteArray = new byte[USB_PACKET_SIZE];
                     ByteArray[0] = USB_REPORT_ID;
-                    ByteArray[1] = USB_CMD_READ;
-                    ByteArray[2] = USB_SUBCMD_MATRIX_SET;
+                    ByteArray[USB_CMD_POS] = USB_CMD_READ;
+                    ByteArray[USB_SUBCMD_POS] = USB_SUBCMD_MATRIX_SET;
                     bool USB_ok = USB_device.Write(ByteArray);
                     USB_ok = USB_device.Read(ByteArray);                 // читаем ответ устройства с данными
                     ShowConnectionState(USB_ok);
@@ -347,27 +347,27 @@ namespace TormeRo
                     {
                         byte[] GRBArray = new byte[3];
 
-                        for (byte i = 0; i < 3; i++) 
+                        for (byte i = 0; i < MATRIX_LOW_COLOR_SIZE; i++) 
                             GRBArray[i] = ByteArray[USB_DATA_POS + MATRIX_LOW_COLOR_OFFSET + i];
                         Matrix_18x14.ColorProfile.LowZone = GRBArrayToRGBColorString(GRBArray);
 
-                        for (byte i = 0; i < 3; i++) 
+                        for (byte i = 0; i < MATRIX_MIDDLE_COLOR_SIZE; i++) 
                             GRBArray[i] = ByteArray[USB_DATA_POS + MATRIX_MIDDLE_COLOR_OFFSET + i];
                         Matrix_18x14.ColorProfile.MiddleZone = GRBArrayToRGBColorString(GRBArray);
 
-                        for (byte i = 0; i < 3; i++) 
+                        for (byte i = 0; i < MATRIX_HIGH_COLOR_SIZE; i++) 
                             GRBArray[i] = ByteArray[USB_DATA_POS + MATRIX_HIGH_COLOR_OFFSET + i];
                         Matrix_18x14.ColorProfile.HighZone = GRBArrayToRGBColorString(GRBArray);
 
-                        for (byte i = 0; i < 3; i++) 
+                        for (byte i = 0; i < MATRIX_PEAK_COLOR_SIZE; i++) 
                             GRBArray[i] = ByteArray[USB_DATA_POS + MATRIX_PEAK_COLOR_OFFSET + i];
                         Matrix_18x14.ColorProfile.Peak = GRBArrayToRGBColorString(GRBArray);
 
-                        for (byte i = 0; i < 3; i++) 
+                        for (byte i = 0; i < MATRIX_BACKGROUND_SIZE; i++) 
                             GRBArray[i] = ByteArray[USB_DATA_POS + MATRIX_BACKGROUND_OFFSET + i];
                         Matrix_18x14.ColorProfile.Background = GRBArrayToRGBColorString(GRBArray);
 
-                        for (byte i = 0; i < 3; i++) 
+                        for (byte i = 0; i < MATRIX_FRAME_COLOR_SIZE; i++) 
                             GRBArray[i] = ByteArray[USB_DATA_POS + MATRIX_FRAME_COLOR_OFFSET + i];
                         Matrix_18x14.ColorProfile.Frame = GRBArrayToRGBColorString(GRBArray);
 
@@ -407,9 +407,9 @@ namespace TormeRo
                 {
                     byte[] ByteArray = new byte[USB_PACKET_SIZE];
                     ByteArray[0] = USB_REPORT_ID;
-                    ByteArray[1] = USB_CMD_READ;
-                    ByteArray[2] = USB_SUBCMD_COLUMN_SET;
-                    ByteArray[3] = DeviceReadWrite.StartColumn;
+                    ByteArray[USB_CMD_POS] = USB_CMD_READ;
+                    ByteArray[USB_SUBCMD_POS] = USB_SUBCMD_COLUMN_SET;
+                    ByteArray[USB_COLUMN_POS] = DeviceReadWrite.StartColumn;
 
                     bool USB_ok = USB_device.Write(ByteArray);
                     USB_ok = USB_device.Read(ByteArray);
@@ -418,13 +418,13 @@ namespace TormeRo
                     // This reverses the column write layout: 8 bytes per column, start and end
                     // indices as 1-based little-endian ushorts, then the multiplier scaled by
                     // 10000. A device value of 1 becomes FreqIndexStart 0.
-                    for (byte i = 0; i < 4; i++)
+                    for (byte i = 0; i < COLUMNS_PER_EEPROM_PAGE; i++)
                     {
                         // читаем индекс начала
                         Matrix_18x14.Columns[DeviceReadWrite.StartColumn + i].FreqIndexStart = (ushort)((ByteArray[USB_DATA_POS + i * COLUMN_SETTINGS_SIZE] 
                                                                                                         | ByteArray[USB_DATA_POS + 1 + i * COLUMN_SETTINGS_SIZE] << 8) - 1);
                         // читаем индекс конца
-                        Matrix_18x14.Columns[DeviceReadWrite.StartColumn + i].FreqIndexEnd = (ushort)((ByteArray[USB_DATA_POS + 2 + i * COLUMN_SETTINGS_SIZE] 
+                        Matrix_18x14.Columns[DeviceReadWrite.StartColumn + i].FreqIndexEnd = (ushort)((ByteArray[USB_DATA_POS + COLUMN_FREQ_END_OFFSET + i * COLUMN_SETTINGS_SIZE] 
                                                                                                         | ByteArray[USB_DATA_POS + 3 + i * COLUMN_SETTINGS_SIZE] << 8) - 1);
                         // наконец, читаем множитель
                         uint Mul = 0;

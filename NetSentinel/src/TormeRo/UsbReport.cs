@@ -68,33 +68,33 @@ namespace TormeRo
         {
             byte[] ByteArray = new byte[USB_PACKET_SIZE];
             ByteArray[0] = USB_REPORT_ID;
-            ByteArray[1] = USB_CMD_WRITE;
-            ByteArray[2] = USB_SUBCMD_MATRIX_SET;
+            ByteArray[USB_CMD_POS] = USB_CMD_WRITE;
+            ByteArray[USB_SUBCMD_POS] = USB_SUBCMD_MATRIX_SET;
 
             byte[] GRBArray = new byte[3];
 
             GRBArray = RGBColorStringToGRBArray(Matrix_18x14.ColorProfile.LowZone);
-            for (byte i = 0; i < 3; i++) 
+            for (byte i = 0; i < MATRIX_LOW_COLOR_SIZE; i++) 
                 ByteArray[USB_DATA_POS + MATRIX_LOW_COLOR_OFFSET + i] = GRBArray[i];
 
             GRBArray = RGBColorStringToGRBArray(Matrix_18x14.ColorProfile.MiddleZone);
-            for (byte i = 0; i < 3; i++) 
+            for (byte i = 0; i < MATRIX_MIDDLE_COLOR_SIZE; i++) 
                 ByteArray[USB_DATA_POS + MATRIX_MIDDLE_COLOR_OFFSET + i] = GRBArray[i];
             
             GRBArray = RGBColorStringToGRBArray(Matrix_18x14.ColorProfile.HighZone);
-            for (byte i = 0; i < 3; i++) 
+            for (byte i = 0; i < MATRIX_HIGH_COLOR_SIZE; i++) 
                 ByteArray[USB_DATA_POS + MATRIX_HIGH_COLOR_OFFSET + i] = GRBArray[i];
 
             GRBArray = RGBColorStringToGRBArray(Matrix_18x14.ColorProfile.Peak);
-            for (byte i = 0; i < 3; i++) 
+            for (byte i = 0; i < MATRIX_PEAK_COLOR_SIZE; i++) 
                 ByteArray[USB_DATA_POS + MATRIX_PEAK_COLOR_OFFSET + i] = GRBArray[i];
 
             GRBArray = RGBColorStringToGRBArray(Matrix_18x14.ColorProfile.Background);
-            for (byte i = 0; i < 3; i++) 
+            for (byte i = 0; i < MATRIX_BACKGROUND_SIZE; i++) 
                 ByteArray[USB_DATA_POS + MATRIX_BACKGROUND_OFFSET + i] = GRBArray[i];
 
             GRBArray = RGBColorStringToGRBArray(Matrix_18x14.ColorProfile.Frame);
-            for (byte i = 0; i < 3; i++) 
+            for (byte i = 0; i < MATRIX_FRAME_COLOR_SIZE; i++) 
                 ByteArray[USB_DATA_POS + MATRIX_FRAME_COLOR_OFFSET + i] = GRBArray[i];
 
             // The middle-zone bounds are sent as single bytes, with no range check here.
@@ -120,9 +120,9 @@ namespace TormeRo
         {
             byte[] ByteArray = new byte[USB_PACKET_SIZE];
             ByteArray[0] = USB_REPORT_ID;
-            ByteArray[1] = USB_CMD_WRITE;
-            ByteArray[2] = USB_SUBCMD_COLUMN_SET;
-            ByteArray[3] = StartColumn;
+            ByteArray[USB_CMD_POS] = USB_CMD_WRITE;
+            ByteArray[USB_SUBCMD_POS] = USB_SUBCMD_COLUMN_SET;
+            ByteArray[USB_COLUMN_POS] = StartColumn;
 
             for (byte i = 0; i < COLUMNS_PER_EEPROM_PAGE; i++)
             {
@@ -133,13 +133,13 @@ namespace TormeRo
                 
                 // потом запихаем индекс конца
                 FreqIndex = (uint)Matrix_18x14.Columns[StartColumn + i].FreqIndexEnd + 1;
-                ByteArray[USB_DATA_POS + 2 + i * COLUMN_SETTINGS_SIZE] = (byte)FreqIndex;
+                ByteArray[USB_DATA_POS + COLUMN_FREQ_END_OFFSET + i * COLUMN_SETTINGS_SIZE] = (byte)FreqIndex;
                 ByteArray[USB_DATA_POS + 3 + i * COLUMN_SETTINGS_SIZE] = (byte)(FreqIndex >> 8);
                 
                 // наконец, надо воткнуть множитель
                 // конвертируем множитель, сохраненный как строку в uint, умножив его на 10000
                 uint Mul = (uint)(float.Parse(Matrix_18x14.Columns[StartColumn + i].Multiplier) * UINT_FLOAT_MULTIPLIER);
-                ByteArray[USB_DATA_POS + 4 + i * COLUMN_SETTINGS_SIZE] = (byte)Mul;
+                ByteArray[USB_DATA_POS + COLUMN_MULTIPLIER_OFFSET + i * COLUMN_SETTINGS_SIZE] = (byte)Mul;
                 ByteArray[USB_DATA_POS + 5 + i * COLUMN_SETTINGS_SIZE] = (byte)(Mul >> 8);
                 ByteArray[USB_DATA_POS + 6 + i * COLUMN_SETTINGS_SIZE] = (byte)(Mul >> 16);
                 ByteArray[USB_DATA_POS + 7 + i * COLUMN_SETTINGS_SIZE] = (byte)(Mul >> 24);
