@@ -162,22 +162,22 @@ public sealed partial class TormeroUpgrade : MonoBehaviour
         // A touch counts only when the latch reports it; the latch receives both the hit and the
         // near-surface flag.
         bool touched = hologramLatch.Step(best != null, anyTouchSurface);
-        UiTarget target2 = touched ? best : null;
-        int hand2 = bestHand; Vector3 plane2 = bestLocal;
+        UiTarget chosen = touched ? best : null;
+        int chosenHand = bestHand; Vector3 chosenPlane = bestLocal;
         // A ray press takes precedence over a touch in the same frame. touched is cleared so a
         // resulting colour drag follows the ray and trigger rules.
-        if (rayBest != null && presses[rayHand]) { target2 = rayBest; hand2 = rayHand; plane2 = rayLocal; touched = false; }
-        if (target2 == null) return;
-        Pulse(hand2); Call(core, "Effect", "click"); React();
+        if (rayBest != null && presses[rayHand]) { chosen = rayBest; chosenHand = rayHand; chosenPlane = rayLocal; touched = false; }
+        if (chosen == null) return;
+        Pulse(chosenHand); Call(core, "Effect", "click"); React();
         // The latch is reset after any activation, so the same contact cannot fire again until the
         // latch is re-armed.
         hologramLatch.Reset();
-        if (target2.colour != null)
+        if (chosen.colour != null)
         {
-            capture = target2; captureHand = hand2; captureTouch = touched;
-            target2.colour(PickerUV(target2, plane2));
+            capture = chosen; captureHand = chosenHand; captureTouch = touched;
+            chosen.colour(PickerUV(chosen, chosenPlane));
         }
-        else { holoReadyAt = Time.unscaledTime + 0.24f; target2.click?.Invoke(); }
+        else { holoReadyAt = Time.unscaledTime + 0.24f; chosen.click?.Invoke(); }
     }
 
     void CleanupHologram()

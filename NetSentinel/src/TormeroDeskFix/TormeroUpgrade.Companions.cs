@@ -162,7 +162,7 @@ namespace TormeroDeskFix
                 Vector3 toward=petRoot.transform.position-head.position;toward.y=0;
                 if(toward.sqrMagnitude>.001f)petRoot.transform.rotation=Quaternion.LookRotation(toward);
             }
-            bool hand=false;
+            bool touching=false;
             for(int i=0;i<2;i++)
             {
                 Transform t=Read<Transform>(core,i==0?"left":"right");
@@ -170,7 +170,7 @@ namespace TormeroDeskFix
                 // body's origin.
                 if(t!=null&&Vector3.Distance(t.position,petBody.transform.TransformPoint(new Vector3(0,.13f,0)))<.12f)
                 {
-                    hand=true;
+                    touching=true;
                     // Happiness is set only when contact begins, not while the hand stays, and at
                     // most once every 0.4 s, so resting a hand gives one pulse.
                     if(!petContact&&now>petTouchAt)
@@ -179,7 +179,7 @@ namespace TormeroDeskFix
                     }
                 }
             }
-            petContact=hand;
+            petContact=touching;
             bool happy=now<petHappyUntil;
             AudioSource music=Read<AudioSource>(core,"music");
             // The pet dances either for the timed dance window or while music plays with a beat

@@ -194,11 +194,11 @@ public sealed partial class TormeroUpgrade : MonoBehaviour
 
         // Each trigger is an edge, not a level: holding a trigger down must not
         // repeat presses.
-        bool lgrip = GrabFix.Trigger(0), rgrip = GrabFix.Trigger(1);
+        bool leftTrigger = GrabFix.Trigger(0), rightTrigger = GrabFix.Trigger(1);
         // Both edges are computed before the previous state is overwritten. Each trigger's
         // previous state is updated once per frame, even for the hand holding the phone.
-        bool[] rising = { lgrip && !triggerWasDown[0], rgrip && !triggerWasDown[1] };
-        triggerWasDown[0] = lgrip; triggerWasDown[1] = rgrip;
+        bool[] rising = { leftTrigger && !triggerWasDown[0], rightTrigger && !triggerWasDown[1] };
+        triggerWasDown[0] = leftTrigger; triggerWasDown[1] = rightTrigger;
 
         // Point and click: a ray follows each free hand, and a trigger press
         // activates the pad the ray hits.
@@ -248,8 +248,8 @@ public sealed partial class TormeroUpgrade : MonoBehaviour
             priorTouch[hand] = finger; havePriorTouch[hand] = true;
 
             Vector3 direction = wrist.forward;
-            var right = InputDevices.GetDeviceAtXRNode(hand == 0 ? XRNode.LeftHand : XRNode.RightHand);
-            if (head != null && right.TryGetFeatureValue(CommonUsages.deviceRotation, out Quaternion grip))
+            var device = InputDevices.GetDeviceAtXRNode(hand == 0 ? XRNode.LeftHand : XRNode.RightHand);
+            if (head != null && device.TryGetFeatureValue(CommonUsages.deviceRotation, out Quaternion grip))
                 if (InputDevices.GetDeviceAtXRNode(XRNode.Head).TryGetFeatureValue(CommonUsages.deviceRotation, out Quaternion headRotation))
                     direction = head.rotation * Quaternion.Inverse(headRotation) * grip * Vector3.forward;
             Vector3 localDirection = phoneScreen.transform.InverseTransformDirection(direction);

@@ -193,7 +193,7 @@ namespace TormeroDeskFix
             // A summon is refused when that hand holds the phone or grips the menu, or while a
             // photo or clean capture is running.
             if (disk == null || Read<bool>(core, "photoBusy") || cleanCapture || phoneHand == hand || (menuGripHand == hand && menuGrip != null)) return;
-            var hiddenPoint = Read<Transform>(core, hand == 0 ? "left" : "right"); if (hiddenPoint == null) return;
+            var handPoint = Read<Transform>(core, hand == 0 ? "left" : "right"); if (handPoint == null) return;
             trickHand = hand; trickHolder = null; trickAt = Time.unscaledTime; trickState = TrickState.Summoning;
             Set(core, "held", false); Set(core, "flight", false); Set(core, "menuOpen", false); menu.SetActive(false);
             Set(core, "status", "Disk summoned — grip to catch");

@@ -97,8 +97,8 @@ namespace TormeroDeskFix
             HubRow(options, "Input and controls", 1, () => { settingsTab = 2; Navigate("Settings"); });
             HubRow(options, "Extras & tricks", 2, () => Navigate("Extras"));
 
-            GameObject core3 = AngularPlate("TORMERO core", parent, Vector3.zero, .335f, .335f, .29f);
-            GameObject emblem = Node("Layered triangle emblem", core3.transform, new Vector3(0f, .115f, -.012f));
+            GameObject corePlate = AngularPlate("TORMERO core", parent, Vector3.zero, .335f, .335f, .29f);
+            GameObject emblem = Node("Layered triangle emblem", corePlate.transform, new Vector3(0f, .115f, -.012f));
             emblem.transform.localScale = Vector3.one * .32f;
             Stroke(emblem.transform, new[] { new Vector3(-.100f, .064f, 0f), new Vector3(.100f, .064f, 0f), new Vector3(0f, -.095f, 0f), new Vector3(-.100f, .064f, 0f) }, .004f);
             Stroke(emblem.transform, new[] { new Vector3(-.065f, .039f, 0f), new Vector3(0f, -.005f, 0f), new Vector3(.065f, .039f, 0f) }, .005f);

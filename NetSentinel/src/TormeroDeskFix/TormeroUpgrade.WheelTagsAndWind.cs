@@ -18,56 +18,56 @@ namespace TormeroDeskFix
                 MakeMenuButton((settingsTab == index ? "• " : "") + names[index], new Vector3((index - 1.5f) * .164f, .30f, 0), new Vector2(.155f, .055f), () => SetSettingsTab(index));
             }
 
-            float leftA = .185f, leftB = .066f, leftC = -.053f, leftD = -.172f, rowHeight = .078f;
+            float rowA = .185f, rowB = .066f, rowC = -.053f, rowD = -.172f, rowHeight = .078f;
             if (settingsTab == 0)
             {
-                MenuCard("PRESET", useCustom ? "CUSTOM" : ThemeNames[prefs.theme].ToUpperInvariant(), -.17f, leftA, CycleTheme, rowHeight);
-                MenuCard("CUSTOM COLOUR", "OPEN WHEEL", .17f, leftA, () => Navigate("Colour"), rowHeight);
+                MenuCard("PRESET", useCustom ? "CUSTOM" : ThemeNames[prefs.theme].ToUpperInvariant(), -.17f, rowA, CycleTheme, rowHeight);
+                MenuCard("CUSTOM COLOUR", "OPEN WHEEL", .17f, rowA, () => Navigate("Colour"), rowHeight);
                 // Size steps by 0.15 from 0.65 and wraps to 0.65 once it reaches about 1.40; the
                 // 1.39 threshold absorbs float error from repeated addition.
-                MenuCard("MENU SIZE", prefs.size.ToString("0.00"), -.17f, leftB, () => { prefs.size = prefs.size >= 1.39f ? .65f : prefs.size + .15f; Changed(); Call(core, "BuildMenu"); }, rowHeight);
+                MenuCard("MENU SIZE", prefs.size.ToString("0.00"), -.17f, rowB, () => { prefs.size = prefs.size >= 1.39f ? .65f : prefs.size + .15f; Changed(); Call(core, "BuildMenu"); }, rowHeight);
                 // Glass opacity steps 0.06, 0.10 … 0.34 and then wraps back to 0.06.
-                MenuCard("GLASS", Mathf.RoundToInt(menuOpacity.Value * 100) + "%", .17f, leftB, () => { menuOpacity.Value = menuOpacity.Value >= .34f ? .06f : menuOpacity.Value + .04f; Call(core, "BuildMenu"); }, rowHeight);
-                MenuCard("VOICE", VoiceName().ToUpperInvariant(), -.17f, leftC, () => { CycleVoice(); Call(core, "BuildMenu"); }, rowHeight);
-                MenuCard("GREETING", greetingOn.Value ? "ON" : "OFF", .17f, leftC, () => Flip(greetingOn), rowHeight);
-                MenuCard("VOICE VOLUME", Mathf.RoundToInt(prefs.voiceVolume * 100) + "%", -.17f, leftD, () => { prefs.voiceVolume = prefs.voiceVolume >= .99f ? 0 : prefs.voiceVolume + .1f; Changed(); Call(core, "BuildMenu"); }, rowHeight);
+                MenuCard("GLASS", Mathf.RoundToInt(menuOpacity.Value * 100) + "%", .17f, rowB, () => { menuOpacity.Value = menuOpacity.Value >= .34f ? .06f : menuOpacity.Value + .04f; Call(core, "BuildMenu"); }, rowHeight);
+                MenuCard("VOICE", VoiceName().ToUpperInvariant(), -.17f, rowC, () => { CycleVoice(); Call(core, "BuildMenu"); }, rowHeight);
+                MenuCard("GREETING", greetingOn.Value ? "ON" : "OFF", .17f, rowC, () => Flip(greetingOn), rowHeight);
+                MenuCard("VOICE VOLUME", Mathf.RoundToInt(prefs.voiceVolume * 100) + "%", -.17f, rowD, () => { prefs.voiceVolume = prefs.voiceVolume >= .99f ? 0 : prefs.voiceVolume + .1f; Changed(); Call(core, "BuildMenu"); }, rowHeight);
                 // The disk mesh is rebuilt before the menu so the new skin is visible immediately.
-                MenuCard("DISK SKIN", (prefs.skin + 1).ToString(), .17f, leftD, () => { prefs.skin = (prefs.skin + 1) % 3; Call(core, "BuildDisk"); Changed(); Call(core, "BuildMenu"); }, rowHeight);
+                MenuCard("DISK SKIN", (prefs.skin + 1).ToString(), .17f, rowD, () => { prefs.skin = (prefs.skin + 1) % 3; Call(core, "BuildDisk"); Changed(); Call(core, "BuildMenu"); }, rowHeight);
             }
             else if (settingsTab == 1)
             {
-                MenuCard("NAME TAGS", prefs.tags ? "ON" : "OFF", -.17f, leftA, () => { prefs.tags = !prefs.tags; Changed(); Call(core, "BuildMenu"); }, rowHeight);
-                MenuCard("PLATFORM LABEL", tagPlatform.Value ? "ON" : "OFF", .17f, leftA, () => Flip(tagPlatform), rowHeight);
-                MenuCard("FONT", tagFont.Value == 0 ? "DEFAULT" : "MONO", -.17f, leftB, () => { tagFont.Value = 1 - tagFont.Value; Call(core, "BuildMenu"); }, rowHeight);
-                MenuCard("SIZE", tagScale.Value.ToString("0.0") + "x", .17f, leftB, () => { tagScale.Value = tagScale.Value >= 1.59f ? .6f : tagScale.Value + .2f; Call(core, "BuildMenu"); }, rowHeight);
-                MenuCard("COLOUR", tagPlayerColour.Value ? "PLAYER" : "THEME", -.17f, leftC, () => Flip(tagPlayerColour), rowHeight);
-                MenuCard("BOLD NAMES", tagBold.Value ? "ON" : "OFF", .17f, leftC, () => Flip(tagBold), rowHeight);
-                MenuCard("YOUR FPS", localFps.Value ? "ON" : "OFF", -.17f, leftD, () => Flip(localFps), rowHeight);
-                MenuCard("LOCAL BADGE", clientBadge.Value ? "ON" : "OFF", .17f, leftD, () => Flip(clientBadge), rowHeight);
+                MenuCard("NAME TAGS", prefs.tags ? "ON" : "OFF", -.17f, rowA, () => { prefs.tags = !prefs.tags; Changed(); Call(core, "BuildMenu"); }, rowHeight);
+                MenuCard("PLATFORM LABEL", tagPlatform.Value ? "ON" : "OFF", .17f, rowA, () => Flip(tagPlatform), rowHeight);
+                MenuCard("FONT", tagFont.Value == 0 ? "DEFAULT" : "MONO", -.17f, rowB, () => { tagFont.Value = 1 - tagFont.Value; Call(core, "BuildMenu"); }, rowHeight);
+                MenuCard("SIZE", tagScale.Value.ToString("0.0") + "x", .17f, rowB, () => { tagScale.Value = tagScale.Value >= 1.59f ? .6f : tagScale.Value + .2f; Call(core, "BuildMenu"); }, rowHeight);
+                MenuCard("COLOUR", tagPlayerColour.Value ? "PLAYER" : "THEME", -.17f, rowC, () => Flip(tagPlayerColour), rowHeight);
+                MenuCard("BOLD NAMES", tagBold.Value ? "ON" : "OFF", .17f, rowC, () => Flip(tagBold), rowHeight);
+                MenuCard("YOUR FPS", localFps.Value ? "ON" : "OFF", -.17f, rowD, () => Flip(localFps), rowHeight);
+                MenuCard("LOCAL BADGE", clientBadge.Value ? "ON" : "OFF", .17f, rowD, () => Flip(clientBadge), rowHeight);
             }
             else if (settingsTab == 2)
             {
                 // Pointer and touch input can never both be off: disabling one forces the other
                 // on.
-                MenuCard("POINTER", rayInput.Value ? "ON" : "OFF", -.17f, leftA, () => { rayInput.Value = !rayInput.Value; if (!rayInput.Value) touchInput.Value = true; Call(core, "BuildMenu"); }, rowHeight);
-                MenuCard("TOUCH", touchInput.Value ? "ON" : "OFF", .17f, leftA, () => { touchInput.Value = !touchInput.Value; if (!touchInput.Value) rayInput.Value = true; Call(core, "BuildMenu"); }, rowHeight);
-                MenuCard("INPUT HAND", new[] {"BOTH", "LEFT", "RIGHT"}[inputHand.Value], -.17f, leftB, () => { inputHand.Value = (inputHand.Value + 1) % 3; Call(core, "BuildMenu"); }, rowHeight);
-                MenuCard("FEEDBACK", feedbackOn.Value ? "ON" : "OFF", .17f, leftB, () => Flip(feedbackOn), rowHeight);
-                MenuCard("PHONE", phoneOn.Value ? "ON" : "OFF", -.17f, leftC, () => Flip(phoneOn), rowHeight);
-                MenuCard("WRIST RECALL", wristOn.Value ? "ON" : "OFF", .17f, leftC, () => Flip(wristOn), rowHeight);
-                MenuCard("DISK", "RECALL", -.17f, leftD, Recall, rowHeight);
-                MenuCard("PHONE", "DOCK", .17f, leftD, DockPhoneImmediate, rowHeight);
+                MenuCard("POINTER", rayInput.Value ? "ON" : "OFF", -.17f, rowA, () => { rayInput.Value = !rayInput.Value; if (!rayInput.Value) touchInput.Value = true; Call(core, "BuildMenu"); }, rowHeight);
+                MenuCard("TOUCH", touchInput.Value ? "ON" : "OFF", .17f, rowA, () => { touchInput.Value = !touchInput.Value; if (!touchInput.Value) rayInput.Value = true; Call(core, "BuildMenu"); }, rowHeight);
+                MenuCard("INPUT HAND", new[] {"BOTH", "LEFT", "RIGHT"}[inputHand.Value], -.17f, rowB, () => { inputHand.Value = (inputHand.Value + 1) % 3; Call(core, "BuildMenu"); }, rowHeight);
+                MenuCard("FEEDBACK", feedbackOn.Value ? "ON" : "OFF", .17f, rowB, () => Flip(feedbackOn), rowHeight);
+                MenuCard("PHONE", phoneOn.Value ? "ON" : "OFF", -.17f, rowC, () => Flip(phoneOn), rowHeight);
+                MenuCard("WRIST RECALL", wristOn.Value ? "ON" : "OFF", .17f, rowC, () => Flip(wristOn), rowHeight);
+                MenuCard("DISK", "RECALL", -.17f, rowD, Recall, rowHeight);
+                MenuCard("PHONE", "DOCK", .17f, rowD, DockPhoneImmediate, rowHeight);
             }
             else
             {
-                MenuCard("WIND", "LOCAL EFFECTS", -.17f, leftA, () => Navigate("Wind"), rowHeight);
-                MenuCard("YOUR FPS", localFps.Value ? "ON" : "OFF", .17f, leftA, () => Flip(localFps), rowHeight);
-                MenuCard("VISUALISER", visualiserOn.Value ? "ON" : "OFF", -.17f, leftB, () => Flip(visualiserOn), rowHeight);
-                MenuCard("ASSISTANT ORB", orbOn.Value ? "ON" : "OFF", .17f, leftB, () => Flip(orbOn), rowHeight);
-                MenuCard("DESK LIGHTS", lightsOn.Value ? "REACTIVE" : "STEADY", -.17f, leftC, () => Flip(lightsOn), rowHeight);
-                MenuCard("DISK ANIMATION", animationOn.Value ? "ON" : "OFF", .17f, leftC, () => Flip(animationOn), rowHeight);
-                MenuCard("PHOTO", "CAPTURE", -.17f, leftD, () => ((MonoBehaviour)core).StartCoroutine((IEnumerator)Call(core, "Photo")), rowHeight);
-                MenuCard("PARKOUR", "TIMER", .17f, leftD, () => Navigate("Timer"), rowHeight);
+                MenuCard("WIND", "LOCAL EFFECTS", -.17f, rowA, () => Navigate("Wind"), rowHeight);
+                MenuCard("YOUR FPS", localFps.Value ? "ON" : "OFF", .17f, rowA, () => Flip(localFps), rowHeight);
+                MenuCard("VISUALISER", visualiserOn.Value ? "ON" : "OFF", -.17f, rowB, () => Flip(visualiserOn), rowHeight);
+                MenuCard("ASSISTANT ORB", orbOn.Value ? "ON" : "OFF", .17f, rowB, () => Flip(orbOn), rowHeight);
+                MenuCard("DESK LIGHTS", lightsOn.Value ? "REACTIVE" : "STEADY", -.17f, rowC, () => Flip(lightsOn), rowHeight);
+                MenuCard("DISK ANIMATION", animationOn.Value ? "ON" : "OFF", .17f, rowC, () => Flip(animationOn), rowHeight);
+                MenuCard("PHOTO", "CAPTURE", -.17f, rowD, () => ((MonoBehaviour)core).StartCoroutine((IEnumerator)Call(core, "Photo")), rowHeight);
+                MenuCard("PARKOUR", "TIMER", .17f, rowD, () => Navigate("Timer"), rowHeight);
             }
         }
 
