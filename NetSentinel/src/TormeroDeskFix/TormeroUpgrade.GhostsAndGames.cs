@@ -178,9 +178,8 @@ namespace TormeroDeskFix
                 desk.transform.TransformPoint(new Vector3(0,.84f,-.15f)),desk.transform.rotation);
             gameScore=Text("SELECT A GAME",gameRoot.transform,new Vector3(0,.34f,0),.031f);
             for(int i=0;i<4;i++){int pad=i;
-                var p=MakePad(gameRoot.transform,(i+1).ToString(),new Vector3((i-1.5f)*.13f,.13f,0),
-                    new Vector2(.115f,.09f),()=>HitGamePad(pad),.028f);
-                gamePads.Add(p);
+                gamePads.Add(MakePad(gameRoot.transform,(i+1).ToString(),new Vector3((i-1.5f)*.13f,.13f,0),
+                    new Vector2(.115f,.09f),()=>HitGamePad(pad),.028f));
             }
             gamePads.Add(MakePad(gameRoot.transform,"START / RETRY",new Vector3(0,-.005f,0),new Vector2(.27f,.055f),StartDeskGame,.019f));
             ball=LocalSphere("Local basketball",gameRoot.transform,new Vector3(0,.12f,-.12f),.08f,Mat(new Color(1,.35f,.05f)));

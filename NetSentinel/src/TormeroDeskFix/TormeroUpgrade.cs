@@ -148,11 +148,11 @@ namespace TormeroDeskFix
    // The offset (i−9.5)·0.033 centres the bars on x=0 for a 20-band array, for example band 0 at
    // −0.3135 and band 19 at +0.3135.
    visualiser=Node("Music spectrum",extras.transform,new Vector3(0,.825f,.22f));for(int i=0;i<bars.Length;i++)bars[i]=Box("Band "+i,visualiser.transform,new Vector3((i-9.5f)*.033f,.0075f,0),new Vector3(.019f,.015f,.008f),neon).transform;
-   orb=Node("Assistant",extras.transform,new Vector3(.02f,1.15f,.075f));var orbCore=Node("Orb core",orb.transform,Vector3.zero);var mesh=new Mesh();mesh.name="TORMERO octahedron";var physicalOrb=mesh;
-   physicalOrb.vertices=new[]{Vector3.up*.05f,Vector3.down*.05f,Vector3.left*.04f,Vector3.right*.04f,Vector3.forward*.04f,Vector3.back*.04f};
+   orb=Node("Assistant",extras.transform,new Vector3(.02f,1.15f,.075f));var orbCore=Node("Orb core",orb.transform,Vector3.zero);var mesh=new Mesh();mesh.name="TORMERO octahedron";
+   mesh.vertices=new[]{Vector3.up*.05f,Vector3.down*.05f,Vector3.left*.04f,Vector3.right*.04f,Vector3.forward*.04f,Vector3.back*.04f};
    // The octahedron is taller (0.05) than it is wide (0.04). Each triple is one face, wound so the
    // recalculated normals face outward.
-   physicalOrb.triangles=new[]{0,4,3,0,3,5,0,5,2,0,2,4,1,3,4,1,5,3,1,2,5,1,4,2};physicalOrb.RecalculateNormals();physicalOrb.RecalculateBounds();ownedMeshes.Add(physicalOrb);orbCore.AddComponent<MeshFilter>().sharedMesh=physicalOrb;orbCore.AddComponent<MeshRenderer>().sharedMaterial=neon;Ring(orb.transform,.075f,Quaternion.Euler(65,0,0),.0025f);Ring(orb.transform,.09f,Quaternion.Euler(0,65,20),.002f);
+   mesh.triangles=new[]{0,4,3,0,3,5,0,5,2,0,2,4,1,3,4,1,5,3,1,2,5,1,4,2};mesh.RecalculateNormals();mesh.RecalculateBounds();ownedMeshes.Add(mesh);orbCore.AddComponent<MeshFilter>().sharedMesh=mesh;orbCore.AddComponent<MeshRenderer>().sharedMaterial=neon;Ring(orb.transform,.075f,Quaternion.Euler(65,0,0),.0025f);Ring(orb.transform,.09f,Quaternion.Euler(0,65,20),.002f);
    phoneDock=Node("Phone charging dock",extras.transform,new Vector3(.30f,.84f,-.02f));Box("Dock foot",phoneDock.transform,Vector3.zero,new Vector3(.22f,.034f,.16f),Read<Material>(core,"metal"));Box("Dock charge strip",phoneDock.transform,new Vector3(0,.02f,-.07f),new Vector3(.16f,.005f,.005f),neon);Box("Dock backrest",phoneDock.transform,new Vector3(0,.065f,.035f),new Vector3(.16f,.13f,.015f),panelMat);
    phone=Node("TORMERO phone",Read<GameObject>(core,"world").transform,Vector3.zero);
    Rounded("Titanium phone frame",phone.transform,Vector3.zero,.250f,.426f,.019f,.028f,Read<Material>(core,"metal"));
@@ -185,7 +185,7 @@ namespace TormeroDeskFix
    for(int i=0;i<36;i++){int a=2+i*2,b=a+1,c=2+(i+1)%36*2,d=c+1;tris.AddRange(new[]{0,c,a,1,b,d,a,c,d,a,d,b});}
    // Every new mesh goes into ownedMeshes as well as the cache, so world cleanup can release it. A
    // cached mesh is reused without being added again.
-   var m=new Mesh();m.name=name;mesh=m;mesh.SetVertices(top);mesh.SetTriangles(tris,0);mesh.RecalculateNormals();mesh.RecalculateBounds();ownedMeshes.Add(mesh);roundedMeshes[key]=mesh;go.AddComponent<MeshFilter>().sharedMesh=mesh;go.AddComponent<MeshRenderer>().sharedMaterial=material;return go;}
+   mesh=new Mesh();mesh.name=name;mesh.SetVertices(top);mesh.SetTriangles(tris,0);mesh.RecalculateNormals();mesh.RecalculateBounds();ownedMeshes.Add(mesh);roundedMeshes[key]=mesh;go.AddComponent<MeshFilter>().sharedMesh=mesh;go.AddComponent<MeshRenderer>().sharedMaterial=material;return go;}
   Pad MakePad(Transform parent,string label,Vector3 pos,Vector2 size,Action action,float font=.018f){
    // The corner radius is capped at 22% of the pad height and at 0.012, which keeps it under half
    // the height so the rounded mesh stays valid.

@@ -658,7 +658,7 @@ Use in a mod-permitted session. Photos are desktop mirror screenshots. No songs 
         /// Each load gets a new token. A slower, older load that finishes later sees it is no
         /// longer current and leaves its clip unused.
         /// </summary>
-        void PlayTrack(int idx) { if (idx < 0 || idx >= songs.Count) return; track = idx; paused = false; loading = true; music.Stop(); int t = ++loadToken; StartCoroutine(LoadSong(songs[idx], t)); }
+        void PlayTrack(int idx) { if (idx < 0 || idx >= songs.Count) return; track = idx; paused = false; loading = true; music.Stop(); StartCoroutine(LoadSong(songs[idx], ++loadToken)); }
         IEnumerator LoadSong(string path, int token)
         {
             var type = Path.GetExtension(path).ToLowerInvariant() == ".ogg" ? AudioType.OGGVORBIS : Path.GetExtension(path).ToLowerInvariant() == ".mp3" ? AudioType.MPEG : AudioType.WAV;
