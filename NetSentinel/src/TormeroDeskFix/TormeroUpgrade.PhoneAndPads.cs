@@ -435,7 +435,7 @@ public sealed partial class TormeroUpgrade : MonoBehaviour
         float bright = .30f + prefs.brightness * .70f;
         Color final = AccentColour() * bright;
         // Theme changes often happen on the desk, not while the palm menu is open.
-        // RefreshText is deliberately menu-scoped, so desk labels are repainted here.
+        // The core never recolours its desk labels after building them, so they are repainted here.
         if (labelTheme != prefs.theme || lastLabelColour != AccentColour())
         {
             labelTheme = prefs.theme; lastLabelColour = AccentColour();

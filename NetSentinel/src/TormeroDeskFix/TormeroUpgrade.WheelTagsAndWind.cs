@@ -286,7 +286,7 @@ namespace TormeroDeskFix
                 string status = Read<string>(core, "status") ?? "";
                 liveReadout.text = (clientBadge.Value ? "TORMERO  /  " : "") + (localFps.Value ? localFrameRate.ToString("0") + " FPS  /  " : "") + Short(status, 38);
             }
-            // Live accent refresh for existing neon materials
+            // Live accent refresh for the existing glass materials
             if (menuGlass != null) { Color c = AccentColour(); SetColor(menuGlass, new Color(c.r,c.g,c.b,menuOpacity.Value)); SetColor(ringGlass, new Color(c.r,c.g,c.b,.75f)); }
             // Wind objects are created lazily the first time wind is enabled and then kept; only
             // CleanupReferenceWorld removes them.
