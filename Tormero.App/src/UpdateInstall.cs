@@ -116,23 +116,23 @@ internal static class UpdateInstall
     private static async Task<Result> InstallCoreAsync(UpdateInfo info)
     {
         // The service downloads and verifies the update itself and answers with what it did.
-        string? serviced = await UpdateNowPipe.RequestAsync(TimeSpan.FromMinutes(15));
+        string? answer = await UpdateNowPipe.RequestAsync(TimeSpan.FromMinutes(15));
         // A null answer means no service replied within 15 minutes, and only then is the local
         // download tried.
-        if (serviced is not null)
+        if (answer is not null)
         {
-            AppLog.Info("update " + info.Latest + ": install now through the service: " + serviced);
+            AppLog.Info("update " + info.Latest + ": install now through the service: " + answer);
             // The prefix "installing " is 11 characters long, so the rest is the version the
             // service reports.
-            if (serviced.StartsWith("installing ", StringComparison.Ordinal))
-                return new(null, false, serviced[11..]);
-            if (serviced.StartsWith("up-to-date", StringComparison.Ordinal))
+            if (answer.StartsWith("installing ", StringComparison.Ordinal))
+                return new(null, false, answer[11..]);
+            if (answer.StartsWith("up-to-date", StringComparison.Ordinal))
                 return new("TORMERO is already up to date.", false, null);
-            if (serviced == "busy")
+            if (answer == "busy")
                 return new("An update is already being installed. TORMERO restarts by itself when it is done.", false, null);
             // "failed " is 7 characters long; any other unknown answer is shown to the user as it
             // stands.
-            string? why = serviced.StartsWith("failed ", StringComparison.Ordinal) ? serviced[7..] : serviced;
+            string? why = answer.StartsWith("failed ", StringComparison.Ordinal) ? answer[7..] : answer;
             return new("The update could not be downloaded and verified, so nothing was installed:\n\n" + why, false, null);
         }
 

@@ -178,11 +178,11 @@ public sealed class UpdateWorker : BackgroundService
             Status = info.Latest + " download failed: " + e.Message;
             // A failure is classed as verify-failed only when the exception text mentions
             // checksum, sign or publisher. Every other failure counts as download-failed.
-            var cb = e.Message.Contains("checksum", StringComparison.OrdinalIgnoreCase)
+            var outcome = e.Message.Contains("checksum", StringComparison.OrdinalIgnoreCase)
                   || e.Message.Contains("sign", StringComparison.OrdinalIgnoreCase)
                   || e.Message.Contains("publisher", StringComparison.OrdinalIgnoreCase)
                         ? "verify-failed" : "download-failed";
-            await client.ReportOutcomeAsync(cb, SystemScanner.ToolVersion, info.Latest, e.Message, ct);
+            await client.ReportOutcomeAsync(outcome, SystemScanner.ToolVersion, info.Latest, e.Message, ct);
             return;
         }
         _log.LogInformation("update {Latest}: verified (sha256 and signature), waiting for an idle moment", info.Latest);
@@ -341,8 +341,8 @@ public sealed class UpdateWorker : BackgroundService
                     // capped at 300 characters after the prefix.
                     var status = System.Text.RegularExpressions.Regex.Match(text, @"(?:error status|exit code)[:\s]+(\d+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                     if (status.Success) outcome = "msiexec-" + status.Groups[1].Value;
-                    var era = System.Text.RegularExpressions.Regex.Match(text, @"Error \d{4}\.[^\r\n]{0,300}");
-                    detail = era.Success ? era.Value : "";
+                    var errorLine = System.Text.RegularExpressions.Regex.Match(text, @"Error \d{4}\.[^\r\n]{0,300}");
+                    detail = errorLine.Success ? errorLine.Value : "";
                 }
             }
             _log.LogInformation("last silent update {From} -> {To}: {Outcome}", from, to, outcome);

@@ -64,10 +64,10 @@ public partial class ContactWindow : Window
             // Both reads are started before either is awaited, so they overlap; if either fails,
             // _bundle stays empty and only a warning is logged.
             var logs = await Task.Run(SupportBundle.Collect);
-            var described_ = await described;
+            var machine = await described;
             // The capacity is one machine description plus every log part.
             _bundle = new(1 + logs.Count);
-            _bundle.Add(described_);
+            _bundle.Add(machine);
             _bundle.AddRange(logs);
         }
         catch (Exception e)

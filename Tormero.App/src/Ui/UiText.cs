@@ -103,7 +103,7 @@ internal static class UiText
         // VisualTreeHelper accepts only Visual and Visual3D; other logical children such as Run
         // are skipped here.
         if (root is Visual || root is System.Windows.Media.Media3D.Visual3D)
-            for (int i = VisualTreeHelper.GetChildrenCount(root), k = 0; k < i; k++)
+            for (int count = VisualTreeHelper.GetChildrenCount(root), k = 0; k < count; k++)
                 Walk(VisualTreeHelper.GetChild(root, k), seen);
     }
 
