@@ -7,9 +7,7 @@ using System.Windows.Media.Imaging;
 using drawing = System.Drawing;
 using Tormero.Core.Localization;
 using winforms = System.Windows.Forms;
-using controls = System.Windows.Media.TextOptions;
-using winint = System.Windows.Interop;
-using winstartup = System.Windows.WindowStartupLocation;
+using System.Windows.Interop;
 
 namespace Tormero.App.Ui;
 
@@ -78,19 +76,19 @@ internal static class UiTheme
         w.SetResourceReference(Control.ForegroundProperty, "TextBrush");
         w.FontFamily = new FontFamily("Segoe UI");
         w.FontSize = 12;
-        controls.SetTextFormattingMode(w, System.Windows.Media.TextFormattingMode.Display);
+        TextOptions.SetTextFormattingMode(w, System.Windows.Media.TextFormattingMode.Display);
 
         if (owner != System.IntPtr.Zero)
-            new winint::WindowInteropHelper(w).Owner = owner;
+            new WindowInteropHelper(w).Owner = owner;
         // Set even with no owner; the SourceInitialized handler below then does the centring.
-        w.WindowStartupLocation = winstartup.CenterOwner;
+        w.WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
         // Without an owner there is nothing to centre on, so centre on the working area.
         w.SourceInitialized += (_, _) =>
         {
             // Both the WPF Owner and a native owner handle have to be absent before the window is
             // centred on the screen.
-            if (w.Owner == null && new winint::WindowInteropHelper(w).Owner == System.IntPtr.Zero)
+            if (w.Owner == null && new WindowInteropHelper(w).Owner == System.IntPtr.Zero)
             {
                 var wa = SystemParameters.WorkArea;
                 // Max(0, …) pins a window larger than the area to its left or top edge instead of
@@ -169,7 +167,7 @@ internal static class UiTheme
     /// </summary>
     static void TitleBar(Window w)
     {
-        nint hwnd = new winint::WindowInteropHelper(w).Handle;
+        nint hwnd = new WindowInteropHelper(w).Handle;
         if (hwnd == System.IntPtr.Zero) return;
         Theme.ApplyTitleBar(hwnd);
     }
