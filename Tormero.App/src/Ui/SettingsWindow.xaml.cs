@@ -156,7 +156,7 @@ public partial class SettingsWindow : Window
             LanguageBox.Items.Add(new ComboBoxItem { Content = name, Tag = tag });
         LanguageBox.SelectedItem = LanguageBox.Items.Cast<ComboBoxItem>()
             .FirstOrDefault(i => string.Equals((string)i.Tag, _settings.Language, StringComparison.OrdinalIgnoreCase))
-            ?? (object)LanguageBox.Items[0];
+            ?? LanguageBox.Items[0];
 
         LoadCsv();
         LoadDelivery();
@@ -337,7 +337,7 @@ public partial class SettingsWindow : Window
         // A corner value that matches no tag selects the first item.
         OverlayCorner.SelectedItem = OverlayCorner.Items.Cast<ComboBoxItem>()
             .FirstOrDefault(i => (string)i.Tag == _settings.OverlayCorner)
-            ?? (object)OverlayCorner.Items[0];
+            ?? OverlayCorner.Items[0];
         OverlayOpacity.Value = _settings.OverlayOpacity;
         OverlayClick.IsChecked = _settings.OverlayClickThrough;
     }
