@@ -371,8 +371,7 @@ public sealed class UpdateWorker : BackgroundService
             if (Process.GetProcessesByName("TormeroApp").Length > 0) return;
             var exe = Path.Combine(AppContext.BaseDirectory, "TormeroApp.exe");
             if (!File.Exists(exe)) return;
-            const string arg = "--restarted";
-            var err = Launch(exe, arg);
+            var err = Launch(exe, "--restarted");
             if (err == null)
                 _log.LogInformation("update to {Version} installed; application restarted in the user's session", SystemScanner.ToolVersion);
             else

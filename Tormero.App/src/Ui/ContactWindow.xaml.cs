@@ -90,8 +90,7 @@ public partial class ContactWindow : Window
             line.Inlines.Add(size);
             var link = new Hyperlink(new Run("Show"));
             // Each link captures its own copy of the piece.
-            var p = piece;
-            link.Click += (_, _) => new TextWindow(p.Note + " - sent with your request", p.Text)
+            link.Click += (_, _) => new TextWindow(piece.Note + " - sent with your request", piece.Text)
                 { Owner = this }.ShowDialog();
             line.Inlines.Add(link);
             Pieces.Children.Add(line);
