@@ -55,7 +55,7 @@ internal static class DarkTheme
             // part of the frame as it is.
             DwmSetWindowAttribute(handle, DWMWA_USE_IMMERSIVE_DARK_MODE, ref on, sizeof(int));
 
-            // The caption and caption text take the same Ground the window draws in, so chrome and body
+            // The caption takes the same Ground the window draws in, so chrome and body
             // read as one surface rather than a system-white strip over a dark page.
             int caption = Ground.B << 16 | Ground.G << 8 | Ground.R;
             DwmSetWindowAttribute(handle, DWMWA_CAPTION_COLOR, ref caption, sizeof(int));

@@ -117,8 +117,8 @@ internal static class UpdateInstall
     {
         // The service downloads and verifies the update itself and answers with what it did.
         string? answer = await UpdateNowPipe.RequestAsync(TimeSpan.FromMinutes(15));
-        // A null answer means no service replied within 15 minutes, and only then is the local
-        // download tried.
+        // A null answer means no service pipe could be connected to, and only then is the local
+        // download tried; a service that connects but does not answer within 15 minutes fails.
         if (answer is not null)
         {
             AppLog.Info("update " + info.Latest + ": install now through the service: " + answer);

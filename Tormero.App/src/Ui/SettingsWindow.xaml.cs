@@ -940,8 +940,8 @@ public partial class SettingsWindow : Window
                 _ => ("FREE", "#37E0A0")
             }
         };
-        // An empty edition text, which only the Dev source gives, hides the pill and skips parsing
-        // the colour.
+        // An empty edition text, which only the Unenforced source gives, hides the pill and skips
+        // parsing the colour.
         EditionPill.Visibility = editionText.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
         if (editionText.Length > 0)
         {

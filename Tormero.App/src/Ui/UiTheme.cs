@@ -12,8 +12,8 @@ using System.Windows.Interop;
 namespace Tormero.App.Ui;
 
 /// <summary>
-/// One set of resources, selected from the operating system's colour mode; this application
-/// follows the system, with no user preference. Colour sits in one place and buttons, panels and
+/// One set of resources, selected from the colour mode <see cref="Theme"/> resolved: the user's
+/// choice in Settings, or the system's for "auto". Colour sits in one place and buttons, panels and
 /// the title bar only reference it, so they cannot drift out of sync.
 /// </summary>
 internal static class UiTheme
@@ -32,7 +32,7 @@ internal static class UiTheme
         var resources = Application.Current!.Resources;
         if (_palette == null)
         {
-            // The palette is chosen from the system mode at first load; Apply swaps it later.
+            // The palette is chosen from Theme's mode at first load; Apply swaps it later.
             _palette = Load(Theme.IsDark ? "Palette.Dark.xaml" : "Palette.Light.xaml");
             resources.MergedDictionaries.Add(_palette);
             // Styles is merged after the palette, and its colours are looked up through the
