@@ -64,10 +64,10 @@ public partial class ContactWindow : Window
             // Both reads are started before either is awaited, so they overlap; if either fails,
             // _bundle stays empty and only a warning is logged.
             var logs = await Task.Run(SupportBundle.Collect);
-            var described_ = await described;
+            var machine = await described;
             // The capacity is one machine description plus every log part.
             _bundle = new(1 + logs.Count);
-            _bundle.Add(described_);
+            _bundle.Add(machine);
             _bundle.AddRange(logs);
         }
         catch (Exception e)
@@ -90,8 +90,7 @@ public partial class ContactWindow : Window
             line.Inlines.Add(size);
             var link = new Hyperlink(new Run("Show"));
             // Each link captures its own copy of the piece.
-            var p = piece;
-            link.Click += (_, _) => new TextWindow(p.Note + " - sent with your request", p.Text)
+            link.Click += (_, _) => new TextWindow(piece.Note + " - sent with your request", piece.Text)
                 { Owner = this }.ShowDialog();
             line.Inlines.Add(link);
             Pieces.Children.Add(line);
