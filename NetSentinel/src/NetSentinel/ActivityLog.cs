@@ -79,7 +79,7 @@ public static class ActivityLog
         }
 
     /// <summary>Daily files and archives together, oldest first.</summary>
-    public static IEnumerable<(DateTime stamp, string level, string category)> Read(DateTime from, DateTime to)
+    public static IEnumerable<(DateTime stamp, string category, string message)> Read(DateTime from, DateTime to)
         {
         foreach (var path in DayFiles().OrderBy(p => p, StringComparer.Ordinal))
             {
@@ -99,10 +99,10 @@ public static class ActivityLog
                 var rest = line[20..];
                 var firstSpace = rest.IndexOf(' ');
                 if (firstSpace < 0) continue;
-                var category = rest[(firstSpace + 1)..];
-                var secondSpace = category.IndexOf(' ');
-                yield return (stamp, secondSpace < 0 ? category : category[..secondSpace],
-                              secondSpace < 0 ? string.Empty : category[(secondSpace + 1)..]);
+                var afterLevel = rest[(firstSpace + 1)..];
+                var secondSpace = afterLevel.IndexOf(' ');
+                yield return (stamp, secondSpace < 0 ? afterLevel : afterLevel[..secondSpace],
+                              secondSpace < 0 ? string.Empty : afterLevel[(secondSpace + 1)..]);
                 }
             }
         }

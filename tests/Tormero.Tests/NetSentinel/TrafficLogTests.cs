@@ -17,8 +17,8 @@ public class TrafficLogTests
 
         var bucket = Assert.Single(session.Buckets);
         Assert.Equal((109.0, 50.0), (bucket.Down, bucket.Up));
-        var row = Assert.Single(ActivityLog.Read(start.AddMinutes(-1), DateTime.Now), r => r.level == "traffic");
-        Assert.Equal("down=109 up=50", row.category);
+        var row = Assert.Single(ActivityLog.Read(start.AddMinutes(-1), DateTime.Now), r => r.category == "traffic");
+        Assert.Equal("down=109 up=50", row.message);
 
         // A later session sees the earlier one only through the log.
         Thread.Sleep(1100);
@@ -31,6 +31,6 @@ public class TrafficLogTests
         ActivityLog.Start(30);
         ActivityLog.Write("test", "INFO", "after restart");
         ActivityLog.Stop();
-        Assert.Contains(ActivityLog.Read(start, DateTime.Now), r => r.category == "after restart");
+        Assert.Contains(ActivityLog.Read(start, DateTime.Now), r => r.message == "after restart");
     }
 }
