@@ -79,10 +79,10 @@ public sealed record AppRow(string Name, string Path, int Connections, bool Bloc
 
     static System.Windows.Media.Brush Frozen(byte r, byte g, byte b)
     {
-        var b2 = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(r, g, b));
+        var brush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(r, g, b));
         // A frozen brush is read-only and can be shared across rows and threads without copying.
-        b2.Freeze();
-        return b2;
+        brush.Freeze();
+        return brush;
     }
     public ImageSource? Icon { get; init; }
     public string Version { get; init; } = "";
