@@ -315,15 +315,15 @@ public partial class MainWindow
         // Only events closer than HoverRadius qualify, and each closer one replaces the previous
         // best.
         double best = HoverRadius;
-        foreach (var h1 in _history)
+        foreach (var candidate in _history)
         {
-            if (now - h1.Time > TrailLife) break;
-            if (!CountryCentroids.TryGet(h1.Iso, out var point)) continue;
+            if (now - candidate.Time > TrailLife) break;
+            if (!CountryCentroids.TryGet(candidate.Iso, out var point)) continue;
             double d = (Project(point.Lon, point.Lat, w, h) - pos).Length;
             if (d < best)
             {
                 best = d;
-                hit = h1;
+                hit = candidate;
             }
         }
 
