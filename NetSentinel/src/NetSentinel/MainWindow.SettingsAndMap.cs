@@ -95,13 +95,13 @@ namespace NetSentinel
         {
             if (!License.IsPro) return;
             if (IPAddress.IsLoopback(address) || IsLocalNetwork(address)) return;
-            string address4 = address.ToString();
-            if (_settings.ScanBans.ContainsKey(address4) || IsWhitelistedAddress(address4)) return;
+            string ip = address.ToString();
+            if (_settings.ScanBans.ContainsKey(ip) || IsWhitelistedAddress(ip)) return;
             // The expiry is stored in UTC so it compares directly with the UtcNow check in
             // ExpireScanBans.
-            _settings.ScanBans[address4] = DateTime.UtcNow + ScanBanLength;
+            _settings.ScanBans[ip] = DateTime.UtcNow + ScanBanLength;
             _settings.Save();
-            _ = Hardening.BanAsync(address4);
+            _ = Hardening.BanAsync(ip);
         }
 
         /// <summary>
