@@ -33,16 +33,16 @@ public partial class MainWindow : Window
     {
         // The filters compare the visible ComboBoxItem text, so these literals must match the item
         // captions exactly. Any unmatched caption, or no selection, lets every connection through.
-        string? tag = (ProtocolFilter.SelectedItem as ComboBoxItem)?.Content as string;
-        return WindowRules.ProtocolMatches(c, tag);
+        string? caption = (ProtocolFilter.SelectedItem as ComboBoxItem)?.Content as string;
+        return WindowRules.ProtocolMatches(c, caption);
     }
 
     private bool StateMatches(ConnectionInfo c)
     {
         // A TCP state option matches only TCP connections whose State string is equal to the
         // caption, and the UDP option matches every UDP connection, since UDP has no state.
-        string? tag = (StateFilter.SelectedItem as ComboBoxItem)?.Content as string;
-        return WindowRules.StateMatches(c, tag);
+        string? caption = (StateFilter.SelectedItem as ComboBoxItem)?.Content as string;
+        return WindowRules.StateMatches(c, caption);
     }
 
     // ---- Menu contestuale ----
