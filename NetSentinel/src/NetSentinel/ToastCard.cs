@@ -74,10 +74,9 @@ public static class ToastCard
     /// The app logo in every toast.
     static string Badge(NetworkEvent alert, bool warning)
     {
-        var folder = Folder;
         // The first 12 hex digits of the path hash keep the name short and file-safe; one file per
         // path and verdict, so a second alert reuses it.
-        var file   = Path.Combine(folder, $"badge-{Hash(alert.ProcessPath)}-{(warning ? "w" : "n")}.png");
+        var file   = Path.Combine(Folder, $"badge-{Hash(alert.ProcessPath)}-{(warning ? "w" : "n")}.png");
         if (File.Exists(file)) return file;
 
         var visual = new DrawingVisual();

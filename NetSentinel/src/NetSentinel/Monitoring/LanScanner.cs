@@ -50,7 +50,7 @@ public static class LanScanner
         ips.UnionWith(ssdp.Keys.Concat(mdns.Keys).Where(ip => IPAddress.TryParse(ip, out var a) && SameNetwork(a, iface)));
 
         var now = DateTime.Now;
-        var devices = await Task.WhenAll(ips.Select(async ip =>
+        return await Task.WhenAll(ips.Select(async ip =>
         {
             var address = IPAddress.Parse(ip);
             DnsNames.Request(address);
@@ -79,7 +79,6 @@ public static class LanScanner
                 true,
                 evidence);
         }));
-        return devices;
     }
 
     /// <summary>
