@@ -256,7 +256,7 @@ public partial class MainWindow : Window
             foreach (var d in _lanDevices)
             {
                 // Devices seen before are kept but marked offline. Any device found in this scan
-                // replaces its entry at line 239.
+                // replaces its entry in the loop below.
                 merged[d.Ip] = d with { Online = false };
             }
             foreach (var d in found)

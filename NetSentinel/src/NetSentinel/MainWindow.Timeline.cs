@@ -561,7 +561,7 @@ public partial class MainWindow : Window
             var hosts = list.Select(r => r.RemoteEndpoint?.Address.ToString())
                 .Where(a => a is not null).Distinct().Count();
             var pids = string.Join(", ", list.Select(m => m.Pid).Distinct().OrderBy(p => p));
-            // Header row: Pid is -1 and the second-to-last text field is "group:" plus the key.
+            // Header row: Pid is -1 and the Local text field is "group:" plus the key.
             result.Add(new ConnectionRow(
                 list[0].Icon, list[0].ProcessName, string.Empty, string.Empty, "group:" + group.Key, string.Empty, string.Empty, -1,
                 list[0].ProtocolBrush, list[0].ProtocolBackground, StateBrushOf(string.Empty))

@@ -17,7 +17,7 @@ public static class FirewallSelection
 }
 
 /// <summary>
-/// Record equality compares only the fields, including the positional ones, not the live values.
+/// Record equality compares every field, the positional ones and the live values' backing fields.
 /// Checked and expansion state are keyed by Path in FirewallSelection, so they survive when a row
 /// is replaced by a fresh record.
 /// </summary>
@@ -122,8 +122,8 @@ public sealed record AppRow(string Name, string Path, int Connections, bool Bloc
     // Stan checkboxa trzymany w FirewallSelection.Checked (po ścieżce).
     public bool Checked
     {
-        // A record with a null Path would throw here, because HashSet.Contains rejects nothing but
-        // the lookup uses the comparer on a null string.
+        // A record with a null Path does not throw here: HashSet takes a null item without calling
+        // the comparer on it.
         get => FirewallSelection.Checked.Contains(Path);
         // Setting this raises no PropertyChanged, so other rows that share the same Path only see
         // the new state after they rebind.

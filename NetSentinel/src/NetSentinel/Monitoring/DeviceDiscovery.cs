@@ -176,7 +176,7 @@ public static class DeviceDiscovery
         0x41, 0x41, 0x41, 0x41, 0x41, 0x41, 0x41, 0x41, 0x41, 0x00, 0x00, 0x21, 0x00, 0x01,
     ];
 
-    // Sixteen bytes each: a fifteen-character name (padded with spaces), a
+    // Eighteen bytes each: a fifteen-character name (padded with spaces), a
     // one-byte numeric suffix, and two flag bytes. The suffix says what the name is
     // for - 00 for the workstation, 20 for the file server - and the top flag bit
     // says whether it is a group name. The first unique workstation name is the
