@@ -82,30 +82,30 @@ public static class BoardTables
             }
         }
         // Boards the tables do not name: the chip's default inputs, plus the rails and sensors of each vendor's usual design.
-        bool amd = vendor is "ASUS" or "MSI" or "Gigabyte";
-        var p0 = new BoardProfile { Source = amd ? $"{vendor} convention" : "chip defaults (board not in the tables)" };
+        bool hasConvention = vendor is "ASUS" or "MSI" or "Gigabyte";
+        var profile = new BoardProfile { Source = hasConvention ? $"{vendor} convention" : "chip defaults (board not in the tables)" };
         // ITE chips and the other chips use different pin layouts, so the same index means
         // different rails.
         if (ite)
         {
-            Add(p0, 0, "VCORE", 0.0, 1.0); Add(p0, 7, "3VSB", 1.0, 1.0); Add(p0, 8, "VBAT", 1.0, 1.0);
+            Add(profile, 0, "VCORE", 0.0, 1.0); Add(profile, 7, "3VSB", 1.0, 1.0); Add(profile, 8, "VBAT", 1.0, 1.0);
             if (vendor == "Gigabyte")
             {
-                Add(p0, 1, "+3.3V", 0.65, 1.0); Add(p0, 2, "+12V", 5.0, 1.0); Add(p0, 3, "+5V", 1.5, 1.0); Add(p0, 4, "CPU SoC", 0.0, 1.0); Add(p0, 6, "DIMM", 0.0, 1.0);
-                p0.Temperatures[0] = "Motherboard"; p0.Temperatures[1] = "Chipset"; p0.Temperatures[2] = "CPU socket";
+                Add(profile, 1, "+3.3V", 0.65, 1.0); Add(profile, 2, "+12V", 5.0, 1.0); Add(profile, 3, "+5V", 1.5, 1.0); Add(profile, 4, "CPU SoC", 0.0, 1.0); Add(profile, 6, "DIMM", 0.0, 1.0);
+                profile.Temperatures[0] = "Motherboard"; profile.Temperatures[1] = "Chipset"; profile.Temperatures[2] = "CPU socket";
             }
         }
         else
         {
-            Add(p0, 0, "VCORE", 0.0, 1.0); Add(p0, 2, "AVCC", 1.0, 1.0); Add(p0, 3, "+3.3V", 1.0, 1.0); Add(p0, 7, "3VSB", 1.0, 1.0); Add(p0, 8, "VBAT", 1.0, 1.0);
+            Add(profile, 0, "VCORE", 0.0, 1.0); Add(profile, 2, "AVCC", 1.0, 1.0); Add(profile, 3, "+3.3V", 1.0, 1.0); Add(profile, 7, "3VSB", 1.0, 1.0); Add(profile, 8, "VBAT", 1.0, 1.0);
             if (vendor is "ASUS" or "MSI")
             {
                 // +5V and +12V through their dividers, VTT without one
-                Add(p0, 1, "+5V", 4.0, 1.0); Add(p0, 4, "+12V", 11.0, 1.0); Add(p0, 9, "CPU termination (VTT)", 0.0, 1.0);
-                if (vendor == "MSI") Add(p0, 13, "DIMM", 1.0, 1.0);
+                Add(profile, 1, "+5V", 4.0, 1.0); Add(profile, 4, "+12V", 11.0, 1.0); Add(profile, 9, "CPU termination (VTT)", 0.0, 1.0);
+                if (vendor == "MSI") Add(profile, 13, "DIMM", 1.0, 1.0);
             }
         }
-        return p0;
+        return profile;
     }
 
     /// <summary>

@@ -326,9 +326,9 @@ public static class SpdReader
         int busWidth = 8 << (s[235] & 0x7);
         int subchannels = ((s[235] >> 5) & 0x3) + 1;
         // Only the codes 1 and 2 mean extra bus bits here; any other value is treated as no ECC.
-        int bankGroups = ((s[235] >> 3) & 0x3) switch { 1 => 4, 2 => 8, _ => 0 };
+        int eccBits = ((s[235] >> 3) & 0x3) switch { 1 => 4, 2 => 8, _ => 0 };
         d.BusWidth = busWidth * subchannels;
-        d.Ecc = bankGroups > 0;
+        d.Ecc = eccBits > 0;
         if (density > 0 && d.DeviceWidth > 0)
             d.CapacityMb = subchannels * (busWidth / d.DeviceWidth) * density / 8 * d.Ranks;
 
@@ -500,8 +500,8 @@ public static class SpdReader
             if (bankByte == 0xFF && idByte == 0xFF) return null;
             // Bit 7 of the bank byte is parity and is masked off. The ID is tried first without
             // bit 7, then as stored, because the table mixes both forms.
-            int bank = bankByte & 0x7F, label = idByte & 0x7F;
-            if (Names.TryGetValue((bank, label), out var n)) return n;
+            int bank = bankByte & 0x7F, id = idByte & 0x7F;
+            if (Names.TryGetValue((bank, id), out var n)) return n;
             if (Names.TryGetValue((bank, idByte), out n)) return n;
             return $"JEDEC {bank:X2}:{idByte:X2}";
         }

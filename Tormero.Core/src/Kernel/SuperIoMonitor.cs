@@ -215,7 +215,7 @@ public sealed class SuperIoMonitor
             };
             // IT8705F / IT8712F get no fan map; the newer E-series parts read
             // their voltages at the finer step.
-            bool inferred = info.ChipId is 0x8705 or 0x8712;
+            bool noFanMap = info.ChipId is 0x8705 or 0x8712;
             // The finer step matters: a raw count of 100 is 1.09 V on these parts and 1.6 V on the
             // others.
             bool enhancedIo = info.ChipId is 0x8620 or 0x8628 or 0x8631 or 0x8655
@@ -227,11 +227,11 @@ public sealed class SuperIoMonitor
                 DoubledInputs: Array.Empty<int>(),
                 Temps: new ushort[] { 0x29, 0x2A, 0x2B }, TempHalf: new ushort[3], TempSource: Array.Empty<ushort>(),
                 TempNames: new[] { "Temperature 1", "Temperature 2", "Temperature 3" },
-                Fans: inferred ? Array.Empty<ushort>() : new ushort[] { 0x0D, 0x0E, 0x0F, 0x80, 0x82, 0x4C },
+                Fans: noFanMap ? Array.Empty<ushort>() : new ushort[] { 0x0D, 0x0E, 0x0F, 0x80, 0x82, 0x4C },
                 Ite: true));
         }
 
-        string nat = info.ChipId switch
+        string nuvotonName = info.ChipId switch
         {
             0xB470 => "Nuvoton NCT6771F", 0xC330 => "Nuvoton NCT6776F", 0xC560 => "Nuvoton NCT6779D",
             0xC803 => "Nuvoton NCT6791D", 0xC911 or 0xC913 => "Nuvoton NCT6792D",
@@ -246,7 +246,7 @@ public sealed class SuperIoMonitor
 
         // NCT6771F / NCT6776F: volts at 8 mV/count, three or five fans.
         if (info.ChipId is 0xB470 or 0xC330)
-            return (nat, new Layout(
+            return (nuvotonName, new Layout(
                 Voltages: new ushort[] { 0x20, 0x21, 0x22, 0x23, 0x24, 0x25, 0x550, 0x551, 0x552 },
                 VoltageNames: new[] { "VCORE", "VIN1", "AVCC", "+3.3V", "VIN4", "VIN5", "3VSB", "VBAT", "VTT" },
                 VoltStep: 0.008,
@@ -264,8 +264,8 @@ public sealed class SuperIoMonitor
         {
             // NCT6779D keeps five fans, families C8/C9/D1 keep six, and the rest keep all seven
             // entries.
-            int high = info.ChipId == 0xC560 ? 5 : fam is 0xC8 or 0xC9 or 0xD1 ? 6 : 7;
-            return (nat, new Layout(
+            int fanCount = info.ChipId == 0xC560 ? 5 : fam is 0xC8 or 0xC9 or 0xD1 ? 6 : 7;
+            return (nuvotonName, new Layout(
                 Voltages: new ushort[] { 0x480, 0x481, 0x482, 0x483, 0x484, 0x485,
                     0x486, 0x487, 0x488, 0x489, 0x48A, 0x48B, 0x48C, 0x48D, 0x48E },
                 VoltageNames: new[] { "VCORE", "VIN1", "AVCC", "+3.3V", "VIN4", "VIN8",
@@ -282,12 +282,12 @@ public sealed class SuperIoMonitor
                 TempNames: new[] { "CPU (PECI)", "CPU socket", "Motherboard", "Auxiliary 0",
                     "Auxiliary 1", "Auxiliary 2", "Auxiliary 3", "Auxiliary 4", "T-sensor" },
                 Fans: new ushort[] { 0x4C0, 0x4C2, 0x4C4, 0x4C6, 0x4C8, 0x4CA, 0x4CE }
-                    .Take(high).ToArray(), Ite: false));
+                    .Take(fanCount).ToArray(), Ite: false));
         }
 
         // Unlisted Nuvoton IDs get a name but no layout. Detect then skips the port with a
         // diagnostic.
-        return (nat, null);
+        return (nuvotonName, null);
     }
 
     /// <summary>
