@@ -17,12 +17,12 @@ public sealed class GraphicsCollector : ICollector
 
         // Displays read from EDID, which carries details Win32_DesktopMonitor lacks,
         // such as a display's diagonal size in inches.
-        var extensions = DisplayInfo.Read();
+        var displays = DisplayInfo.Read();
 
-        if (extensions.Count > 0)
+        if (displays.Count > 0)
         {
             int monitorIndex = 0;
-            foreach (var m in extensions)
+            foreach (var m in displays)
             {
                 // Counting from 1 gives the first display the label "Monitor 1".
                 monitorIndex++;
@@ -41,7 +41,7 @@ public sealed class GraphicsCollector : ICollector
                     mon.Add("Work resolution", $"{m.WorkWidth}x{m.WorkHeight}");
                 // The position is only shown when there is more than one display, since a single
                 // display always sits at the origin of its own desktop.
-                mon.Add("Role", extensions.Count <= 1
+                mon.Add("Role", displays.Count <= 1
                     ? "Single display"
                     : (m.Primary ? "Extended, primary" : "Extended, secondary") +
                       $", at ({m.PosX}, {m.PosY})");

@@ -43,7 +43,7 @@ public sealed class NetworkCollector : ICollector
         try { foreach (NetworkInterface n in NetworkInterface.GetAllNetworkInterfaces()) managed[n.Id] = n; } catch { }
 
         Section adapters = sec.Sub("Adapters");
-        string? viaMachine = null;
+        string? viaAdapter = null;
         foreach (ManagementObject ac in Wmi.Query("SELECT * FROM Win32_NetworkAdapterConfiguration WHERE IPEnabled = TRUE"))
         {
             // uint.MaxValue stands for a missing index so the lookup simply misses. Likewise ""
@@ -100,12 +100,12 @@ public sealed class NetworkCollector : ICollector
 
             // The first adapter with a gateway, in WMI order, is reported as the route to the
             // outside.
-            if (gw.Length > 0 && viaMachine == null) viaMachine = name;
+            if (gw.Length > 0 && viaAdapter == null) viaAdapter = name;
         }
         // The empty subsection was created eagerly, so it is removed again when no IP-enabled
         // adapter exists.
         if (adapters.IsEmpty) sec.Sections.Remove(adapters);
-        sec.Add("Connected through", viaMachine);
+        sec.Add("Connected through", viaAdapter);
 
         // Adapters that exist but aren't connected, for the record.
         var idle = new Section("Other adapters");
@@ -115,9 +115,9 @@ public sealed class NetworkCollector : ICollector
             // Status 2 means Connected. Such adapters are assumed to appear among the IP-enabled
             // ones.
             if (status == 2) continue; // already shown above
-            string name2 = Wmi.Str(na, "Name") ?? "Adapter";
+            string name = Wmi.Str(na, "Name") ?? "Adapter";
             // This section is keyed by adapter name. A null status means WMI gave no value.
-            idle.Add(name2, status switch
+            idle.Add(name, status switch
             {
                 0 => "disconnected", 4 => "not present", 5 => "disabled", 7 => "media disconnected (unplugged)",
                 null => "no connection", _ => $"status {status}",

@@ -361,7 +361,7 @@ internal static class NetworkDetails
                         // The SSID length (4) plus its 32-byte buffer puts the BSS type at +36,
                         // the 6-byte BSSID at +40, then padding to +48 for the PHY type, +52 PHY
                         // index, +56 signal, +60 and +64 the rates.
-                        int dot11Mode = Marshal.ReadInt32(a + 36);
+                        int bssType = Marshal.ReadInt32(a + 36);
                         var bssid = new byte[6];
                         Marshal.Copy(a + 40, bssid, 0, 6);
                         int phyType = Marshal.ReadInt32(a + 48);
@@ -378,7 +378,7 @@ internal static class NetworkDetails
                         n.Add("Signal", $"{signal}% (~{-100 + signal / 2} dBm)");
                         // The rates come in kbps, so 866700 shows as 866.7 Mbps.
                         n.Add("Link rate", $"{rxRate / 1000.0:0.#} Mbps receive, {txRate / 1000.0:0.#} Mbps transmit");
-                        n.Add("Network type", dot11Mode switch { 1 => "Infrastructure", 2 => "Ad hoc", _ => null });
+                        n.Add("Network type", bssType switch { 1 => "Infrastructure", 2 => "Ad hoc", _ => null });
                     }
                     finally { WlanFreeMemory(pData); }
                 }

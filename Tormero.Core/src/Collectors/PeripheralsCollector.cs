@@ -118,7 +118,7 @@ public sealed class PeripheralsCollector : ICollector
                 s.Add("Print quality", (Wmi.U32(c, "Color") == 2u ? "Colour" : "Monochrome") + (Wmi.U32(p, "HorizontalResolution") is > 0 and < 100000 ? $", {Wmi.U32(p, "HorizontalResolution")} dpi" : ""));
                 // An Orientation of 2 means landscape, and any other value is shown as portrait by
                 // omission. Without a paper size the whole entry is skipped.
-                s.Add("Paper", Wmi.Str(c, "PaperSize") is string ps2 ? ps2 + (Wmi.U32(c, "Orientation") == 2u ? ", landscape" : "") : null);
+                s.Add("Paper", Wmi.Str(c, "PaperSize") is string paper ? paper + (Wmi.U32(c, "Orientation") == 2u ? ", landscape" : "") : null);
                 // Only the first matching configuration row is used.
                 break;
             }
@@ -168,11 +168,11 @@ public sealed class PeripheralsCollector : ICollector
         // The lookup uses the full PnP id, matching the case-insensitive driver map.
         if (drivers.TryGetValue(pnp, out var d))
         {
-            Section conn = sec.Sub("Driver");
-            conn.Add("Provider", d.Provider);
-            conn.Add("Version", d.Version);
-            conn.Add("Date", d.Date);
-            conn.Add("INF", d.Inf);
+            Section driver = sec.Sub("Driver");
+            driver.Add("Provider", d.Provider);
+            driver.Add("Version", d.Version);
+            driver.Add("Date", d.Date);
+            driver.Add("INF", d.Inf);
         }
     }
 }

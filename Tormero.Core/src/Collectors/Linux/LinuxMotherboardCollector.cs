@@ -47,17 +47,17 @@ public sealed class LinuxMotherboardCollector : ICollector
         var structs = Smbios.Read();
         if (structs is not null)
         {
-            var drives = root.Sub("Expansion slots");
+            var slots = root.Sub("Expansion slots");
             // SMBIOS type 9 structures are system slots; offset 4 holds the designation string.
             foreach (var s in structs.Where(s => s.Type == 9))
             {
-                var slot = drives.Sub(s.Str(4) ?? "Slot");
+                var slot = slots.Sub(s.Str(4) ?? "Slot");
                 slot.Add("Type", Smbios.SlotType(s.Byte(5)));
                 slot.Add("Data width", Smbios.SlotWidth(s.Byte(6)));
                 // Only usage codes 3 and 4 are named; every other code shows as "Unknown".
                 slot.Add("Usage", s.Byte(7) switch { 3 => "Available", 4 => "In use", _ => "Unknown" });
             }
-            if (drives.IsEmpty) root.Sections.Remove(drives);
+            if (slots.IsEmpty) root.Sections.Remove(slots);
         }
 
         // hwmon: the live part. Group by kind so the rows read like the Windows page.

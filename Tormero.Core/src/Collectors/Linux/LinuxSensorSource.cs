@@ -25,7 +25,7 @@ public sealed class LinuxSensorSource : ISensorSource
         var cpu = Fs.Lines("/proc/stat").Where(l => l.StartsWith("cpu")).ToList();
         // Idle and total counters sit in pairs, entry 2i for idle and 2i+1 for total, per cpu
         // line.
-        var now2 = new long[cpu.Count * 2];
+        var cpuCounters = new long[cpu.Count * 2];
         for (var i = 0; i < cpu.Count; i++)
         {
             var p = cpu[i].Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -39,11 +39,11 @@ public sealed class LinuxSensorSource : ISensorSource
                 // Idle time is idle plus iowait.
                 if (k is 4 or 5) idle += v;
             }
-            now2[i * 2] = idle;
-            now2[i * 2 + 1] = total;
+            cpuCounters[i * 2] = idle;
+            cpuCounters[i * 2 + 1] = total;
             // If the number of cpu lines changed, for example a core went offline, the old
             // counters no longer line up and this sample is skipped.
-            if (_lastCpu is not null && _lastCpu.Length == now2.Length)
+            if (_lastCpu is not null && _lastCpu.Length == cpuCounters.Length)
             {
                 var dt = total - _lastCpu[i * 2 + 1];
                 var di = idle - _lastCpu[i * 2];
@@ -56,7 +56,7 @@ public sealed class LinuxSensorSource : ISensorSource
                 }
             }
         }
-        _lastCpu = now2;
+        _lastCpu = cpuCounters;
 
         // Per-core clocks where the driver reports them.
         foreach (var dir in Fs.Dirs("/sys/devices/system/cpu").Where(d => System.Text.RegularExpressions.Regex.IsMatch(Path.GetFileName(d), @"^cpu\d+$")))
@@ -70,13 +70,13 @@ public sealed class LinuxSensorSource : ISensorSource
         var mem = Fs.KeyValues("/proc/meminfo", ':');
         // Values are in kB; a missing or unparsable key reads as 0.
         long K(string k) => mem.TryGetValue(k, out var v) && long.TryParse(v.Replace(" kB", ""), out var n) ? n : 0;
-        var total_ = K("MemTotal");
+        var memTotal = K("MemTotal");
         var avail = K("MemAvailable");
         // Older kernels have no MemAvailable, so free plus buffers plus cache stands in for it.
         if (avail == 0) avail = K("MemFree") + K("Buffers") + K("Cached");
-        if (total_ > 0)
+        if (memTotal > 0)
         {
-            readings.Add(new SensorReading("mem.used.pct", "RAM used", "%", SensorKind.Usage, Math.Round(100.0 * (total_ - avail) / total_, 1), "Memory"));
+            readings.Add(new SensorReading("mem.used.pct", "RAM used", "%", SensorKind.Usage, Math.Round(100.0 * (memTotal - avail) / memTotal, 1), "Memory"));
             // kB divided by 1048576 gives GB, e.g. 8388608 kB is 8.00 GB.
             readings.Add(new SensorReading("mem.avail.gb", "RAM available", "GB", SensorKind.Usage, Math.Round(avail / 1048576.0, 2), "Memory"));
         }
