@@ -35,7 +35,7 @@ public sealed class DriverSensorSource : ISensorSource, IDisposable
     double _energyUnit = -1;            // joules per count; -1 = not probed, 0 = unsupported
     readonly Dictionary<string, (uint raw, long ticks)> _energy = new();
     int _tjMax = -1;                    // -1 = not probed, 0 = unavailable
-    List<(int cpu, int ccd, byte die)>? _coreMap;  // cores → (logical CPU, MSR thread, die), cached
+    List<(int core, int logical, byte eff)>? _coreMap;  // cores → (core, logical CPU the MSRs are read on, efficiency class), cached
 
     /// <param name="allowService">False in the service process itself, so it
     /// does not try to connect to its own pipe.</param>
@@ -430,8 +430,8 @@ public sealed class DriverSensorSource : ISensorSource, IDisposable
     /// <summary>
     /// Intel per-core digital thermal sensors, with P/E classification. Each
     /// core's IA32_THERM_STATUS (MSR 0x19C) holds a readout below TjMax, valid
-    /// only when bit 31 is set. On hybrid parts the cores on the highest die
-    /// value are tagged P and the rest E; on a uniform part no tag is given.
+    /// only when bit 31 is set. On hybrid parts the cores on the highest efficiency
+    /// class are tagged P and the rest E; on a uniform part no tag is given.
     /// </summary>
     void SampleIntelCores(List<SensorReading> readings)
     {
@@ -447,21 +447,21 @@ public sealed class DriverSensorSource : ISensorSource, IDisposable
         if (_tjMax <= 0 || _tjMax >= 130) return;   // no usable TjMax - do not guess
 
         var map = CoreMap();
-        // A hybrid part is detected purely by seeing more than one distinct die value in the core
+        // A hybrid part is detected purely by seeing more than one distinct efficiency class in the core
         // map.
-        bool hybrid = map.Select(c => c.die).Distinct().Count() > 1;
-        var pDie = map.Count > 0 ? map.Max(c => c.die) : (byte)0;
+        bool hybrid = map.Select(c => c.eff).Distinct().Count() > 1;
+        var topEff = map.Count > 0 ? map.Max(c => c.eff) : (byte)0;
 
-        foreach (var (cpu, ccd, die) in map)   // ccd selects the thread the MSR is read on
+        foreach (var (core, logical, eff) in map)   // logical selects the thread the MSR is read on
         {
-            var status = _driver.ReadMsr(0x19C, (uint)ccd);
+            var status = _driver.ReadMsr(0x19C, (uint)logical);
             // Bit 31 clear means the readout field is stale, so that core is skipped for this
             // sample.
             if (status is not { } s || (s & 0x80000000) == 0) continue;   // readout not valid
             int readout = (int)((s >> 16) & 0x7F);
             if (readout > _tjMax) continue;
-            string tag = hybrid ? (die == pDie ? " (P)" : " (E)") : "";
-            readings.Add(new SensorReading($"cpu.temp.core{cpu}", $"Core {cpu}{tag}", "°C",
+            string tag = hybrid ? (eff == topEff ? " (P)" : " (E)") : "";
+            readings.Add(new SensorReading($"cpu.temp.core{core}", $"Core {core}{tag}", "°C",
                 SensorKind.Temperature, _tjMax - readout, "CPU"));
         }
     }
@@ -503,10 +503,10 @@ public sealed class DriverSensorSource : ISensorSource, IDisposable
             var cores = CoreMap();
             double sum = 0;
             int n = 0;
-            foreach (var (cpu, ccd, _) in cores)
+            foreach (var (core, logical, _) in cores)
             {
-                var w = Watts($"core{cpu}", _driver.ReadMsr(0xC001029A, (uint)ccd));
-                Watt($"cpu.power.core{cpu}", $"Core {cpu} power", w);
+                var w = Watts($"core{core}", _driver.ReadMsr(0xC001029A, (uint)logical));
+                Watt($"cpu.power.core{core}", $"Core {core} power", w);
                 // Cores whose reading was discarded are left out of the sum, so the total can
                 // undercount on a given sample.
                 if (w is double d) { sum += d; n++; }
@@ -552,10 +552,10 @@ public sealed class DriverSensorSource : ISensorSource, IDisposable
     }
 
     /// <summary>
-    /// Cores as (logical CPU, thread the MSRs are read on, die), from
+    /// Cores as (core, logical CPU the MSRs are read on, efficiency class), from
     /// <see cref="CpuIdentity"/>; cached after the first call.
     /// </summary>
-    List<(int cpu, int ccd, byte die)> CoreMap() => _coreMap ??= CpuIdentity.CoreMap();
+    List<(int core, int logical, byte eff)> CoreMap() => _coreMap ??= CpuIdentity.CoreMap();
 
     /// <summary>
     /// Only the driver handle is released here; the service client is not disposed.
