@@ -231,7 +231,7 @@ public sealed class HistoryStore : IDisposable
             string[]? columns = null;
             string[]? row = null;
             string[]? cols = null;
-            long rowMinute = long.MaxValue;
+            long rowDistance = long.MaxValue;
 
             try
             {
@@ -256,7 +256,7 @@ public sealed class HistoryStore : IDisposable
                             // The row and the column set it was written under are captured
                             // together, since a later "C" line may reorder the columns before the
                             // file ends.
-                            if (d < rowMinute) { rowMinute = d; row = f; columns = cols; }
+                            if (d < rowDistance) { rowDistance = d; row = f; columns = cols; }
                             break;
                     }
                 }
@@ -265,7 +265,7 @@ public sealed class HistoryStore : IDisposable
 
             // Only a row within two minutes of the instant counts; further away the day has a gap
             // there and the answer is empty.
-            if (row == null || columns == null || rowMinute > 2) return result;
+            if (row == null || columns == null || rowDistance > 2) return result;
             // Minute rows are stamped at mid-minute: minute 29000000 becomes 1740000000000 + 30000
             // ms.
             long t = long.Parse(row[1], CultureInfo.InvariantCulture) * 60000 + 30000;

@@ -83,7 +83,7 @@ public sealed class UserModeSensorSource : ISensorSource
         // Thermal zones from the performance counters. Temperatures are in
         // Kelvin, HighPrecisionTemperature in tenths of a Kelvin. The lowest
         // passive limit across the zones gives the throttling figure.
-        int zones = 0, slots = 100;
+        int zones = 0, passiveLimit = 100;
 
         foreach (var p in Wmi.Query(
                      "SELECT Name, HighPrecisionTemperature, Temperature, PercentPassiveLimit "
@@ -116,7 +116,7 @@ public sealed class UserModeSensorSource : ISensorSource
             // Limits above 100 are ignored. The lowest limit across zones is the tightest cap, and
             // throttling is reported as 100 minus it, so a 75% limit reads as 25%.
             if (Wmi.U32(p, "PercentPassiveLimit") is { } limit && limit <= 100)
-                slots = Math.Min(slots, (int)limit);
+                passiveLimit = Math.Min(passiveLimit, (int)limit);
             zones++;
         }
 
@@ -125,7 +125,7 @@ public sealed class UserModeSensorSource : ISensorSource
         if (zones > 0)
         {
             r.Add(new SensorReading("thermal.throttle", "Thermal throttling", "%", SensorKind.Load,
-                100 - slots, "Thermal"));
+                100 - passiveLimit, "Thermal"));
         }
         else
         {

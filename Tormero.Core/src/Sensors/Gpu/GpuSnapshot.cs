@@ -45,9 +45,9 @@ public sealed class GpuSnapshot
     public int? PcieMaxWidth { get; set; }
     public int? PcieMaxGen { get; set; }
     public string? VbiosVersion { get; set; }
-    /// <summary>One row per performance level: (label, clock MHz, temperature °C). Best-effort; empty when the
+    /// <summary>One row per performance level: (label, core clock MHz, memory clock MHz). Best-effort; empty when the
     /// layer can't report them.</summary>
-    public List<(string Label, double ClockMhz, double TempC)> PerformanceLevels { get; set; } = new();
+    public List<(string Label, double ClockMhz, double MemoryMhz)> PerformanceLevels { get; set; } = new();
 
     /// <summary>True when any live value was read (a temperature, load, clock, power, fan,
     /// voltage or memory figure); the static identity fields don't count.</summary>

@@ -377,8 +377,8 @@ internal sealed class Igcl : IDisposable
             // Busy time is a running total in the same time base as the timestamp, so busy seconds
             // over elapsed seconds is the load fraction. Example: 0.36 s busy in 0.5 s gives 72.0
             // percent.
-            if (busy is { } b2 && prev.BusySeconds is { } pb && b2 >= pb)
-                g.LoadPercent = Sane(Math.Round(100.0 * (b2 - pb) / dt, 1), 0, 100);
+            if (busy is { } busyNow && prev.BusySeconds is { } pb && busyNow >= pb)
+                g.LoadPercent = Sane(Math.Round(100.0 * (busyNow - pb) / dt, 1), 0, 100);
         }
 
         // The baseline is replaced only when the read carried a timestamp, even if power or load
