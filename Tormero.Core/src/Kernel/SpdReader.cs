@@ -175,7 +175,7 @@ public static class SpdReader
         var spd = new byte[length];
         for (int page = 0; page * 128 < length; page++)
         {
-            drv.SmbusSelectPage((byte)addr, (byte)page);
+            drv.SmbusSelectPage(addr, (byte)page);
             for (int i = 0; i < 128 && page * 128 + i < length; i++)
             {
                 spd[page * 128 + i] = (byte)(drv.SmbusRead(addr, (byte)(0x80 | i), SensorDriver.SmbusKind.ReadByte) ?? 0xFF);

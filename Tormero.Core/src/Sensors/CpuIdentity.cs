@@ -355,7 +355,7 @@ public sealed class CpuIdentity
                 uint cacheSize = BitConverter.ToUInt32(topo, p + 4);
                 int cacheType = BitConverter.ToInt32(topo, p + 8);
                 string type = cacheType switch { 0 => "Unified", 1 => "Instruction", 2 => "Data", 3 => "Trace", _ => "?" };
-                var key = ((int)topo[p], (string)type);
+                var key = ((int)topo[p], type);
                 // The first instance of a (level, type) fixes size, line and associativity; later
                 // instances only raise the count. For example, 8 cores each with their own L2
                 // collapse into one "L2 Unified" entry with Count 8.
