@@ -226,9 +226,7 @@ public sealed class GraphicsCollector : ICollector
         try
         {
             using var source = new GpuSensorSource();
-            var snapshots = source.ReadSnapshots();
-
-            foreach (var s in snapshots)
+            foreach (var s in source.ReadSnapshots())
             {
                 var card = live.Sub(s.Name);
                 card.Add("Source", s.Source);

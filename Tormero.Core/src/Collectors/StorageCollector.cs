@@ -91,16 +91,14 @@ public sealed class StorageCollector : ICollector
 
     private static void CollectPartitions(Section drive, ManagementObject disk)
     {
-        var partitions = Wmi.Related(disk, "Win32_DiskPartition");
-        foreach (ManagementObject p in partitions)
+        foreach (ManagementObject p in Wmi.Related(disk, "Win32_DiskPartition"))
         {
             string? name = Wmi.Str(p, "DeviceID");
             var part = drive.Sub(name ?? "Partition");
             part.Add("Type", Wmi.Str(p, "Type"));
             part.Add("Size", Wmi.Bytes(Wmi.U64(p, "Size")));
 
-            var volumes = Wmi.Related(p, "Win32_LogicalDisk");
-            foreach (ManagementObject v in volumes)
+            foreach (ManagementObject v in Wmi.Related(p, "Win32_LogicalDisk"))
             {
                 part.Add("Drive letter", Wmi.Str(v, "DeviceID"));
                 part.Add("File system", Wmi.Str(v, "FileSystem"));

@@ -86,8 +86,7 @@ internal static class GpuCounters
         }
         // OrderBy is a stable sort, so WMI order is kept within each group. Only the software and
         // basic-display adapters move to the end.
-        names = names.OrderBy(n => n.Contains("Microsoft", StringComparison.OrdinalIgnoreCase)
+        return names.OrderBy(n => n.Contains("Microsoft", StringComparison.OrdinalIgnoreCase)
             || n.Contains("Basic Display", StringComparison.OrdinalIgnoreCase) ? 1 : 0).ToList();
-        return names;
     }
 }
