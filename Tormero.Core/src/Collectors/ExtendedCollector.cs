@@ -93,8 +93,8 @@ public sealed class ExtendedCollector : ICollector
         try
         {
             var type = Type.GetTypeFromProgID("Schedule.Service");
-            // No Task Scheduler COM class registered means no section; the finally-less return
-            // leaves an empty section, removed by nobody, so the early return skips line 118.
+            // With no Task Scheduler COM class registered, this early return skips the removal
+            // below, so the empty section stays.
             if (type == null) return;
             dynamic service = Activator.CreateInstance(type)!;
             service.Connect();

@@ -42,7 +42,7 @@ public static class BoardTables
         if (m.StartsWith("Shuttle", StringComparison.OrdinalIgnoreCase)) return "Shuttle";
         if (m.StartsWith("Supermicro", StringComparison.OrdinalIgnoreCase)) return "Supermicro";
         if (m.StartsWith("DFI", StringComparison.OrdinalIgnoreCase)) return "DFI";
-        // ECS is also matched anywhere in the string, not only at the start.
+        // Elitegroup is matched anywhere in the string, ECS only at the start.
         if (m.StartsWith("ECS", StringComparison.OrdinalIgnoreCase) || m.Contains("Elitegroup", StringComparison.OrdinalIgnoreCase)) return "ECS";
         return m;
     }
