@@ -78,7 +78,7 @@ public sealed class Benchmark
 
         var workers = Enumerable.Range(0, threads).Select(t => new Thread(() =>
         {
-            var buffer = new byte[32 * 1024];
+            var buffer = new byte[Workloads.ScratchBytes];
             long local = 0;
             unchecked
             {

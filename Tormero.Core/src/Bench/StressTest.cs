@@ -46,7 +46,7 @@ public sealed class StressTest
         // Reference answers are computed once on this thread before any load starts; every worker
         // compares against the same 64 values, so a unit index wraps with modulo 64.
         var expected = new ulong[64];
-        var scratch = new byte[32 * 1024];
+        var scratch = new byte[Workloads.ScratchBytes];
         for(int i = 0; i < expected.Length; i++) expected[i] = Workloads.CpuUnit(i, scratch);   // the answers every thread must reproduce
 
         Phase = "running";
@@ -102,7 +102,7 @@ public sealed class StressTest
 
     void CpuWorker(int start, ulong[] expected, CancellationToken ct)
     {
-        var scratch = new byte[32 * 1024];
+        var scratch = new byte[Workloads.ScratchBytes];
         int unit = start;
         while(!ct.IsCancellationRequested)
         {

@@ -17,7 +17,7 @@ public sealed class TelemetrySettings
     public string? LastSentVersion { get; set; }
     public string? LastAttemptUtc { get; set; }
     public bool PolicyCollect { get; set; } = true;
-    public int PolicyIntervalDays { get; set; } = 7;
+    public int PolicyIntervalDays { get; set; } = TelemetrySchedule.DefaultIntervalDays;
 
     const string FileName = "telemetry.json";
 
