@@ -508,7 +508,7 @@ namespace Tormero.Core
             }
 
             radiusPoint = new Location(pointOfCurvature);
-            radiusPoint.Traverse((double)xAzimuth, (double)radius, 0.0);
+            radiusPoint.Traverse((double)xAzimuth, radius, 0.0);
 
             // Determine the included angle between the two points
             // and the resulting radius point.
@@ -522,7 +522,7 @@ namespace Tormero.Core
             }
 
             // A zero arc length means the radius or angle gave no real arc.
-            if (Validate.IsZeroDistance((double)radius * calcAngle))
+            if (Validate.IsZeroDistance(radius * calcAngle))
                 return null;
 
             // Determine if the radius is close to the chord
