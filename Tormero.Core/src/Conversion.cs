@@ -116,10 +116,9 @@ namespace Tormero.Core
 
             minuteAsDecimal = minuteAsDecimal * 0.006;
 
-            var tempInterger = intergerPart;
             var tempDecimal = degree / 100;
 
-            double? temp = tempInterger + tempDecimal;
+            double? temp = intergerPart + tempDecimal;
 
             var decimalDegree = temp + minuteAsDecimal;
 
@@ -144,9 +143,7 @@ namespace Tormero.Core
             double? decimalPart;
 
             double? posNeg = ((double?)SurveyMath.Sign(dms));
-            double? tempStorage;
-            tempStorage = posNeg;
-            dms = dms / tempStorage;
+            dms = dms / posNeg;
 
             if (dms == 0)
                 return 0;
@@ -174,17 +171,14 @@ namespace Tormero.Core
                 minuteAsDecimal = minuteAsDecimal - Constants.Mini100;
             }
 
-            var tempInterger = intergerPart;
             var tempDecimal = decimalPart / 60;
 
-            double? temp = tempInterger + tempDecimal;
+            double? temp = intergerPart + tempDecimal;
 
             // The seconds part was scaled by 100 here, so SS/3600 becomes (SS/100)/36.
             tempDecimal = minuteAsDecimal / 36;
 
-            var seconds = temp + tempDecimal;
-
-            return tempStorage * seconds;
+            return posNeg * (temp + tempDecimal);
         }
 
         public static double? RadiansToDms(this double? x)
@@ -201,8 +195,7 @@ namespace Tormero.Core
         }
         public static double? RadiansToGrad(this double? x)
         {
-            double factor = 200.0;
-            return factor * x / Math.PI;
+            return 200.0 * x / Math.PI;
         }
         public static double? MilToRadians(this double? mil)
         {
@@ -210,8 +203,7 @@ namespace Tormero.Core
         }
         public static double? RadiansToMil(this double? x)
         {
-            double factor = 3200.0;
-            return factor * x / Math.PI;
+            return 3200.0 * x / Math.PI;
         }
         /// <summary>
         /// Converts a compass bearing in degrees (clockwise from north) to a math angle
@@ -236,9 +228,7 @@ namespace Tormero.Core
 
             seconds = (ddmm - interger) * 100;
 
-            var minutes = (seconds / 60);
-
-            return (interger + minutes) * Math.PI / 180;
+            return (interger + seconds / 60) * Math.PI / 180;
         }
         /// <summary>
         /// The inverse packs degrees*100 plus decimal minutes, so 45.5083° becomes 4530.5.
@@ -254,9 +244,7 @@ namespace Tormero.Core
             min = min * 60;
             deg = deg * 100;
 
-            double? sec = deg + min;
-
-            return sec;
+            return deg + min;
 
         }
     }
