@@ -221,14 +221,14 @@ namespace Tormero.Core
         {
             if (ddmm == null) return null;
 
-            double? seconds;
+            double? minutes;
             ddmm = ddmm / 100;
 
             var interger = Math.Truncate(ddmm.Value);
 
-            seconds = (ddmm - interger) * 100;
+            minutes = (ddmm - interger) * 100;
 
-            return (interger + seconds / 60) * Math.PI / 180;
+            return (interger + minutes / 60) * Math.PI / 180;
         }
         /// <summary>
         /// The inverse packs degrees*100 plus decimal minutes, so 45.5083° becomes 4530.5.

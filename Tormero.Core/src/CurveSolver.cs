@@ -35,14 +35,14 @@ namespace Tormero.Core
             if (DegreeArc != null) return false;
             if (DegreeChord != null) return false;
 
-            bool b1 = new bool[] { Radius != null, DegreeArc != null, DegreeChord != null }.Any(p => p == true);
-            bool b2 = Delta != null;
+            bool hasRadius = new bool[] { Radius != null, DegreeArc != null, DegreeChord != null }.Any(p => p == true);
+            bool hasDelta = Delta != null;
 
             // Needs a radius or a delta; with only one of them, one of length, chord, tangent,
             // external or middle ordinate must also be set.
-            if (b1 == false && b2 == false) return false;
+            if (hasRadius == false && hasDelta == false) return false;
 
-            if (b1 == true && b2 == true) ; /* do nothing */
+            if (hasRadius == true && hasDelta == true) ; /* do nothing */
             else
             {
                 if (Length != null) ; // do nothing

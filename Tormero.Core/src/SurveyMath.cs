@@ -227,8 +227,8 @@ namespace Tormero.Core
         /// </summary>
         public static CornerAngleResults CornerAngle(ILocation p1, ILocation p2, ILocation p3)
         {
-            // Despite its name, this holds a full circle (2PI).
-            var oneEighty = Math.PI * 2;
+            // A full circle (2PI).
+            var fullCircle = Math.PI * 2;
             CornerAngleResults results = new CornerAngleResults();
 
             var az12 = p2.Azimuth(p1);
@@ -242,11 +242,11 @@ namespace Tormero.Core
             if (temp > 0)
                 results.AngleLeft = temp;
             else
-                results.AngleLeft = oneEighty + temp;
+                results.AngleLeft = fullCircle + temp;
 
-            results.AngleRight = oneEighty - results.AngleLeft;
+            results.AngleRight = fullCircle - results.AngleLeft;
             // Equals PI + AngleLeft reduced to [0, 2PI), which is the deflection angle.
-            results.OneEightyMinusRight = Mod2Pi(oneEighty + Math.PI - results.AngleRight);
+            results.OneEightyMinusRight = Mod2Pi(fullCircle + Math.PI - results.AngleRight);
 
             return results;
         }

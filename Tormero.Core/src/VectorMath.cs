@@ -419,22 +419,22 @@ namespace Tormero.Core
 
             // 2 solutions
             double? delta = radius1 * radius1 - radius2 * radius2;
-            // radius is the distance from the first centre to the chord's midpoint: (r1² − r2² +
-            // d²) / 2d. Example: r1 = 5, r2 = 5, d = 6 gives 36 / 12 = 3.
+            // midpointDistance is the distance from the first centre to the chord's midpoint: (r1² −
+            // r2² + d²) / 2d. Example: r1 = 5, r2 = 5, d = 6 gives 36 / 12 = 3.
             double? value = delta + d * d;
             double? a = 2 * d;
-            double? radius = value / a;
+            double? midpointDistance = value / a;
 
             ILocation elementA = new Location(
-                radiusPt1.X + radius * (radiusPt2.X - radiusPt1.X) / d,
-                radiusPt1.Y + radius * (radiusPt2.Y - radiusPt1.Y) / d,
+                radiusPt1.X + midpointDistance * (radiusPt2.X - radiusPt1.X) / d,
+                radiusPt1.Y + midpointDistance * (radiusPt2.Y - radiusPt1.Y) / d,
                 null);
 
             Location elementB = new Location(elementA);
 
             // Half the chord length follows by Pythagoras; with the example above, √(25 − 9) = 4.
-            double? area = radius1 * radius1 - (radius * radius);
-            double? c = SurveyMath.Sqrt(area);
+            double? halfChordSquared = radius1 * radius1 - (midpointDistance * midpointDistance);
+            double? c = SurveyMath.Sqrt(halfChordSquared);
 
             double? azimuth = radiusPt1.Azimuth(elementA);
 

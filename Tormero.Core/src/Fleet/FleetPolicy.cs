@@ -67,7 +67,7 @@ public sealed class FleetPolicy
         if (AlertCooldownMinutes is { } ac && s.AlertCooldownMinutes != ac) { s.AlertCooldownMinutes = Math.Clamp(ac, 0, 1440); changed.Add("alert quiet period"); }
         if (HistoryKeepDays is { } hk && s.HistoryKeepDays != hk) { s.HistoryKeepDays = Math.Clamp(hk, 0, 3650); changed.Add("history kept"); }
         if (CsvLogEnabled is { } ce && s.CsvLogEnabled != ce) { s.CsvLogEnabled = ce; changed.Add("CSV logging"); }
-        if (CsvLogEverySeconds is { } ce2 && s.CsvLogEverySeconds != ce2) { s.CsvLogEverySeconds = Math.Clamp(ce2, 1, 3600); changed.Add("CSV interval"); }
+        if (CsvLogEverySeconds is { } ces && s.CsvLogEverySeconds != ces) { s.CsvLogEverySeconds = Math.Clamp(ces, 1, 3600); changed.Add("CSV interval"); }
         return changed;
     }
 }

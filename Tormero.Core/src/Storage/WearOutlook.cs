@@ -198,12 +198,12 @@ public static class WearLog
             // Example: 20% used in 5000 hours is 0.004%/hour, so 80 / 0.004 = 20000 hours left.
             // Days left stay null because the hours-per-day rate is unknown.
             var hoursLeft = (100 - used.Value) / perHour;
-            var asYears = $"About {hoursLeft:N0} more powered-on hours";
+            var headline = $"About {hoursLeft:N0} more powered-on hours";
             var detail = $"{used.Value:0}% of its rated endurance used in "
                 + $"{hours:N0} powered-on hours. How many years that is "
                 + "depends on how many hours a day it runs - TORMERO will "
                 + "say once it has watched it for a few weeks.";
-            return new WearOutlook(asYears, detail, null, warning);
+            return new WearOutlook(headline, detail, null, warning);
         }
 
         // Reached with used at 0, with under 100 powered-on hours, or with no hours reported; only
