@@ -100,7 +100,7 @@ namespace Tormero.Core
         }
         /// <summary>
         /// The output packs DMS into a decimal as D.MMSS. For example, 12.5125° gives 12 + 30/100 +
-        /// 0.45*0.006 = 12.3045, meaning 12°30'45".
+        /// 0.75*0.006 = 12.3045, meaning 12°30'45".
         /// </summary>
         public static double? DegreeToDms(this double? degree)
         {

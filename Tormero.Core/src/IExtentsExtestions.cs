@@ -126,7 +126,7 @@ namespace Tormero.Core
 				return false;
 			}
 
-			//Check if each side is inside me
+			//Check that the boxes overlap on both axes
 			if (me.Left <= test.Right)
 			{
 				if (me.Right >= test.Left)

@@ -204,7 +204,7 @@ namespace Tormero.Core
             double cB = Math.Cos(az1);
             double cC = Math.Sin(az2);
             double cD = Math.Cos(az2);
-            // Azimuths are measured with sine on X and cosine on Y, so az1 = 0 points along +Y.
+            // Azimuths are measured with cosine on X and sine on Y, so az1 = 0 points along +X.
             double cDet = cD * cA - cB * cC;
             double? cX, cY;
 
@@ -214,7 +214,7 @@ namespace Tormero.Core
                 return null;
 
             // u is the distance along the first line from p1 to the crossing, scaled by the unit
-            // direction (sin az1, cos az1).
+            // direction (cos az1, sin az1).
             double? u = ((p2.Y - p1.Y) * cD - (p2.X - p1.X) * cC) / cDet;
             cX = p1.X + cB * u;
             cY = p1.Y + cA * u;
