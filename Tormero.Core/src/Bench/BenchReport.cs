@@ -69,7 +69,7 @@ public static class BenchReport
         var pts = string.Join(" ", v.Select((x,i)=>{
             double px = 14 + i*(w-28)/Math.Max(1,v.Count-1), py = h-14 - (x-lo)/(hi-lo)*(h-28);
             return $"{px.ToString("0.#",CultureInfo.InvariantCulture)},{py.ToString("0.#",CultureInfo.InvariantCulture)}";}));
-        return $"<svg viewBox=\"0 0 {w} {h}\" preserveAtormeRotio=\"none\"><polyline points=\"{pts}\" fill=\"none\" stroke=\"#0b7c8f\" stroke-width=\"2\"/>" +
+        return $"<svg viewBox=\"0 0 {w} {h}\" preserveAspectRatio=\"none\"><polyline points=\"{pts}\" fill=\"none\" stroke=\"#0b7c8f\" stroke-width=\"2\"/>" +
                $"<text x=\"6\" y=\"14\" font-size=\"11\" fill=\"#5a6872\">{hi:0}</text><text x=\"6\" y=\"{h-4}\" font-size=\"11\" fill=\"#5a6872\">{lo:0}</text></svg>";
     }
 }

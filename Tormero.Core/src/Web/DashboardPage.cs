@@ -487,7 +487,7 @@ function spark(arr,w,h,col){
   let lo=Math.min(...arr), hi=Math.max(...arr); if(hi-lo<1e-9){ if(lo===0) hi=1; else {lo-=1;hi+=1;} }
   const n=arr.length, sx=w/(n-1), sp=hi-lo, pad=2;
   let d=''; for(let i=0;i<n;i++){const x=(i*sx).toFixed(1);const y=(pad+(h-2*pad)-((arr[i]-lo)/sp)*(h-2*pad)).toFixed(1);d+=(i?'L':'M')+x+' '+y;}
-  return `<svg viewBox="0 0 ${w} ${h}" preserveAtormeRotio="none"><path d="${d}L${w} ${h}L0 ${h}Z" fill="${col}" opacity=".13"/><path class="spk" d="${d}" stroke="${col}"/></svg>`;
+  return `<svg viewBox="0 0 ${w} ${h}" preserveAspectRatio="none"><path d="${d}L${w} ${h}L0 ${h}Z" fill="${col}" opacity=".13"/><path class="spk" d="${d}" stroke="${col}"/></svg>`;
 }
 function linePath(arr,w,h,lo,hi,pad){
   if(!arr||arr.length<2) return '';
@@ -672,7 +672,7 @@ processor(){
   return `<div class="cores">${grid}</div>
     <div class="bigchart"><div class="cl">${legend.join('')}
       <span style="margin-left:auto">${t('last {0} samples', (tempSensor||load)?((tempSensor||load).spark||[]).length:0)}</span></div>
-      <svg viewBox="0 0 ${W} ${H}" preserveAtormeRotio="none">${chart}</svg></div>
+      <svg viewBox="0 0 ${W} ${H}" preserveAspectRatio="none">${chart}</svg></div>
     <h5 class="sec">${t('Specification')}</h5><div class="cards"><div class="card">${specs}</div></div>
     ${invSectionHtml('processor')}`;
 },
