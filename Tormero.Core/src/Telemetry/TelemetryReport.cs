@@ -66,7 +66,7 @@ public sealed class TelemetryReport
         // The driver counts as present if either the local handle opens or the service's snapshot
         // reports it, so a service-owned driver still counts.
         bool driverPresent = serviceDriver || (snap?.DriverPresent ?? false);
-        var diag = snap?.Readings.Select(x => x.Id).ToList() ?? new List<string>();
+        var readingIds = snap?.Readings.Select(x => x.Id).ToList() ?? new List<string>();
         bool svcRunning = snap != null;
         // Why no driver is available; used for every driver-backed path.
         string gap = OperatingSystem.IsWindows() && !OperatingSystem.IsWindowsVersionAtLeast(10) ? "gap:driver-needs-windows-10"
@@ -88,10 +88,10 @@ public sealed class TelemetryReport
             // Says why there is no driver.
             DriverStatus = driverPresent ? null : Cut(snap?.DriverStatus ?? (svcRunning ? null : "the TORMERO service is not running"), 120),
             CpuTemperature = !driverPresent ? gap
-                : svcRunning ? (diag.Any(IsCpuTemp) ? "available"
+                : svcRunning ? (readingIds.Any(IsCpuTemp) ? "available"
                     : isVirtual ? "gap:virtual-machine" : "gap:no-cpu-sensor") : "available",
             BoardVoltagesFans = !driverPresent ? gap
-                : svcRunning ? (diag.Any(i => i.StartsWith("board.", StringComparison.Ordinal)) ? "available"
+                : svcRunning ? (readingIds.Any(i => i.StartsWith("board.", StringComparison.Ordinal)) ? "available"
                     : r.Board.Chassis == "virtual" ? "gap:virtual-machine"
                     : r.Board.SuperIo?.StartsWith("unsupported", StringComparison.Ordinal) == true ? "gap:superio-unsupported"
                     : isLaptop ? "gap:laptop-embedded-controller" : "gap:no-superio-chip") : "available",
@@ -104,7 +104,7 @@ public sealed class TelemetryReport
             GpuSensors = ProbeGpuCoverage(out string? adlDetail),
             DriveHealth = ProbeDriveCoverage(),
             LaptopFans = !isLaptop ? null
-                : diag.Any(i => i == "board.fan.cpu" || i == "board.fan.gpu") ? "available:asus-atk"
+                : readingIds.Any(i => i == "board.fan.cpu" || i == "board.fan.gpu") ? "available:asus-atk"
                 : snap?.Diagnostics?.FirstOrDefault(d => d.StartsWith("asus-atk", StringComparison.Ordinal)) is string f ? f.Contains("no instance") ? "gap:asus-atk-absent"
                   : f.Contains("=0x") ? "gap:asus-atk-no-fan" : "gap:asus-atk-error:" + Cut(f.Replace("asus-atk: ", ""), 90)
                 : r.Board.Manufacturer?.Contains("ASUS", StringComparison.OrdinalIgnoreCase) == true ? "gap:asus-atk-not-probed"
