@@ -204,7 +204,7 @@ namespace Tormero.Core
             double cB = Math.Cos(az1);
             double cC = Math.Sin(az2);
             double cD = Math.Cos(az2);
-            // Azimuths are measured with sine on X and cosine on Y, so az1 = 0 points along +Y.
+            // Azimuths are measured with cosine on X and sine on Y, so az1 = 0 points along +X.
             double cDet = cD * cA - cB * cC;
             double? cX, cY;
 
@@ -214,7 +214,7 @@ namespace Tormero.Core
                 return null;
 
             // u is the distance along the first line from p1 to the crossing, scaled by the unit
-            // direction (sin az1, cos az1).
+            // direction (cos az1, sin az1).
             double? u = ((p2.Y - p1.Y) * cD - (p2.X - p1.X) * cC) / cDet;
             cX = p1.X + cB * u;
             cY = p1.Y + cA * u;
@@ -419,22 +419,22 @@ namespace Tormero.Core
 
             // 2 solutions
             double? delta = radius1 * radius1 - radius2 * radius2;
-            // radius is the distance from the first centre to the chord's midpoint: (r1² − r2² +
-            // d²) / 2d. Example: r1 = 5, r2 = 5, d = 6 gives 36 / 12 = 3.
+            // midpointDistance is the distance from the first centre to the chord's midpoint: (r1² −
+            // r2² + d²) / 2d. Example: r1 = 5, r2 = 5, d = 6 gives 36 / 12 = 3.
             double? value = delta + d * d;
             double? a = 2 * d;
-            double? radius = value / a;
+            double? midpointDistance = value / a;
 
             ILocation elementA = new Location(
-                radiusPt1.X + radius * (radiusPt2.X - radiusPt1.X) / d,
-                radiusPt1.Y + radius * (radiusPt2.Y - radiusPt1.Y) / d,
+                radiusPt1.X + midpointDistance * (radiusPt2.X - radiusPt1.X) / d,
+                radiusPt1.Y + midpointDistance * (radiusPt2.Y - radiusPt1.Y) / d,
                 null);
 
             Location elementB = new Location(elementA);
 
             // Half the chord length follows by Pythagoras; with the example above, √(25 − 9) = 4.
-            double? area = radius1 * radius1 - (radius * radius);
-            double? c = SurveyMath.Sqrt(area);
+            double? halfChordSquared = radius1 * radius1 - (midpointDistance * midpointDistance);
+            double? c = SurveyMath.Sqrt(halfChordSquared);
 
             double? azimuth = radiusPt1.Azimuth(elementA);
 
@@ -508,7 +508,7 @@ namespace Tormero.Core
             }
 
             radiusPoint = new Location(pointOfCurvature);
-            radiusPoint.Traverse((double)xAzimuth, (double)radius, 0.0);
+            radiusPoint.Traverse((double)xAzimuth, radius, 0.0);
 
             // Determine the included angle between the two points
             // and the resulting radius point.
@@ -522,7 +522,7 @@ namespace Tormero.Core
             }
 
             // A zero arc length means the radius or angle gave no real arc.
-            if (Validate.IsZeroDistance((double)radius * calcAngle))
+            if (Validate.IsZeroDistance(radius * calcAngle))
                 return null;
 
             // Determine if the radius is close to the chord
