@@ -102,10 +102,10 @@ public sealed class SystemResources : IDisposable
         _countersLoaded = true;
         _diskRead = Create("PhysicalDisk", "Disk Read Bytes/sec", "_Total");
         _diskWrite = Create("PhysicalDisk", "Disk Write Bytes/sec", "_Total");
-        _gpuEngines.AddRange(CreateAll("GPU Engine", "Utilization Percentage", name => name.Contains("engtype_3D", StringComparison.OrdinalIgnoreCase)));
         _gpuMemory.AddRange(CreateAll("GPU Adapter Memory", "Dedicated Usage", _ => true));
     }
 
+    // 3D engine instances are per process, so they are brought up to date on every sample.
     private void RefreshGpuEngines()
     {
         try
