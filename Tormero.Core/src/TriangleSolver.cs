@@ -68,9 +68,10 @@ namespace Tormero.Core
 
             if (givenSideAB == null || givenSideBC == null || givenSideCA == null) return false;
 
-            double a = Math.Abs(givenSideAB.Value);
-            double b = Math.Abs(givenSideBC.Value);
-            double c = Math.Abs(givenSideCA.Value);
+            // Each side is named for the angle it faces, as in TriangleSas: BC faces A.
+            double a = Math.Abs(givenSideBC.Value);
+            double b = Math.Abs(givenSideCA.Value);
+            double c = Math.Abs(givenSideAB.Value);
 
             if (Validate.IsZeroDistance(a) || Validate.IsZeroDistance(b) || Validate.IsZeroDistance(c))
                 return false;
@@ -78,8 +79,8 @@ namespace Tormero.Core
             // rule.
             if (a + b <= c || c + a <= b || b + c <= a) return false;
 
-            // Law of cosines split into terms: sides 3, 4, 5 give cos A = 0.8, cos B = 0.6 and
-            // cos C = 0.
+            // Law of cosines split into terms: sides 3, 4, 5 give cos A = 0.6, cos B = 0 and
+            // cos C = 0.8.
             double cosAngleA = (b / (2.0 * c)) + (c / (2.0 * b)) - (a * a / (2.0 * b * c));
             double cosAngleB = (a / (2.0 * c)) + (c / (2.0 * a)) - (b * b / (2.0 * a * c));
             double cosAngleC = (a / (2.0 * b)) + (b / (2.0 * a)) - (c * c / (2.0 * a * b));
@@ -89,7 +90,7 @@ namespace Tormero.Core
             angleA = Math.Acos(cosAngleA);
             angleB = Math.Acos(cosAngleB);
             angleC = Math.Acos(cosAngleC);
-            area =  Math.Abs((givenSideAB.Value * Math.Sin(angleB.Value) * givenSideCA.Value / 2.0));
+            area =  Math.Abs((givenSideAB.Value * Math.Sin(angleA.Value) * givenSideCA.Value / 2.0));
             return true;
         }
     }

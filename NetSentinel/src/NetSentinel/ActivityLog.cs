@@ -174,7 +174,8 @@ public static class ActivityLog
             {
             Directory.CreateDirectory(Archive);
             var today = DateTime.Now.ToString("yyyy-MM-dd");
-            foreach (var path in DayFiles())
+            // Only the plain day files; the archives are already sealed.
+            foreach (var path in DayFiles().Where(p => !p.EndsWith(".gz", StringComparison.OrdinalIgnoreCase)))
                 {
                 var day = DayOf(path);
                 var dayKey = day.ToString("yyyy-MM-dd");

@@ -276,7 +276,6 @@ public partial class MainWindow
         // Background activity is noise, and logging it would ring the Windows notification
         // channel too — System Idle Process reports under its localised name ("Processo di
         // inattività del sistema"), so it cannot be matched against a fixed string.
-        if (!_settings.NotifyNewActivity) return;
         // "System" is compared as a fixed string; the idle process name is looked up through
         // localisation.
         if (e.ProcessName == Localization.T("ProcSystemIdle") || e.ProcessName == "System") return;
@@ -284,6 +283,8 @@ public partial class MainWindow
         if (string.Equals(e.ProcessPath, Environment.ProcessPath, StringComparison.OrdinalIgnoreCase)) return;
         var signature = AppInfo.SignatureOf(e.ProcessPath);
         var blocked = BlockIfUnsigned(e, signature.Signed);
+        // With new-activity notices off an unsigned program is still blocked, but not listed.
+        if (!_settings.NotifyNewActivity) return;
         // Whitelisted programs never raise a warning. Otherwise an automatic block, a suspicious
         // signature, or an unsigned binary with WarnUnsigned turned on marks the alert as a
         // warning.

@@ -5,11 +5,13 @@ namespace Tormero.Tests.Core;
 public class TriangleSolverTests
 {
     [Fact]
-    public void Three_sides_give_the_same_area_as_two_sides_and_the_angle_between_them()
+    public void Three_sides_give_the_same_angles_and_area_as_two_sides_and_the_angle_between_them()
     {
-        Assert.True(TriangleSolver.TriangleSss(7, 8, 9, out _, out _, out double? between, out double? sss));
-        // angleC faces CA, so it lies between AB and BC.
-        Assert.True(TriangleSolver.TriangleSas(7, between, 8, out _, out _, out _, out double? sas));
+        Assert.True(TriangleSolver.TriangleSss(7, 8, 9, out double? a, out double? between, out double? c, out double? sss));
+        // angleB lies between AB and BC; the other two angles agree as well.
+        Assert.True(TriangleSolver.TriangleSas(7, between, 8, out double? sasA, out _, out double? sasC, out double? sas));
+        Assert.Equal(sasA!.Value, a!.Value, 9);
+        Assert.Equal(sasC!.Value, c!.Value, 9);
         Assert.Equal(sas!.Value, sss!.Value, 9);
         Assert.Equal(Math.Sqrt(720), sss.Value, 9);
     }

@@ -32,5 +32,11 @@ public class TrafficLogTests
         ActivityLog.Write("test", "INFO", "after restart");
         ActivityLog.Stop();
         Assert.Contains(ActivityLog.Read(start, DateTime.Now), r => r.message == "after restart");
+
+        // A past day is archived at the next start and stays readable through the starts after it.
+        var past = DateTime.Today.AddDays(-2);
+        File.WriteAllText(Path.Combine(ActivityLog.Folder, $"tormero-{past:yyyy-MM-dd}.log"), $"{past:yyyy-MM-dd} 10:00:00 INFO test kept\n");
+        for (int i = 0; i < 2; i++) { ActivityLog.Start(30); ActivityLog.Stop(); }
+        Assert.Contains(ActivityLog.Read(past, past.AddDays(1)), r => r.message == "kept");
     }
 }
